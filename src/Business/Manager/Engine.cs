@@ -1,0 +1,184 @@
+using Abp.Dependency;
+using Abp.Domain.Repositories;
+using Abp.Domain.Uow;
+using Bpm.Quartz;
+using Castle.Core.Logging;
+using Quartz;
+using Quartz.Impl.Matchers;
+using System;
+using System.Threading.Tasks;
+
+namespace Bpm.Workflow.Engine.Business.Manager
+{
+    public static class QueryHelper
+    {
+        /// <summary>
+        /// to get folder name without parents folder
+        /// </summary>
+        public static string FixedFolder(this string folder, string currentFolder)
+        {
+            // This is an ordinal-sensitive search. A null folder or currentFolder throws here, and
+            // an empty currentFolder matches at index 0.
+            var currentFolderIndex = folder.IndexOf(currentFolder);
+            if (currentFolderIndex == -1)
+                return null;
+            // An equal length means folder is exactly currentFolder, so there is no child folder
+            // name to return.
+            if (currentFolder.Length >= folder.Length)
+                return null;
+
+            // This cut assumes currentFolder is a prefix of folder. For example, with "A>B>C" and
+            // "A", cutFolder becomes ">B>C", then "B>C", and the result is "B".
+            var cutFolder = folder.Substring(currentFolder.Length);
+            if (cutFolder.StartsWith(">"))
+                cutFolder = cutFolder.Substring(1);
+
+            // The search starts at currentFolderIndex, an index into folder, even though cutFolder
+            // has already dropped the prefix. This only lines up when currentFolder sits at the
+            // start of folder, where the index is 0.
+            var nextDelimiterIndex = cutFolder.IndexOf(">", currentFolderIndex);
+            // if nextDelimiterIndex == -1 ? then was reached last folder name
+            if (nextDelimiterIndex == -1)
+                return cutFolder.Substring(0);
+
+            var result = cutFolder.Substring(0, nextDelimiterIndex);
+            return result;
+        }
+    }
+
+    public class TimerProcessJobManager : ITransientDependency
+    {
+        private readonly IQuartzScheduleJobManager _jobManager;
+        private readonly IUnitOfWorkManager _unitOfWorkManager;
+        private readonly ILogger _logger;
+        private readonly IRepository<Process, long> _processRepository;
+
+        public TimerProcessJobManager(
+            IQuartzScheduleJobManager jobManager,
+            IUnitOfWorkManager unitOfWorkManager,
+            IRepository<Process, long> processRepository,
+            ILogger logger
+            )
+        {
+            _jobManager = jobManager;
+            _unitOfWorkManager = unitOfWorkManager;
+            _processRepository = processRepository;
+            _logger = logger;
+        }
+        public async Task ScheduleAllTask()
+        {
+            _logger.Info("ScheduleAllTask working...");
+        }
+
+        public async Task ScheduleStartTask(int? TenantId, string processGuid, string processVersion, string cronExpression, string resourceKey, string resourceFilter)
+        {
+            await _unitOfWorkManager.WithUnitOfWorkAsync(async () =>
+            {
+                // The tenant is set so that repository access inside this unit of work is filtered
+                // to TenantId. A null TenantId means the host.
+                using (var unitOfWork = _unitOfWorkManager.Current.SetTenantId(TenantId))
+                {
+                    int minMinute = 5;
+                    _logger.Info("--Scheduling Start Task ...");
+                    _logger.Info("--expression:" + cronExpression);
+                    _logger.Info("--processVersion:" + processVersion);
+                    _logger.Info("--resourceKey:" + resourceKey);
+                    _logger.Info("--resourceFilter" + resourceFilter);
+
+                    // Each tenant and process has exactly one job, so the index is fixed at 1. A
+                    // later call for the same process replaces the earlier schedule.
+                    var jobId = GenerateJobKey(TenantId, processGuid.ToString(), 1); //jobnya berdasarkan proses
+                    var triggerKey = GenerateTriggerKey(TenantId, processGuid.ToString(), 1);
+                    var isAlreadyScheduled = await IsJobScheduled(jobId);
+                    if (isAlreadyScheduled)
+                    {
+                        await DeleteSchedule(jobId);
+                    }
+                    // The trigger is removed before scheduling so that reusing the same trigger
+                    // key does not collide with an existing trigger for this tenant and process.
+                    await _jobManager.UnscheduleAsync(triggerKey);
+
+                    await _jobManager.ScheduleAsync<Workflow.Engine.Scheduler.TimerStartTaskJob>(job =>
+                    {
+                        job.WithIdentity(jobId).WithDescription("LordaNex timer start process");
+                    }, trigger =>
+                    {
+                        trigger
+                        .StartNow()
+                        .WithIdentity(triggerKey)
+                        .WithCronSchedule(cronExpression);
+                    });
+                }
+            });
+        }
+        public async Task UnScheduleStartTask(int? TenantId, string processGuid)
+        {
+            await _unitOfWorkManager.WithUnitOfWorkAsync(async () =>
+            {
+                using (var unitOfWork = _unitOfWorkManager.Current.SetTenantId(TenantId))
+                {
+                    _logger.Info("UnScheduleStartTask: " + processGuid);
+                    var triggerKey = GenerateTriggerKey(TenantId, processGuid.ToString(), 1);
+                    // Only the trigger is removed, using the same key that ScheduleStartTask built
+                    // with index 1.
+                    await _jobManager.UnscheduleAsync(triggerKey);
+                }
+            });
+        }
+        private async Task DeleteSchedule(JobKey jobId)
+        {
+        }
+        private async Task<bool> IsJobScheduled(JobKey jobId)
+        {
+            return false;
+        }
+
+        public async Task PauseJob(int? TenantId, string ProcessGuid, int Id)
+        {
+            var jobId = GenerateJobKey(TenantId, ProcessGuid, Id);
+        }
+
+        public async Task ResumeJob(string processGuid)
+        {
+            var jobKey = new JobKey(processGuid);
+        }
+
+        public async Task RemoveAllJobsInGroup(string group)
+        {
+            var groupMatcher = GroupMatcher<JobKey>.GroupEquals(group);
+        }
+
+        static JobKey GenerateJobKey(int? tenantId, string processGuid, int numberOfJobs)
+        {
+            // A null tenant maps to "host", which keeps host jobs apart from numbered tenants.
+            // Tenant 7 with process "p" gives the name "job_7_p_1" in group "7_p".
+            var identity = tenantId.HasValue ? tenantId.Value.ToString() : "host";
+            var jobName = $"job_{identity}_{processGuid}_{numberOfJobs}";
+            var jobGroup = identity + "_" + processGuid;
+            return new JobKey(jobName, jobGroup);
+        }
+
+        static TriggerKey GenerateTriggerKey(int? tenantId, string processGuid, int numberOfJobs)
+        {
+            // This must build the same identity and group as GenerateJobKey so the trigger and its
+            // job share group "identity_processGuid".
+            var identity = tenantId.HasValue ? tenantId.Value.ToString() : "host";
+            var jobName = $"trigger_{identity}_{processGuid}_{numberOfJobs}";
+            var jobGroup = identity + "_" + processGuid;
+            return new TriggerKey(jobName, jobGroup);
+        }
+        //validation cron expression for start timer
+        //minMinute berapa menit sekali gateway check di jalankan
+        private bool IsCronExpressionValid(string cronExpression, int minMinute)
+        {
+            // Parse throws on a malformed expression instead of returning false.
+            var objCron = NCrontab.CrontabSchedule.Parse(cronExpression);
+            var startTime = objCron.GetNextOccurrence(Abp.Timing.Clock.Now);
+            var endTime = objCron.GetNextOccurrence(startTime);
+            var durationMinute = endTime - startTime;
+            if (durationMinute.TotalMinutes < minMinute)
+                return false;
+            return true;
+        }
+    }
+}
