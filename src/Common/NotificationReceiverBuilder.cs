@@ -1,6 +1,4 @@
 using Abp.Dependency;
-using Bpm.Escript;
-using Bpm.Escript.Interpreter;
 using Quartz.Impl.Triggers;
 using Abp.UI;
 using Bpm.Authorization.Users;

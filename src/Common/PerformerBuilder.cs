@@ -1,13 +1,7 @@
 using Abp.Dependency;
-using Abp.EntityFrameworkCore.Repositories;
 using Abp.Extensions;
 using Abp.UI;
 using Bpm.Authorization.Users;
-using Bpm.Workflow.Definition;
-using Bpm.Workflow.Engine.Manager;
-using Bpm.Workflow.Engine.Rule;
-using Bpm.Workflow.Shared.Manager;
-using Bpm.Workflow.Shared.Model;
 using System;
 using System.Linq;
 using System.Collections.Generic;

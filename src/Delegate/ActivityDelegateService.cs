@@ -1,9 +1,7 @@
 using Abp.Dependency;
 using Castle.Core.Logging;
-using Bpm.Workflow.Engine.Advanced.DynamicProperty;
 using Bpm.Workflow.Engine.Business.Manager;
 using Bpm.Workflow.Engine.Common;
-using Bpm.Workflow.Engine.Delegate.EventArgs;
 using Bpm.Workflow.Engine.Essential.Job;
 using Bpm.Workflow.Engine.Service;
 using Bpm.Workflow.Engine.Xpdl;
@@ -14,7 +12,6 @@ using System;
 using System.Dynamic;
 using Abp;
 using Bpm.Notifications;
-using Bpm.Workflow.Engine.Script.Policy;
 
 namespace Bpm.Workflow.Engine.Delegate
 {

@@ -1,5 +1,4 @@
 using Abp;
-using Abp.Authorization.Users;
 using Abp.Dependency;
 using Abp.Domain.Services;
 using Abp.Domain.Uow;
@@ -9,21 +8,16 @@ using Abp.Runtime.Session;
 using Abp.Timing;
 using Abp.UI;
 using Bpm.Workflow.Dto;
-using Bpm.Workflow.Engine.Authorization;
 using Bpm.Workflow.Engine.Business.Manager;
 using Bpm.Workflow.Engine.Common;
 using Bpm.Workflow.Engine.Core.Event;
 using Bpm.Workflow.Engine.Core.Parser;
 using Bpm.Workflow.Engine.Core.Result;
 using Bpm.Workflow.Engine.Core.Runtime;
-using Bpm.Workflow.Engine.Core.WfProcess;
 using Bpm.Workflow.Engine.Delegate;
 using Bpm.Workflow.Engine.Entity;
-using Bpm.Workflow.Engine.Model;
-using Bpm.Workflow.Engine.OpenApi;
 using Bpm.Workflow.Engine.Storage;
 using Bpm.Workflow.Engine.Utility;
-using Bpm.Workflow.Engine.Webservice;
 using Bpm.Workflow.Engine.Xpdl;
 using Bpm.Workflow.Engine.Xpdl.Entity;
 using Bpm.Notifications;
@@ -33,7 +27,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Bpm.Workflow.Engine.Definitions;
 
 namespace Bpm.Workflow.Engine.Service
 {

@@ -52,22 +52,36 @@ namespace Bpm.Workflow.Engine.Business.Manager
         private readonly IUnitOfWorkManager _unitOfWorkManager;
         private readonly ILogger _logger;
         private readonly IRepository<Process, long> _processRepository;
+        private readonly IScheduler _scheduler;
 
         public TimerProcessJobManager(
             IQuartzScheduleJobManager jobManager,
             IUnitOfWorkManager unitOfWorkManager,
             IRepository<Process, long> processRepository,
-            ILogger logger
+            ILogger logger,
+            IScheduler scheduler
             )
         {
             _jobManager = jobManager;
             _unitOfWorkManager = unitOfWorkManager;
             _processRepository = processRepository;
             _logger = logger;
+            _scheduler = scheduler;
         }
         public async Task ScheduleAllTask()
         {
             _logger.Info("ScheduleAllTask working...");
+            var timerProcesses = await _unitOfWorkManager.WithUnitOfWorkAsync(async () =>
+            {
+                using (_unitOfWorkManager.Current.DisableFilter(AbpDataFilters.MayHaveTenant))
+                {
+                    return _processRepository.GetAll().Where(p => p.StartType == ProcessStartType.Timer && p.StartExpression != null).ToList();
+                }
+            });
+            foreach (var process in timerProcesses)
+            {
+                await ScheduleStartTask(process.TenantId, process.ProcessGuid, process.Version, process.StartExpression, null, null);
+            }
         }
 
         public async Task ScheduleStartTask(int? TenantId, string processGuid, string processVersion, string cronExpression, string resourceKey, string resourceFilter)
@@ -127,25 +141,29 @@ namespace Bpm.Workflow.Engine.Business.Manager
         }
         private async Task DeleteSchedule(JobKey jobId)
         {
+            await _scheduler.DeleteJob(jobId);
         }
         private async Task<bool> IsJobScheduled(JobKey jobId)
         {
-            return false;
+            return await _scheduler.CheckExists(jobId);
         }
 
         public async Task PauseJob(int? TenantId, string ProcessGuid, int Id)
         {
             var jobId = GenerateJobKey(TenantId, ProcessGuid, Id);
+            await _scheduler.PauseJob(jobId);
         }
 
         public async Task ResumeJob(string processGuid)
         {
             var jobKey = new JobKey(processGuid);
+            await _scheduler.ResumeJob(jobKey);
         }
 
         public async Task RemoveAllJobsInGroup(string group)
         {
             var groupMatcher = GroupMatcher<JobKey>.GroupEquals(group);
+            await _scheduler.DeleteJobs(await _scheduler.GetJobKeys(groupMatcher));
         }
 
         static JobKey GenerateJobKey(int? tenantId, string processGuid, int numberOfJobs)

@@ -11,6 +11,7 @@ using Bpm.Resources.Cache;
 using Bpm.Workflow.Engine.Scheduler;
 using Castle.Core.Logging;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;

@@ -1,5 +1,4 @@
 using Abp;
-using Abp.Authorization.Users;
 using Abp.BackgroundJobs;
 using Abp.Dependency;
 using Abp.Domain.Repositories;

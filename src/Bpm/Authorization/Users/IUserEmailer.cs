@@ -1,0 +1,10 @@
+namespace Bpm.Authorization.Users
+{
+    public interface IUserEmailer
+    {
+    }
+
+    public class UserEmailer : IUserEmailer, Abp.Dependency.ITransientDependency
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using Quartz;
+
+namespace Bpm.Quartz
+{
+    public abstract class JobBase : IJob
+    {
+        public abstract Task Execute(IJobExecutionContext context);
+    }
+}

@@ -1,0 +1,24 @@
+namespace Bpm.Resources.Cache
+{
+    public class ResourceDefinitionCacheItem
+    {
+        public const string CacheName = "ResourceDefinitionCache";
+
+        public int Id { get; set; }
+
+        public int? TenantId { get; set; }
+
+        public string Name { get; set; }
+
+        public string Key { get; set; }
+
+        public string JsonDefinition { get; set; }
+
+        public bool IsCommon { get; set; }
+
+        public static string GenerateCacheKey(int? tenantId, string resourceKey)
+        {
+            return (tenantId?.ToString() ?? "host") + "@" + resourceKey;
+        }
+    }
+}

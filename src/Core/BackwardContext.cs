@@ -1,0 +1,14 @@
+namespace Bpm.Workflow.Engine.Core
+{
+    /// <summary>
+    /// What a backward operation (withdraw, send back, reverse) works on.
+    /// </summary>
+    public class BackwardContext
+    {
+        public ProcessInstance ProcessInstance { get; set; }
+
+        public ActivityInstance BackwardFromActivityInstance { get; set; }
+
+        public ActivityInstance BackwardToActivityInstance { get; set; }
+    }
+}
