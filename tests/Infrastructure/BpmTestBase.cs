@@ -5,6 +5,11 @@ using Abp.Domain.Uow;
 using Abp.Modules;
 using Abp.TestBase;
 using Bpm;
+using Bpm.Authorization.Users;
+using Bpm.Workflow.Dto;
+using Bpm.Workflow.Engine.Common;
+using Bpm.Workflow.Engine.Core.Result;
+using Bpm.Workflow.Engine.Service;
 using Bpm.EntityFrameworkCore;
 using Bpm.Workflow.Engine;
 using Microsoft.EntityFrameworkCore;
@@ -48,6 +53,93 @@ namespace Bpm.Workflow.Engine.Tests.Infrastructure
         {
             _ = Bootstrapper.Value;
         }
+
+        protected static IWorkflowService Workflow => Resolve<IWorkflowService>();
+
+        protected static string ReadData(string file) => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", file));
+
+        /// <summary>
+        /// Imports a definition from tests/Data as version 1 of a new process.
+        /// </summary>
+        protected static string CreateProcess(string file, int? tenantId = null, ProcessStartType startType = ProcessStartType.None,
+            string startExpression = null, ProcessStartType endType = ProcessStartType.None, string endExpression = null)
+        {
+            var processGuid = Guid.NewGuid().ToString("N");
+            Uow(() => Workflow.CreateProcess(new ProcessDto
+            {
+                ProcessGuid = processGuid,
+                Version = "1",
+                ProcessName = file + processGuid,
+                ProcessCode = "code" + processGuid,
+                TenantId = tenantId,
+                StartType = (int)startType,
+                StartExpression = startExpression,
+                EndType = (int)endType,
+                EndExpression = endExpression,
+                XmlContent = ReadData(file)
+            }), tenantId);
+            return processGuid;
+        }
+
+        private static readonly Lazy<bool> Users = new Lazy<bool>(() =>
+        {
+            Uow(() =>
+            {
+                foreach (var (id, name) in new[] { (101L, "alice"), (102L, "bob"), (103L, "carol"), (104L, "dave"), (105L, "erin"), (106L, "frank") })
+                {
+                    Repository<User>().Insert(new User { Id = id, UserName = name, Name = name, FullName = name.ToUpper() });
+                }
+                Resolve<IRepository<UserRole, long>>().Insert(new UserRole { UserId = 104, RoleId = 7 });
+                Resolve<IRepository<UserRole, long>>().Insert(new UserRole { UserId = 106, RoleId = 7 });
+                Resolve<IRepository<UserOrganizationUnit, long>>().Insert(new UserOrganizationUnit { UserId = 105, OrganizationUnitId = 5 });
+                Resolve<IRepository<UserOrganizationUnit, long>>().Insert(new UserOrganizationUnit { UserId = 106, OrganizationUnitId = 5 });
+                Resolve<IRepository<UserOrganizationUnit, long>>().Insert(new UserOrganizationUnit { UserId = 104, OrganizationUnitId = 9 });
+            });
+            return true;
+        });
+
+        /// <summary>
+        /// Host users 101 alice, 102 bob, 103 carol, 104 dave (role 7, unit 9), 105 erin (unit 5),
+        /// 106 frank (role 7, unit 5).
+        /// </summary>
+        protected static void EnsureUsers() => _ = Users.Value;
+
+        protected static long NewAppInstance(string processGuid, int? tenantId = null, string document = "{}") =>
+            Uow(() => Repository<AppInstance>().InsertAndGetId(new AppInstance
+            {
+                TenantId = tenantId, AppCode = "APP", ProcessGuid = processGuid, ProcessVersion = "1", Document = document
+            }), tenantId);
+
+        protected static WfExecutedResult Start(string processGuid, long appInstanceId, long userId = 101, string userName = "alice")
+        {
+            return UowAsync(() => Workflow.CreateRunner(userId, userName).UseApp(appInstanceId, "App", "APP")
+                .UseProcess(processGuid, "1").StartAsync()).Result;
+        }
+
+        /// <summary>
+        /// The user runs their ready task of the app instance, with conditions and next performers.
+        /// </summary>
+        protected static WfExecutedResult Run(string processGuid, long appInstanceId, long userId, string userName,
+            IDictionary<string, string> conditions = null, IDictionary<string, PerformerList> next = null)
+        {
+            return UowAsync(() =>
+            {
+                var service = Workflow.CreateRunner(userId, userName).UseApp(appInstanceId, "App", "APP").UseProcess(processGuid, "1").IfCondition(conditions);
+                if (next != null) service.NextStep(next);
+                return service.RunAsync();
+            }).Result;
+        }
+
+        protected static WfAppRunner Runner(string processGuid, long appInstanceId, long userId, string userName) => new WfAppRunner
+        {
+            ProcessGuid = processGuid, Version = "1", AppInstanceId = appInstanceId, AppName = "App", UserId = userId, UserName = userName
+        };
+
+        protected static List<TaskEntity> Tasks(long appInstanceId) =>
+            Uow(() => Repository<TaskEntity>().GetAll().Where(t => t.AppInstanceId == appInstanceId).OrderBy(t => t.Id).ToList());
+
+        protected static List<ActivityInstance> Activities(long appInstanceId) =>
+            Uow(() => Repository<ActivityInstance>().GetAll().Where(a => a.AppInstanceId == appInstanceId).OrderBy(a => a.Id).ToList());
 
         protected static T Resolve<T>() => IocManager.Instance.Resolve<T>();
 

@@ -250,7 +250,8 @@ namespace Bpm.Workflow.Engine.Business.Manager
 
         public XmlDocument GetProcessXmlDocument(string processGuid, string version, IXPDLStorage storage)
         {
-            return storage.Read(GetByVersion(processGuid, version, true));
+            var entity = GetByVersion(processGuid, version, true);
+            return storage.Read(_processRepository.Get(entity.Id));
         }
 
         /// <summary>
