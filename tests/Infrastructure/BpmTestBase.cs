@@ -1,4 +1,6 @@
 using Abp;
+using Abp.BackgroundJobs;
+using Abp.Configuration.Startup;
 using Abp.Dependency;
 using Abp.Domain.Repositories;
 using Abp.Domain.Uow;
@@ -30,6 +32,35 @@ namespace Bpm.Workflow.Engine.Tests.Infrastructure
             Configuration.DefaultNameOrConnectionString = ConnectionString;
             // Tests run background jobs themselves, with the args the engine enqueued.
             Configuration.BackgroundJobs.IsJobExecutionEnabled = false;
+            Configuration.ReplaceService<IBackgroundJobStore, RecordingJobStore>(DependencyLifeStyle.Singleton);
+        }
+    }
+
+    /// <summary>
+    /// Keeps every enqueued job, also those that wait for a later time.
+    /// </summary>
+    public class RecordingJobStore : InMemoryBackgroundJobStore, IBackgroundJobStore
+    {
+        public static readonly List<BackgroundJobInfo> Enqueued = new List<BackgroundJobInfo>();
+
+        public new Task InsertAsync(BackgroundJobInfo jobInfo)
+        {
+            lock (Enqueued) Enqueued.Add(jobInfo);
+            return base.InsertAsync(jobInfo);
+        }
+
+        public new void Insert(BackgroundJobInfo jobInfo) => InsertAsync(jobInfo).Wait();
+
+        /// <summary>
+        /// The args of the enqueued jobs of this type.
+        /// </summary>
+        public static List<TArgs> ArgsOf<TJob, TArgs>()
+        {
+            lock (Enqueued)
+            {
+                return Enqueued.Where(j => j.JobType.Contains(typeof(TJob).FullName))
+                    .Select(j => Newtonsoft.Json.JsonConvert.DeserializeObject<TArgs>(j.JobArgs)).ToList();
+            }
         }
     }
 
