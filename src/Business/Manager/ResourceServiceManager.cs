@@ -495,7 +495,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
           var setTenantParameter = "\"TenantId\" is null AND ";
           if (args.TenantId.HasValue)
           {
-            setTenantParameter = $"\"{RawSqlNaming.Property.TenantId}\"={args.TenantId} AND ";
+            setTenantParameter = $"{RawSqlNaming.Property.TenantId}={args.TenantId} AND ";
           }
           var updateSql = $@"
                     UPDATE {RawSqlNaming.Table.DynamicEntity}
@@ -555,7 +555,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
           var whereTenantFilter = "\"TenantId\" is null AND ";
           if (args.TenantId.HasValue)
           {
-            whereTenantFilter = $"\"{RawSqlNaming.Property.TenantId}\"={args.TenantId} AND ";
+            whereTenantFilter = $"{RawSqlNaming.Property.TenantId}={args.TenantId} AND ";
           }
           var updateSql = $@"
                     UPDATE {RawSqlNaming.Table.DynamicEntity}
@@ -618,13 +618,13 @@ namespace Bpm.Workflow.Engine.Business.Manager
             var tenantNullChecker = "\"TenantId\" is null AND ";
             if (args.TenantId.HasValue)
             {
-              tenantNullChecker = $"\"{RawSqlNaming.Property.TenantId}\"={args.TenantId} AND ";
+              tenantNullChecker = $"{RawSqlNaming.Property.TenantId}={args.TenantId} AND ";
             }
 
             var rawSql = $@"
                               {tenantNullChecker}
                               {tenantFilter}
-                            ""{RawSqlNaming.Property.DynamicEntityDefinitionId}"" = {resourceDefinition.Id} AND (";
+                            {RawSqlNaming.Property.DynamicEntityDefinitionId} = {resourceDefinition.Id} AND (";
             var condition = JsonCrudParser.ConvertFilterExpression(where, resourceDefinition.JsonDefinition, args.ConditionKeyPairValue);
 
             rawSql += condition;
@@ -772,7 +772,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
           var setTenantParameter = string.Empty;
           if (args.TenantId.HasValue)
           {
-            setTenantParameter = $"\"{RawSqlNaming.Property.TenantId}\"={args.TenantId} AND ";
+            setTenantParameter = $"{RawSqlNaming.Property.TenantId}={args.TenantId} AND ";
           }
 
           args.UserId ??= 1;
@@ -815,7 +815,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
           var setTenantParameter = string.Empty;
           if (args.TenantId.HasValue)
           {
-            setTenantParameter = $"\"{RawSqlNaming.Property.TenantId}\"={args.TenantId} AND ";
+            setTenantParameter = $"{RawSqlNaming.Property.TenantId}={args.TenantId} AND ";
           }
 
           args.UserId ??= 1;
