@@ -34,7 +34,7 @@ namespace Bpm.Workflow.Engine.Tests
                 .WithdrawAsync()).Result;
             Assert.Equal(WfExecutedStatus.Success, result.Status);
             Assert.Equal(new[] { EventFireType.ProcessWithdrawing, EventFireType.ProcessWithdrawed }, events);
-            Assert.Equal(new[] { ("A", ActivityState.Completed), ("B", ActivityState.Withdrawn), ("A", ActivityState.Ready) }, States(appInstanceId));
+            Assert.Equal(new[] { ("A", ActivityState.Completed), ("B", ActivityState.Withdrawn), ("A", ActivityState.Running) }, States(appInstanceId));
             Assert.Equal(new[] { (101L, TaskState.Completed), (102L, TaskState.Withdrawn), (101L, TaskState.Ready) },
                 Tasks(appInstanceId).Select(t => (t.AssignedToUserId, t.TaskState)));
 
@@ -56,7 +56,7 @@ namespace Bpm.Workflow.Engine.Tests
                     .SendBackAsync("missing receipt")).Result;
                 Assert.Equal(WfExecutedStatus.Success, result.Status);
                 Assert.Single(events);
-                Assert.Equal(new[] { ("A", ActivityState.Completed), ("B", ActivityState.SendBack), ("A", ActivityState.Ready) }, States(appInstanceId));
+                Assert.Equal(new[] { ("A", ActivityState.Completed), ("B", ActivityState.SendBack), ("A", ActivityState.Running) }, States(appInstanceId));
                 Assert.Equal("missing receipt", Activities(appInstanceId).Last().SendBackReason);
                 Assert.Equal((101L, TaskState.Ready), Tasks(appInstanceId).Select(t => (t.AssignedToUserId, t.TaskState)).Last());
             }
@@ -96,7 +96,7 @@ namespace Bpm.Workflow.Engine.Tests
                 .Jump());
             Assert.Equal(WfExecutedStatus.Success, normal.Status);
             Assert.Single(events);
-            Assert.Equal(new[] { ("A", ActivityState.Completed), ("B", ActivityState.Closed), ("A", ActivityState.Ready) }, States(appInstanceId));
+            Assert.Equal(new[] { ("A", ActivityState.Completed), ("B", ActivityState.Closed), ("A", ActivityState.Running) }, States(appInstanceId));
             Assert.Equal(("A", 103L), Tasks(appInstanceId).Select(t => (t.ActivityGuid, t.AssignedToUserId)).Last());
 
             var (beginGuid, beginApp) = AtB();

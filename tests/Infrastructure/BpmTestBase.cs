@@ -30,6 +30,8 @@ namespace Bpm.Workflow.Engine.Tests.Infrastructure
         public override void PreInitialize()
         {
             Configuration.DefaultNameOrConnectionString = ConnectionString;
+            // Tenant rows are kept apart; work without a session tenant is the host's.
+            Configuration.MultiTenancy.IsEnabled = true;
             // Tests run background jobs themselves, with the args the engine enqueued.
             Configuration.BackgroundJobs.IsJobExecutionEnabled = false;
             Configuration.ReplaceService<IBackgroundJobStore, RecordingJobStore>(DependencyLifeStyle.Singleton);

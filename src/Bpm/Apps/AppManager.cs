@@ -31,7 +31,7 @@ namespace Bpm.Apps
 
         public Task<AppTaskDynamicProperty> GetAppTaskDynamicProperty(long appId, string activityGuid)
         {
-            return Task.FromResult(_propertyRepository.GetAll().FirstOrDefault(p => p.AppId == appId && p.ActivityGuid == activityGuid));
+            return _propertyRepository.FirstOrDefaultAsync(p => p.AppId == appId && p.ActivityGuid == activityGuid);
         }
     }
 }

@@ -27,16 +27,14 @@ namespace Bpm.Workflow.Engine.Business.Manager
             if (currentFolder.Length >= folder.Length)
                 return null;
 
-            // This cut assumes currentFolder is a prefix of folder. For example, with "A>B>C" and
-            // "A", cutFolder becomes ">B>C", then "B>C", and the result is "B".
-            var cutFolder = folder.Substring(currentFolder.Length);
+            // The cut starts right after currentFolder, wherever it sits in folder. For example,
+            // with "X>A>B>C" and "A", cutFolder becomes ">B>C", then "B>C", and the result is "B".
+            var cutFolder = folder.Substring(currentFolderIndex + currentFolder.Length);
             if (cutFolder.StartsWith(">"))
                 cutFolder = cutFolder.Substring(1);
 
-            // The search starts at currentFolderIndex, an index into folder, even though cutFolder
-            // has already dropped the prefix. This only lines up when currentFolder sits at the
-            // start of folder, where the index is 0.
-            var nextDelimiterIndex = cutFolder.IndexOf(">", currentFolderIndex);
+            // cutFolder now starts with the child folder name, so the search starts at its beginning.
+            var nextDelimiterIndex = cutFolder.IndexOf(">");
             // if nextDelimiterIndex == -1 ? then was reached last folder name
             if (nextDelimiterIndex == -1)
                 return cutFolder.Substring(0);

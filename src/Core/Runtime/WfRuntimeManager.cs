@@ -223,7 +223,7 @@ namespace Bpm.Workflow.Engine.Core.Runtime
             {
                 throw new WorkflowException($"The activity {activity.ActivityName ?? activity.ActivityGuid} has no performer.");
             }
-            var activityInstance = CreateActivityInstance(activity, ActivityState.Ready);
+            var activityInstance = CreateActivityInstance(activity, ActivityState.Running);
             activityInstance.SendBackReason = sendBackReason;
             activityInstance.AssignedToUserIds = PerformerBuilder.GenerateActivityAssignedUserIDs(performers);
             activityInstance.AssignedToUserNames = PerformerBuilder.GenerateActivityAssignedUserNames(performers);

@@ -1,0 +1,205 @@
+using Abp;
+using Abp.Notifications;
+using Bpm.Apps;
+using Bpm.Authorization.Users;
+using Bpm.Notifications;
+using Bpm.Timing;
+using Bpm.Workflow.Engine.Business.Manager;
+using Bpm.Workflow.Engine.Common;
+using Bpm.Workflow.Engine.Essential.Job;
+using Bpm.Workflow.Engine.Essential.MessageEventJobs;
+using Bpm.Workflow.Engine.Scheduler;
+using Bpm.Workflow.Engine.Tests.Infrastructure;
+using Bpm.Workflow.Engine.Xpdl.Entity;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Bpm.Workflow.Engine.Tests
+{
+    public class JobTests : BpmTestBase
+    {
+        private static List<string> Messages(long userId, int? tenantId = null) =>
+            Uow(() => Resolve<IUserNotificationManager>().GetUserNotifications(new UserIdentifier(tenantId, userId), maxResultCount: 1000))
+                .Select(n => ((MessageNotificationData)n.Notification.Data).Message).ToList();
+
+        private static UserIdentifier[] To(params long[] userIds) => userIds.Select(id => new UserIdentifier(null, id)).ToArray();
+
+        [Fact]
+        public void Users_and_apps_are_found_for_performers_and_processes()
+        {
+            EnsureUsers();
+            var users = Resolve<UserManager>();
+            Uow(() =>
+            {
+                Assert.Equal("bob", users.GetUser(new UserIdentifier(null, 102)).UserName);
+                Assert.Null(users.GetUser(new UserIdentifier(8, 102)));
+                Assert.Equal(101, users.GetTenantsFirstUserSync(null).Id);
+                Assert.Equal(new long[] { 105, 106 }, users.CreatePerformersByOrganizationUnits(new long[] { 5 }).Select(p => p.UserId));
+                Assert.Equal(new long[] { 104, 106 }, users.CreatePerformersByRoles(new[] { 7 }).Select(p => p.UserId));
+                Assert.Equal("DAVE", users.CreatePerformersByUsers(new long[] { 104 }).Single().FullName);
+                Assert.Equal(new long[] { 104, 106 }, users.GetUserListByReceiverType(new long[] { 7 }, 105, ReceiverType.Default).Select(u => u.Id));
+                Assert.Equal(new long[] { 106 }, users.GetUserListByReceiverType(new long[] { 7 }, 105, ReceiverType.SameOrganizationUnit).Select(u => u.Id));
+            });
+
+            var guid = CreateProcess("linear.bpmn");
+            var appId = Uow(() => Repository<App>().InsertAndGetId(new App { TenantId = 6, Code = "C", Name = "N", ProcessGuid = guid, ProcessVersion = "1" }), 6);
+            Uow(() => Repository<AppTaskDynamicProperty>().Insert(new AppTaskDynamicProperty { AppId = appId, ActivityGuid = "A", DisableNotification = true }));
+            Uow(() =>
+            {
+                var apps = Resolve<AppManager>();
+                Assert.Equal(appId, apps.GetAppByProcessFromDatabase(6, guid, "1").Single().Id);
+                Assert.Empty(apps.GetAppByProcessFromDatabase(null, guid, "1"));
+                Assert.True(apps.GetAppTaskDynamicProperty(appId, "A").Result.DisableNotification);
+                Assert.Null(apps.GetAppTaskDynamicProperty(appId, "B").Result);
+            });
+        }
+
+        [Fact]
+        public void Notifications_reach_the_receivers_and_subscribers()
+        {
+            var notifier = Resolve<IAppNotifier>();
+            Uow(() =>
+            {
+                notifier.TaskPerformed("alice", "Leave", "Approve", 5, To(201), "T1").Wait();
+                notifier.TaskPerformed("alice", "Leave", "Approve", 6, "custom text", To(201), null).Wait();
+                notifier.TaskOverdue(7, "Approve", 3, "Leave", To(202), "bob").Wait();
+                notifier.TaskBeforeOverdue(8, "Approve", "Leave", new UserIdentifier(null, 201), To(202), "bob", TimeDuration.Parse("1d 4h")).Wait();
+                notifier.SendNotification(To(203), "hello", NotificationSeverity.Error).Wait();
+                notifier.SubscribeTaskPerform(null, 204, 77).Wait();
+                notifier.SubscribeTaskPerformSync(null, 205, 77);
+            });
+            Assert.Equal(new[] { "custom text", "alice sent you the task Approve of Leave." }, Messages(201));
+            Assert.Equal(new[] { "The task Approve of Leave (bob) is due in 1 day 4 hours.", "The task Approve of Leave (bob) is overdue." }, Messages(202));
+            Assert.Equal("hello", Messages(203).Single());
+            var subscribers = Uow(() => Resolve<INotificationSubscriptionManager>().GetSubscriptions(AppNotifier.TaskPerformedNotification,
+                new Abp.Domain.Entities.EntityIdentifier(typeof(AppInstance), 77L)));
+            Assert.Equal(new long[] { 204, 205 }, subscribers.Select(s => s.UserId));
+        }
+
+        [Fact]
+        public void Notification_jobs_send_custom_messages_wait_for_tasks_and_send_in_app_only_when_asked()
+        {
+            var guid = CreateProcess("linear.bpmn");
+            var appInstanceId = NewAppInstance(guid);
+            Start(guid, appInstanceId, 301, "gus");
+            NotifyToReceiverJobArgs Args(string document) => new NotifyToReceiverJobArgs
+            {
+                AppInstaneId = appInstanceId, ActiviytyGuid = "A", AppName = "Leave", Receiver = new UserIdentifier(null, 301),
+                CurrentUserName = "ALICE", Document = document
+            };
+            Resolve<NotifyToReceiverJob>().Execute(Args("{\"customNotificationMessage\":\"please look\"}"));
+            Resolve<NotifyToReceiverJob>().Execute(Args("{}"));
+            Assert.Equal(new[] { "ALICE sent you the task A of Leave.", "please look" }, Messages(301));
+
+            // The task for B appears only after the job started waiting for it.
+            var waiting = Task.Run(() => Resolve<NotifyToReceiverJob>().Execute(new NotifyToReceiverJobArgs
+            {
+                AppInstaneId = appInstanceId, ActiviytyGuid = "B", AppName = "Leave", Receiver = new UserIdentifier(null, 302), CurrentUserName = "GUS", Document = "{}"
+            }));
+            Thread.Sleep(1000);
+            Run(guid, appInstanceId, 301, "gus", next: new Dictionary<string, PerformerList> { ["B"] = new PerformerList { new Performer(302, "hal") } });
+            Assert.True(waiting.Wait(TimeSpan.FromSeconds(15)));
+            Assert.Equal("GUS sent you the task B of Leave.", Messages(302).Single());
+
+            var receivers = new PerformerList { new Performer(null, 303, "ivy", null, null) };
+            Resolve<SendNotificationJob>().Execute(new SendNotificationJobArgs { Topic = "not sent", Receivers = receivers });
+            Resolve<SendNotificationJob>().Execute(new SendNotificationJobArgs { Topic = "sent", Receivers = receivers, SendNotificationInApp = true });
+            Assert.Equal("sent", Messages(303).Single());
+            Assert.NotNull(Resolve<IUserEmailer>());
+            Assert.NotNull(Resolve<IUserAppService>());
+        }
+
+        [Fact]
+        public void Overdue_jobs_mark_running_work_of_the_tenant_and_notify_the_assignees()
+        {
+            var guid = CreateProcess("linear.bpmn", 4);
+            var appInstanceId = NewAppInstance(guid, 4);
+            var processInstanceId = UowAsync(() => Workflow.CreateRunner(4, 401, "jan").UseApp(appInstanceId, "Leave", "L").UseProcess(guid, "1")
+                .NextStep(new Dictionary<string, PerformerList> { ["A"] = new PerformerList { new Performer(402, "kim"), new Performer(403, "lee") } })
+                .StartAsync(), 4).Result.ProcessInstanceIDStarted;
+            var activity = Uow(() => Repository<ActivityInstance>().GetAll().Where(a => a.AppInstanceId == appInstanceId).OrderBy(a => a.Id).ToList(), 4).Last();
+
+            Resolve<ActivityOverdueJob>().Execute(new ActivityOverdueJobArgs { TenantId = 5, ActivityInstanceId = activity.Id, AppInstanceId = appInstanceId });
+            Assert.Empty(Messages(402, 4));
+            Resolve<BeforeActivityOverdueJob>().Execute(new BeforeActivityOverdueJobArgs { TenantId = 4, ActivityInstanceId = activity.Id, RemainedDuration = TimeDuration.Parse("30m") });
+            Resolve<ActivityOverdueJob>().Execute(new ActivityOverdueJobArgs { TenantId = 4, ActivityInstanceId = activity.Id, AppInstanceId = appInstanceId });
+            Assert.Equal(new[] { "The task A of Leave (kim,lee) is overdue.", "The task A of Leave (kim,lee) is due in 30 minutes." }, Messages(403, 4));
+            Assert.Equal(JobTimerStatus.Completed, Uow(() => Repository<ActivityInstance>().Get(activity.Id), 4).JobTimerStatus);
+
+            Resolve<ProcessOverdueJob>().Execute(new ProcessOverdueJobArgs { TenantId = 4, ProcessInstanceId = processInstanceId });
+            Assert.Equal(JobTimerStatus.Completed, Uow(() => Repository<ProcessInstance>().Get(processInstanceId), 4).JobTimerStatus);
+        }
+
+        private static MessageProcessJobArgs MessageArgs(string topic, long? targetUserId = null, string performers = null) => new MessageProcessJobArgs
+        {
+            TargetUserId = targetUserId,
+            Performers = performers,
+            Document = JObject.Parse("{\"amount\":12,\"TaskOverdueExpression\":\"1d\"}"),
+            WfAppRunner = new WfAppRunner { MessageTopic = topic + "|ignored", UserId = 101, UserName = "alice", AppName = "Orders" }
+        };
+
+        [Fact]
+        public void Messages_start_processes_with_and_without_an_app_and_end_them()
+        {
+            EnsureUsers();
+            var topic = "order-" + Guid.NewGuid().ToString("N");
+            var guid = CreateProcess("linear.bpmn", startType: ProcessStartType.Message, startExpression: topic,
+                endType: ProcessStartType.Message, endExpression: topic + "-42-closed");
+            Resolve<MessageProcessStarterJob>().Execute(MessageArgs(topic));
+            var noApp = Uow(() => Repository<AppInstance>().Single(a => a.ProcessGuid == guid));
+            Assert.Equal(("FAKE", "12"), (noApp.AppCode, noApp.GetConditionTexts()["amount"]));
+            Assert.Equal(101, Tasks(noApp.Id).Single().AssignedToUserId);
+
+            Uow(() => Repository<App>().Insert(new App { Code = "ORD", Name = "Orders", ProcessGuid = guid, ProcessVersion = "1" }));
+            var cases = new (long? Target, string Performers, long Expected)[]
+            {
+                (null, "[{\"Id\":104,\"UserName\":\"dave\",\"FullName\":\"DAVE\"}]", 104),
+                (105, null, 105),
+                (null, null, 101)
+            };
+            foreach (var (target, performers, expected) in cases)
+            {
+                Resolve<MessageProcessStarterJob>().Execute(MessageArgs(topic, target, performers));
+                var appInstance = Uow(() => Repository<AppInstance>().GetAll().Where(a => a.ProcessGuid == guid).OrderBy(a => a.Id).ToList()).Last();
+                Assert.Equal(("ORD", expected), (appInstance.AppCode, Tasks(appInstance.Id).Single().AssignedToUserId));
+                Assert.Contains(RecordingJobStore.ArgsOf<NotifyToReceiverJob, NotifyToReceiverJobArgs>(), a => a.AppInstaneId == appInstance.Id && a.Receiver.UserId == expected);
+                Assert.NotNull(Activities(appInstance.Id).Last().OverdueDateTime);
+            }
+
+            Resolve<MessageProcessStarterJob>().Execute(MessageArgs(topic, 999));
+            Assert.Contains(Messages(101), m => m.StartsWith("No perfomers found to start Orders"));
+
+            var ender = new MessageWfAppRunner { MessageTopic = topic + "-{orderId}-closed", UserId = 101, UserName = "alice" };
+            ender.Conditions["orderId"] = 42;
+            Resolve<MessageProcessEndJobs>().ExecuteAsync(new MessageProcessEndJobArgs { WfAppRunner = ender }).Wait();
+            Assert.All(Uow(() => Repository<ProcessInstance>().GetAll().Where(p => p.ProcessGuid == guid).ToList()),
+                p => Assert.Equal(ProcessState.Terminated, p.ProcessState));
+        }
+
+        [Fact]
+        public void A_timer_process_starts_when_its_schedule_fires()
+        {
+            EnsureUsers();
+            var guid = CreateProcess("linear.bpmn", startType: ProcessStartType.Timer, startExpression: "* * * * * ?");
+            var deadline = DateTime.UtcNow.AddSeconds(15);
+            while (DateTime.UtcNow < deadline && Uow(() => Repository<ProcessInstance>().Count(p => p.ProcessGuid == guid)) == 0)
+            {
+                Thread.Sleep(250);
+            }
+            Uow(() => Workflow.DeleteProcess(guid));
+            var started = Uow(() => Repository<ProcessInstance>().GetAll().Where(p => p.ProcessGuid == guid).ToList());
+            Assert.NotEmpty(started);
+            Assert.Equal("NoApp", started[0].AppName);
+        }
+
+        [Fact]
+        public void FixedFolder_gives_the_child_folder_below_the_current_one()
+        {
+            Assert.Equal("B", "A>B>C".FixedFolder("A"));
+            Assert.Equal("B", "X>A>B>C".FixedFolder("A"));
+            Assert.Equal("C", "A>B>C".FixedFolder("A>B"));
+            Assert.Null("A>B".FixedFolder("Q"));
+            Assert.Null("A".FixedFolder("A"));
+        }
+    }
+}
