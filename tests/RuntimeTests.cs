@@ -47,6 +47,7 @@ namespace Bpm.Workflow.Engine.Tests
         [Fact]
         public void Runs_are_refused_without_a_task_and_report_a_missing_performer()
         {
+            EnsureUsers();
             var guid = CreateProcess("linear.bpmn");
             var appInstanceId = NewAppInstance(guid);
             Start(guid, appInstanceId);
@@ -55,12 +56,19 @@ namespace Bpm.Workflow.Engine.Tests
             Assert.Equal(WfExecutedStatus.Exception, noTask.Status);
             Assert.Contains("no task to run", noTask.Message);
 
-            // B's performer (user 102) is given by a performer XML that resolves to no stored user here.
+            // Inner, the task after A in sub.bpmn, names no performer.
             var noPerformerGuid = CreateProcess("sub.bpmn");
             var other = NewAppInstance(noPerformerGuid);
             Start(noPerformerGuid, other);
             Assert.Equal(WfExecutedStatus.PerformerIsNull, Run(noPerformerGuid, other, 101, "alice").Status);
             Assert.Equal(TaskState.Ready, Tasks(other).Single().TaskState);
+
+            // A run that fails half-way leaves no half-done step behind.
+            var failed = UowAsync(() => Workflow.CreateRunner(101, "alice").UseApp(appInstanceId, "App", "APP").UseProcess(guid, "1")
+                .SetTaskOverdue("soon").RunAsync()).Result;
+            Assert.Equal(WfExecutedStatus.Exception, failed.Status);
+            Assert.Equal(new[] { ("A", TaskState.Ready) }, Tasks(appInstanceId).Select(t => (t.ActivityGuid, t.TaskState)));
+            Assert.Equal(ActivityState.Running, Activities(appInstanceId).Last().ActivityState);
         }
 
         [Fact]

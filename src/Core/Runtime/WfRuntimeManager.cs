@@ -2,6 +2,9 @@ using Abp.BackgroundJobs;
 using Abp.Dependency;
 using Abp.Domain.Repositories;
 using Abp.Domain.Uow;
+using Abp.EntityFrameworkCore;
+using Bpm.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore;
 using Abp.Timing;
 using Bpm.Flow.Web.Api;
 using Bpm.Timing;
@@ -82,8 +85,7 @@ namespace Bpm.Workflow.Engine.Core.Runtime
             {
                 if (UnitOfWorkManager.Current != null)
                 {
-                    ExecuteInstanceImp();
-                    UnitOfWorkManager.Current.SaveChanges();
+                    ExecuteInCallersUnitOfWork();
                 }
                 else
                 {
@@ -105,6 +107,30 @@ namespace Bpm.Workflow.Engine.Core.Runtime
         }
 
         protected abstract void ExecuteInstanceImp();
+
+        /// <summary>
+        /// Works in the caller's transaction; a failure rolls back to where the operation began, so
+        /// that no half-done step is left behind.
+        /// </summary>
+        private void ExecuteInCallersUnitOfWork()
+        {
+            using var dbContextProvider = IocResolver.ResolveAsDisposable<IDbContextProvider<BpmDbContext>>();
+            var dbContext = dbContextProvider.Object.GetDbContext();
+            dbContext.SaveChanges();
+            var transaction = dbContext.Database.CurrentTransaction;
+            transaction?.CreateSavepoint(nameof(WfRuntimeManager));
+            try
+            {
+                ExecuteInstanceImp();
+                UnitOfWorkManager.Current.SaveChanges();
+            }
+            catch
+            {
+                transaction?.RollbackToSavepoint(nameof(WfRuntimeManager));
+                dbContext.ChangeTracker.Clear();
+                throw;
+            }
+        }
 
         protected int? TenantId => AppRunner.TenantId ?? UnitOfWorkManager.Current?.GetTenantId();
 
@@ -200,15 +226,22 @@ namespace Bpm.Workflow.Engine.Core.Runtime
         }
 
         /// <summary>
+        /// The performers given for the activity on the runner, or null.
+        /// </summary>
+        protected PerformerList GivenPerformers(string activityGuid)
+        {
+            return AppRunner.NextActivityPerformers != null
+                   && AppRunner.NextActivityPerformers.TryGetValue(activityGuid, out var given) && given?.Count > 0
+                ? given
+                : null;
+        }
+
+        /// <summary>
         /// The performers given for the activity on the runner, else the activity's own.
         /// </summary>
         protected PerformerList ResolvePerformers(ActivityEntity activity)
         {
-            if (AppRunner.NextActivityPerformers != null
-                && AppRunner.NextActivityPerformers.TryGetValue(activity.ActivityGuid, out var given) && given?.Count > 0)
-            {
-                return given;
-            }
+            if (GivenPerformers(activity.ActivityGuid) is { } given) return given;
             using var performerBuilder = IocResolver.ResolveAsDisposable<PerformerBuilder>();
             return performerBuilder.Object.CreatePerformerListByPerformerXmlList(activity.Performers);
         }

@@ -40,9 +40,7 @@ namespace Bpm.Workflow.Engine.Core.Runtime
             var startInstance = CreateActivityInstance(start, ActivityState.Completed);
             var first = ProcessModel.GetFirstActivity()
                 ?? throw new XmlDefinitionException(Abp.Localization.LocalizationHelper.GetString(BpmCoreModule.LocalizationSourceName, "processmodel.getstartactivity.error"));
-            var performers = AppRunner.NextActivityPerformers != null && AppRunner.NextActivityPerformers.TryGetValue(first.ActivityGuid, out var given) && given?.Count > 0
-                ? given
-                : PerformerBuilder.CreatePerformerList(AppRunner.UserId, AppRunner.UserName);
+            var performers = GivenPerformers(first.ActivityGuid) ?? PerformerBuilder.CreatePerformerList(AppRunner.UserId, AppRunner.UserName);
             var firstInstance = CreateTaskActivityInstance(first, performers);
             var transition = ProcessModel.GetForwardTransitionList(start.ActivityGuid).FirstOrDefault();
             InsertTransition(transition?.TransitionGuid, startInstance, firstInstance);
@@ -128,9 +126,8 @@ namespace Bpm.Workflow.Engine.Core.Runtime
             BackwardContext.ProcessInstance = ProcessInstance;
             CloseActivityInstances(new[] { ActivityInstances.Get(_current.Id) }, ActivityState.SendBack, TaskState.SendBack);
             var activity = ProcessModel.GetActivity(_previous.ActivityGuid);
-            var performers = AppRunner.NextActivityPerformers != null && AppRunner.NextActivityPerformers.TryGetValue(activity.ActivityGuid, out var given) && given?.Count > 0
-                ? given
-                : PerformerBuilder.CreatePerformerList(_previous.EndedByUserId ?? _previous.CreatorUserId ?? AppRunner.UserId, _previous.EndedByUserName);
+            var performers = GivenPerformers(activity.ActivityGuid)
+                ?? PerformerBuilder.CreatePerformerList(_previous.EndedByUserId ?? AppRunner.UserId, _previous.EndedByUserName);
             CreateTaskActivityInstance(activity, performers, AppRunner.SendBackReason);
         }
     }
