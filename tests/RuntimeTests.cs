@@ -76,7 +76,7 @@ namespace Bpm.Workflow.Engine.Tests
         {
             var guid = CreateProcess("sub.bpmn");
             var parentGuid = CreateProcess("linear.bpmn");
-            var appInstanceId = NewAppInstance(guid, document: "{\"title\":\"t\"}");
+            var appInstanceId = NewAppInstance(guid);
             var started = UowAsync(() => Workflow.CreateRunner(null, 101, "alice").CreateSender(7, "sender")
                 .UseApp(appInstanceId, "App", "APP").UseProcess("code" + guid).UseParentProcess(42, parentGuid)
                 .UseDocument("{\"title\":\"t\"}").IfCondition("x", "true").SetVariable("v", "1").SetVariable(new Dictionary<string, string> { ["w"] = "2" })
@@ -85,6 +85,7 @@ namespace Bpm.Workflow.Engine.Tests
 
             var instance = Uow(() => Workflow.GetProcessInstance(started.ProcessInstanceIDStarted));
             Assert.Equal((42L, parentGuid, "alice"), (instance.ParentProcessInstanceId.Value, instance.ParentProcessGuid, instance.CreatorUserName));
+            Assert.Equal("{\"title\":\"t\"}", Uow(() => Repository<AppInstance>().Get(appInstanceId).Document));
             var first = Activities(appInstanceId).Last();
             Assert.Equal(JobTimerStatus.Scheduled, first.JobTimerStatus);
             Assert.InRange(first.OverdueDateTime.Value - DateTime.UtcNow, TimeSpan.FromMinutes(119), TimeSpan.FromMinutes(121));

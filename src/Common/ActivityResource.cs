@@ -5,11 +5,6 @@ namespace Bpm.Workflow.Engine.Common
     /// </summary>
     public class ActivityResource
     {
-        public long? RunnerUserId { get; set; }
-
-        public string RunnerUserName { get; set; }
-
-        public IDictionary<string, string> Conditions { get; set; }
     }
 
     /// <summary>

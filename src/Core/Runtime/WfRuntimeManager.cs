@@ -136,7 +136,7 @@ namespace Bpm.Workflow.Engine.Core.Runtime
 
         /// <summary>
         /// Loads the process instance, its app instance, the model and the conditions, and stores
-        /// the runner's conditions and variables.
+        /// the runner's document, conditions and variables.
         /// </summary>
         protected void LoadProcessInstance(long processInstanceId)
         {
@@ -170,6 +170,10 @@ namespace Bpm.Workflow.Engine.Core.Runtime
         internal void LoadConditions(long appInstanceId)
         {
             AppInstance = appInstanceId == 0 ? null : AppInstances.FirstOrDefault(appInstanceId);
+            if (AppInstance != null && AppRunner.Document != null)
+            {
+                AppInstance.Document = AppRunner.Document.ToString(Newtonsoft.Json.Formatting.None);
+            }
             Conditions = AppInstance?.GetConditionTexts() ?? new Dictionary<string, string>();
             foreach (var condition in AppRunner.Conditions)
             {
