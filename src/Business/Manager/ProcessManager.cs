@@ -153,6 +153,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
         public long Insert(Process entity)
         {
             var id = _processRepository.InsertAndGetId(entity);
+            ProcessCache.Clear();
             ScheduleTimerStart(entity);
             return id;
         }
@@ -209,7 +210,6 @@ namespace Bpm.Workflow.Engine.Business.Manager
                 EndExpression = original.EndExpression,
                 IsUsing = true
             };
-            ProcessCache.Clear();
             return Insert(upgraded);
         }
 
