@@ -126,18 +126,19 @@ namespace Bpm.Workflow.Engine.Business.Manager
         }
 
         /// <summary>
-        /// Saves the XML and the start and end settings of an existing version.
+        /// Saves the XML and the start and end settings of an existing version. It completes before
+        /// it returns, since ImportProcess does not await it.
         /// </summary>
-        public async Task SaveProcessFile(ProcessDto entity)
+        public Task SaveProcessFile(ProcessDto entity)
         {
-            var process = GetByVersion(entity.ProcessGuid, entity.Version, true);
-            process = await _processRepository.GetAsync(process.Id);
+            var process = _processRepository.Get(GetByVersion(entity.ProcessGuid, entity.Version, true).Id);
             process.XmlContent = entity.XmlContent;
             process.StartType = (ProcessStartType)entity.StartType;
             process.StartExpression = entity.StartExpression;
             process.EndType = (ProcessStartType)entity.EndType;
             process.EndExpression = entity.EndExpression;
             Update(process);
+            return Task.CompletedTask;
         }
 
         public void SaveProcessFilePool(ProcessFilePool entity)
