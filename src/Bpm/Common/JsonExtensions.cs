@@ -10,8 +10,7 @@ namespace Bpm.Common
         /// </summary>
         public static IDictionary<string, object> JTokenToDictionary(this JToken token)
         {
-            return token.ToObject<Dictionary<string, object>>()
-                .ToDictionary(pair => pair.Key, pair => ToPlainValue(token[pair.Key]));
+            return ((JObject)token).Properties().ToDictionary(p => p.Name, p => ToPlainValue(p.Value));
         }
 
         private static object ToPlainValue(JToken token)
