@@ -55,6 +55,14 @@ namespace Bpm.Workflow
         public long? EndedByUserId { get; set; }
 
         public string EndedByUserName { get; set; }
+
+        public void End(ActivityState state, long? userId, string userName)
+        {
+            ActivityState = state;
+            EndedDateTime = Abp.Timing.Clock.Now;
+            EndedByUserId = userId;
+            EndedByUserName = userName;
+        }
     }
 
     public enum ActivityState

@@ -38,6 +38,14 @@ namespace Bpm.Workflow
         public long? EndedByUserId { get; set; }
 
         public string EndedByUserName { get; set; }
+
+        public void End(ProcessState state, long? userId, string userName)
+        {
+            ProcessState = state;
+            EndedDateTime = Abp.Timing.Clock.Now;
+            EndedByUserId = userId;
+            EndedByUserName = userName;
+        }
     }
 
     public enum ProcessState

@@ -50,6 +50,14 @@ namespace Bpm.Workflow
         public long? EndedByUserId { get; set; }
 
         public string EndedByUserName { get; set; }
+
+        public void End(TaskState state, long? userId, string userName)
+        {
+            TaskState = state;
+            EndedDateTime = Abp.Timing.Clock.Now;
+            EndedByUserId = userId;
+            EndedByUserName = userName;
+        }
     }
 
     public enum TaskState

@@ -83,23 +83,16 @@ namespace Bpm.Workflow.Engine.Business.Manager
                 .OrderByDescending(p => p.Id)
                 .FirstOrDefault();
             if (entity == null || !fromStates.Contains(entity.ProcessState)) return false;
-            entity.ProcessState = endState;
-            entity.EndedDateTime = Clock.Now;
-            entity.EndedByUserId = runner.UserId;
-            entity.EndedByUserName = runner.UserName;
+            entity.End(endState, runner.UserId, runner.UserName);
             var openActivities = _activityInstanceRepository.GetAll()
                 .Where(a => a.ProcessInstanceId == entity.Id && ActivityInstanceManager.OpenStates.Contains(a.ActivityState)).ToList();
             foreach (var activity in openActivities)
             {
-                activity.ActivityState = ActivityState.Closed;
-                activity.EndedDateTime = Clock.Now;
+                activity.End(ActivityState.Closed, runner.UserId, runner.UserName);
             }
             foreach (var task in _taskRepository.GetAll().Where(t => t.ProcessInstanceId == entity.Id && t.TaskState == TaskState.Ready).ToList())
             {
-                task.TaskState = TaskState.Closed;
-                task.EndedDateTime = Clock.Now;
-                task.EndedByUserId = runner.UserId;
-                task.EndedByUserName = runner.UserName;
+                task.End(TaskState.Closed, runner.UserId, runner.UserName);
             }
             CurrentUnitOfWork.SaveChanges();
             return true;

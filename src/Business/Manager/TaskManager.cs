@@ -178,10 +178,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
             _taskRepository.Insert(copy);
             if (cancalOriginalTask)
             {
-                original.TaskState = TaskState.Canceled;
-                original.EndedDateTime = Clock.Now;
-                original.EndedByUserId = entrusted.RunnerId;
-                original.EndedByUserName = entrusted.RunnerName;
+                original.End(TaskState.Canceled, entrusted.RunnerId, entrusted.RunnerName);
             }
             CurrentUnitOfWork.SaveChanges();
             return true;
@@ -219,10 +216,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
             if (readyTasks.Count == 0 || replaced == null || replaced.Count == 0) return Task.FromResult(false);
             foreach (var task in readyTasks)
             {
-                task.TaskState = TaskState.Closed;
-                task.EndedDateTime = Clock.Now;
-                task.EndedByUserId = runner.UserId;
-                task.EndedByUserName = runner.UserName;
+                task.End(TaskState.Closed, runner.UserId, runner.UserName);
             }
             foreach (var user in replaced)
             {

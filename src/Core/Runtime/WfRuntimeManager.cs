@@ -207,10 +207,7 @@ namespace Bpm.Workflow.Engine.Core.Runtime
 
         internal void CompleteActivityInstance(ActivityInstance activityInstance)
         {
-            activityInstance.ActivityState = ActivityState.Completed;
-            activityInstance.EndedDateTime = Clock.Now;
-            activityInstance.EndedByUserId = AppRunner.UserId;
-            activityInstance.EndedByUserName = AppRunner.UserName;
+            activityInstance.End(ActivityState.Completed, AppRunner.UserId, AppRunner.UserName);
         }
 
         internal void InsertTransition(string transitionGuid, ActivityInstance from, ActivityInstance to)
@@ -364,10 +361,7 @@ namespace Bpm.Workflow.Engine.Core.Runtime
 
         protected void CompleteProcessInstance()
         {
-            ProcessInstance.ProcessState = ProcessState.Completed;
-            ProcessInstance.EndedDateTime = Clock.Now;
-            ProcessInstance.EndedByUserId = AppRunner.UserId;
-            ProcessInstance.EndedByUserName = AppRunner.UserName;
+            ProcessInstance.End(ProcessState.Completed, AppRunner.UserId, AppRunner.UserName);
         }
 
         /// <summary>
@@ -378,10 +372,7 @@ namespace Bpm.Workflow.Engine.Core.Runtime
         {
             foreach (var activityInstance in activityInstances.ToList())
             {
-                activityInstance.ActivityState = activityState;
-                activityInstance.EndedDateTime = Clock.Now;
-                activityInstance.EndedByUserId = AppRunner.UserId;
-                activityInstance.EndedByUserName = AppRunner.UserName;
+                activityInstance.End(activityState, AppRunner.UserId, AppRunner.UserName);
                 CloseTasks(activityInstance.Id, taskState, null);
             }
         }
@@ -390,10 +381,7 @@ namespace Bpm.Workflow.Engine.Core.Runtime
         {
             foreach (var task in Tasks.GetAll().Where(t => t.ActivityInstanceId == activityInstanceId && t.TaskState == TaskState.Ready && t.Id != exceptTaskId).ToList())
             {
-                task.TaskState = taskState;
-                task.EndedDateTime = Clock.Now;
-                task.EndedByUserId = AppRunner.UserId;
-                task.EndedByUserName = AppRunner.UserName;
+                task.End(taskState, AppRunner.UserId, AppRunner.UserName);
             }
         }
 

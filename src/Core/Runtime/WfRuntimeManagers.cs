@@ -1,5 +1,4 @@
 using Abp.Dependency;
-using Abp.Timing;
 using Bpm.Workflow.Engine.Business.Manager;
 using Bpm.Workflow.Engine.Common;
 using Bpm.Workflow.Engine.Xpdl;
@@ -65,10 +64,7 @@ namespace Bpm.Workflow.Engine.Core.Runtime
         {
             LoadProcessInstance(_task.ProcessInstanceId);
             var task = Tasks.Get(_task.Id);
-            task.TaskState = TaskState.Completed;
-            task.EndedDateTime = Clock.Now;
-            task.EndedByUserId = AppRunner.UserId;
-            task.EndedByUserName = AppRunner.UserName;
+            task.End(TaskState.Completed, AppRunner.UserId, AppRunner.UserName);
             var activityInstance = ActivityInstances.Get(task.ActivityInstanceId);
             CloseTasks(activityInstance.Id, TaskState.Closed, task.Id);
             CompleteActivityInstance(activityInstance);
