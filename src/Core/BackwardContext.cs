@@ -6,9 +6,5 @@ namespace Bpm.Workflow.Engine.Core
     public class BackwardContext
     {
         public ProcessInstance ProcessInstance { get; set; }
-
-        public ActivityInstance BackwardFromActivityInstance { get; set; }
-
-        public ActivityInstance BackwardToActivityInstance { get; set; }
     }
 }

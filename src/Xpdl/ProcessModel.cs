@@ -20,19 +20,13 @@ namespace Bpm.Workflow.Engine.Xpdl
 
         private static readonly XNamespace Ext = ExtensionNamespace;
 
-        public string ProcessGuid { get; }
-
-        public string Version { get; }
-
         public IList<ActivityEntity> Activities { get; } = new List<ActivityEntity>();
 
         public IList<TransitionEntity> Transitions { get; } = new List<TransitionEntity>();
 
-        public ProcessModel(string processGuid, string version, XmlDocument xmlDoc)
+        public ProcessModel(XmlDocument xmlDoc)
         {
-            ProcessGuid = processGuid;
-            Version = version;
-            var process = XDocument.Parse(xmlDoc.OuterXml).Descendants().FirstOrDefault(e => e.Name.LocalName == "process")
+            var process = XDocument.Load(new XmlNodeReader(xmlDoc)).Descendants().FirstOrDefault(e => e.Name.LocalName == "process")
                 ?? throw new XmlDefinitionException("The definition has no process element.");
             foreach (var element in process.Descendants())
             {

@@ -20,7 +20,7 @@ namespace Bpm.Workflow.Engine.Xpdl
                 xmlDoc = XPDLStorageFactory.CreateXPDLStorage().Read(process);
                 MemoryCachedHelper.SetXpdlCache(process.ProcessGuid, process.Version, xmlDoc);
             }
-            return new ProcessModel(process.ProcessGuid, process.Version, xmlDoc);
+            return new ProcessModel(xmlDoc);
         }
     }
 }

@@ -18,7 +18,7 @@ namespace Bpm.Workflow.Engine.Xpdl
             {
                 var xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(entity.XmlContent ?? string.Empty);
-                model = new ProcessModel(null, null, xmlDoc);
+                model = new ProcessModel(xmlDoc);
             }
             catch (Exception ex) when (ex is XmlException || ex is XmlDefinitionException || ex is FormatException || ex is ArgumentException)
             {

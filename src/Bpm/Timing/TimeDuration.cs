@@ -38,11 +38,6 @@ namespace Bpm.Timing
             return duration;
         }
 
-        public static TimeDuration FromTimeSpan(TimeSpan span)
-        {
-            return new TimeDuration { Days = span.Days, Hours = span.Hours, Minutes = span.Minutes };
-        }
-
         /// <summary>
         /// The duration in words, e.g. "1 day 4 hours".
         /// </summary>

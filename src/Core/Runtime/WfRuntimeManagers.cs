@@ -87,7 +87,6 @@ namespace Bpm.Workflow.Engine.Core.Runtime
             _next = next;
             ProcessInstanceId = processInstance.Id;
             BackwardContext.ProcessInstance = processInstance;
-            BackwardContext.BackwardToActivityInstance = previous;
         }
 
         protected override void ExecuteInstanceImp()
@@ -112,8 +111,6 @@ namespace Bpm.Workflow.Engine.Core.Runtime
             _current = current;
             _previous = previous;
             ProcessInstanceId = current.ProcessInstanceId;
-            BackwardContext.BackwardFromActivityInstance = current;
-            BackwardContext.BackwardToActivityInstance = previous;
         }
 
         protected override void ExecuteInstanceImp()

@@ -2,8 +2,6 @@ namespace Bpm.Resources.Cache
 {
     public class ResourceDefinitionCacheItem
     {
-        public const string CacheName = "ResourceDefinitionCache";
-
         public int Id { get; set; }
 
         public int? TenantId { get; set; }
