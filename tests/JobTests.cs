@@ -1,5 +1,6 @@
 using Abp;
 using Abp.Notifications;
+using Abp.UI;
 using Bpm.Apps;
 using Bpm.Authorization.Users;
 using Bpm.Notifications;
@@ -145,7 +146,7 @@ namespace Bpm.Workflow.Engine.Tests
             var topic = "order-" + Guid.NewGuid().ToString("N");
             var guid = CreateProcess("linear.bpmn", startType: ProcessStartType.Message, startExpression: topic,
                 endType: ProcessStartType.Message, endExpression: topic + "-42-closed");
-            Resolve<MessageProcessStarterJob>().Execute(MessageArgs(topic));
+            Enqueue<MessageProcessStarterJob, MessageProcessJobArgs>(MessageArgs(topic));
             var noApp = Uow(() => Repository<AppInstance>().Single(a => a.ProcessGuid == guid));
             Assert.Equal(("FAKE", "12"), (noApp.AppCode, noApp.GetConditionTexts()["amount"]));
             Assert.Equal(101, Tasks(noApp.Id).Single().AssignedToUserId);
@@ -159,19 +160,25 @@ namespace Bpm.Workflow.Engine.Tests
             };
             foreach (var (target, performers, expected) in cases)
             {
-                Resolve<MessageProcessStarterJob>().Execute(MessageArgs(topic, target, performers));
+                Enqueue<MessageProcessStarterJob, MessageProcessJobArgs>(MessageArgs(topic, target, performers));
                 var appInstance = Uow(() => Repository<AppInstance>().GetAll().Where(a => a.ProcessGuid == guid).OrderBy(a => a.Id).ToList()).Last();
                 Assert.Equal(("ORD", expected), (appInstance.AppCode, Tasks(appInstance.Id).Single().AssignedToUserId));
                 Assert.Contains(RecordingJobStore.ArgsOf<NotifyToReceiverJob, NotifyToReceiverJobArgs>(), a => a.AppInstaneId == appInstance.Id && a.Receiver.UserId == expected);
                 Assert.NotNull(Activities(appInstance.Id).Last().OverdueDateTime);
             }
 
-            Resolve<MessageProcessStarterJob>().Execute(MessageArgs(topic, 999));
+            Enqueue<MessageProcessStarterJob, MessageProcessJobArgs>(MessageArgs(topic, 999));
             Assert.Contains(Messages(101), m => m.StartsWith("No perfomers found to start Orders"));
+
+            var emptyTopic = "empty-" + topic;
+            var empty = CreateProcess("empty.bpmn", startType: ProcessStartType.Message, startExpression: emptyTopic);
+            Uow(() => Repository<App>().Insert(new App { Code = "E", Name = "Empty", ProcessGuid = empty, ProcessVersion = "1" }));
+            Assert.Equal("The process has no first task after its start",
+                Assert.Throws<UserFriendlyException>(() => Resolve<MessageProcessStarterJob>().Execute(MessageArgs(emptyTopic))).Message);
 
             var ender = new MessageWfAppRunner { MessageTopic = topic + "-{orderId}-closed", UserId = 101, UserName = "alice" };
             ender.Conditions["orderId"] = 42;
-            Resolve<MessageProcessEndJobs>().ExecuteAsync(new MessageProcessEndJobArgs { WfAppRunner = ender }).Wait();
+            Enqueue<MessageProcessEndJobs, MessageProcessEndJobArgs>(new MessageProcessEndJobArgs { WfAppRunner = ender });
             Assert.All(Uow(() => Repository<ProcessInstance>().GetAll().Where(p => p.ProcessGuid == guid).ToList()),
                 p => Assert.Equal(ProcessState.Terminated, p.ProcessState));
         }

@@ -2,7 +2,9 @@ using Abp.Domain.Repositories;
 using Bpm.Resource;
 using Bpm.Resources;
 using Bpm.Workflow.Engine.Business.Manager;
+using Bpm.Workflow.Engine.Common;
 using Bpm.Workflow.Engine.Scheduler;
+using Bpm.Workflow.Engine.Service;
 using Bpm.Workflow.Engine.Tests.Infrastructure;
 using Bpm.Workflow.Engine.Xpdl.Entity;
 using Newtonsoft.Json.Linq;
@@ -14,9 +16,9 @@ namespace Bpm.Workflow.Engine.Tests
     {
         private const int Tenant = 3;
 
-        private static string NewResource()
+        private static string NewResource(string key = null)
         {
-            var key = "orders" + Guid.NewGuid().ToString("N");
+            key ??= "orders" + Guid.NewGuid().ToString("N");
             Uow(() => Resolve<IRepository<DynamicEntityDefinition, int>>().Insert(new DynamicEntityDefinition
             {
                 TenantId = Tenant, Key = key, Name = key, JsonDefinition = "{\"amount\":\"number\",\"customer\":\"string\",\"ref\":\"number\"}"
@@ -35,7 +37,7 @@ namespace Bpm.Workflow.Engine.Tests
             Document = JObject.Parse(document)
         };
 
-        private static void Execute(ManageResourceJobArgs args) => Resolve<ManageResourceJob>().Execute(args);
+        private static void Execute(ManageResourceJobArgs args) => Enqueue<ManageResourceJob, ManageResourceJobArgs>(args);
 
         private static List<(long Id, JObject Document)> Rows(string key) => Uow(() =>
         {
@@ -72,6 +74,23 @@ namespace Bpm.Workflow.Engine.Tests
             Assert.Equal(new[] { rows[1].Id, rows[2].Id }, inserted.Rows.Select(r => (long)r["id"]));
             Assert.Equal(new[] { "cy", "di" }, rows.Skip(1).Select(r => (string)r.Document["customer"]));
             Assert.Contains($"\"id\": {rows[2].Id}", args.ConditionKeyPairValue["items"]);
+        }
+
+        [Fact]
+        public void A_service_task_of_a_process_changes_the_row_its_document_names()
+        {
+            var key = NewResource("tickets");
+            Execute(Args(key, CrudOperation.Insert, "ref=1", null));
+            Execute(Args(key, CrudOperation.Insert, "ref=2", null));
+            var ids = Rows(key).Select(r => r.Id).ToList();
+            var guid = CreateProcess("service.bpmn", Tenant);
+            var appInstanceId = NewAppInstance(guid, Tenant, $"{{\"orderId\":{ids[0]}}}");
+            IWorkflowService Runner() => Workflow.CreateRunner(Tenant, 101, "alice").UseApp(appInstanceId, "App", "APP").UseProcess(guid, "1");
+            Assert.Equal(WfExecutedStatus.Success, UowAsync(() => Runner().StartAsync(), Tenant).Result.Status);
+            Assert.Equal(WfExecutedStatus.Success, UowAsync(() => Runner().RunAsync(), Tenant).Result.Status);
+
+            RunJobs();
+            Assert.Equal(new[] { ids[1] }, Rows(key).Select(r => r.Id));
         }
 
         [Fact]

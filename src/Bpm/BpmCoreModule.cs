@@ -4,6 +4,7 @@ using Abp.AutoMapper;
 using Abp.Configuration.Startup;
 using Abp.Dependency;
 using Abp.EntityFrameworkCore;
+using Abp.Json;
 using Abp.Localization.Dictionaries;
 using Abp.Localization.Dictionaries.Xml;
 using Abp.Modules;
@@ -37,6 +38,9 @@ namespace Bpm
         {
             // Npgsql writes timestamptz only from UTC values.
             Clock.Provider = ClockProviders.Utc;
+            // ABP reads stored job args with Newtonsoft; writing them with it too keeps the args'
+            // JObject and JToken members (System.Text.Json writes them as empty arrays).
+            JsonExtensions.UseNewtonsoft = true;
             Configuration.DefaultNameOrConnectionString = DefaultConnectionString;
             if (!IocManager.IsRegistered<Castle.Core.Logging.ILogger>())
             {

@@ -6,6 +6,7 @@ using Abp.Domain.Repositories;
 using Abp.Domain.Uow;
 using Abp.Modules;
 using Abp.TestBase;
+using Abp.Threading.Timers;
 using Bpm;
 using Bpm.Authorization.Users;
 using Bpm.Workflow.Dto;
@@ -32,10 +33,24 @@ namespace Bpm.Workflow.Engine.Tests.Infrastructure
             Configuration.DefaultNameOrConnectionString = ConnectionString;
             // Tenant rows are kept apart; work without a session tenant is the host's.
             Configuration.MultiTenancy.IsEnabled = true;
-            // Tests run background jobs themselves, with the args the engine enqueued.
+            // Tests run the stored jobs through ABP's job manager when they choose (RunJobs).
             Configuration.BackgroundJobs.IsJobExecutionEnabled = false;
             Configuration.ReplaceService<IBackgroundJobStore, RecordingJobStore>(DependencyLifeStyle.Singleton);
+            Configuration.ReplaceService<IBackgroundJobManager, TestBackgroundJobManager>(DependencyLifeStyle.Singleton);
         }
+    }
+
+    /// <summary>
+    /// ABP's job manager, whose polling pass the tests call themselves.
+    /// </summary>
+    public class TestBackgroundJobManager : BackgroundJobManager
+    {
+        public TestBackgroundJobManager(IIocResolver iocResolver, IBackgroundJobStore store, IBackgroundJobConfiguration configuration, AbpAsyncTimer timer)
+            : base(iocResolver, store, configuration, timer)
+        {
+        }
+
+        public Task RunWaitingJobsAsync() => DoWorkAsync();
     }
 
     /// <summary>
@@ -54,7 +69,7 @@ namespace Bpm.Workflow.Engine.Tests.Infrastructure
         public new void Insert(BackgroundJobInfo jobInfo) => InsertAsync(jobInfo).Wait();
 
         /// <summary>
-        /// The args of the enqueued jobs of this type.
+        /// The args of the enqueued jobs of this type, as ABP reads them back from its job store.
         /// </summary>
         public static List<TArgs> ArgsOf<TJob, TArgs>()
         {
@@ -88,6 +103,24 @@ namespace Bpm.Workflow.Engine.Tests.Infrastructure
         }
 
         protected static IWorkflowService Workflow => Resolve<IWorkflowService>();
+
+        /// <summary>
+        /// Runs the stored jobs the way a host's ABP does, until none waits.
+        /// </summary>
+        protected static void RunJobs()
+        {
+            var store = Resolve<IBackgroundJobStore>();
+            while (store.GetWaitingJobs(1000).Count > 0)
+            {
+                ((TestBackgroundJobManager)Resolve<IBackgroundJobManager>()).RunWaitingJobsAsync().Wait();
+            }
+        }
+
+        protected static void Enqueue<TJob, TArgs>(TArgs args) where TJob : IBackgroundJobBase<TArgs>
+        {
+            Resolve<IBackgroundJobManager>().Enqueue<TJob, TArgs>(args);
+            RunJobs();
+        }
 
         protected static string ReadData(string file) => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", file));
 

@@ -84,6 +84,7 @@ namespace Bpm.Workflow.Engine.Essential.MessageEventJobs
             _abpSession = abpSession;
             _backgroundJobManager = backgroundJobManager;
             _appNotifier = appNotifier;
+            LocalizationSourceName = "Bpm";
         }
 
         public override void Execute(MessageProcessJobArgs args)
