@@ -20,6 +20,22 @@ namespace Bpm.Workflow.Engine.Tests
             return (guid, appInstanceId);
         }
 
+        /// <summary>
+        /// chain.bpmn after alice ran A and bob ran B (giving C to the next performers, if any).
+        /// </summary>
+        private static (string Guid, long AppInstanceId) AtC(IDictionary<string, PerformerList> next = null)
+        {
+            var (guid, appInstanceId) = AtB("chain.bpmn");
+            Assert.Equal(WfExecutedStatus.Success, Run(guid, appInstanceId, 102, "bob", next: next).Status);
+            return (guid, appInstanceId);
+        }
+
+        private static WfExecutedStatus SendBack(string guid, long appInstanceId, long userId, string userName) =>
+            UowAsync(() => Workflow.SendBackProcessAsync(Runner(guid, appInstanceId, userId, userName))).Result.Status;
+
+        private static (string, long, TaskState) LastTask(long appInstanceId) =>
+            Tasks(appInstanceId).Select(t => (t.ActivityGuid, t.AssignedToUserId, t.TaskState)).Last();
+
         private static (string, ActivityState)[] States(long appInstanceId) =>
             Activities(appInstanceId).Where(a => a.ActivityType == ActivityType.Task).Select(a => (a.ActivityGuid, a.ActivityState)).ToArray();
 
@@ -64,6 +80,47 @@ namespace Bpm.Workflow.Engine.Tests
             var (firstGuid, firstApp) = AtB();
             UowAsync(() => Workflow.SendBackProcessAsync(Runner(firstGuid, firstApp, 102, "bob"), "again")).Wait();
             Assert.Equal(WfExecutedStatus.Exception, UowAsync(() => Workflow.SendBackProcessAsync(Runner(firstGuid, firstApp, 101, "alice"))).Result.Status);
+        }
+
+        [Fact]
+        public void Tasks_made_by_backward_operations_are_sent_back_along_the_path_behind_them()
+        {
+            var (guid, appInstanceId) = AtC();
+            Assert.Equal(WfExecutedStatus.Success, SendBack(guid, appInstanceId, 103, "carol"));
+            Assert.Equal("A", Uow(() => Workflow.GetPreviousActivityTree(Runner(guid, appInstanceId, 102, "bob"))).Single().ActivityGuid);
+            Assert.Equal(WfExecutedStatus.Success, SendBack(guid, appInstanceId, 102, "bob"));
+            Assert.Equal(("A", 101L, TaskState.Ready), LastTask(appInstanceId));
+
+            (guid, appInstanceId) = AtC();
+            Assert.Equal(WfExecutedStatus.Success, UowAsync(() => Workflow.WithdrawProcessAsync(Runner(guid, appInstanceId, 102, "bob"))).Result.Status);
+            Assert.Equal(WfExecutedStatus.Success, SendBack(guid, appInstanceId, 102, "bob"));
+            Assert.Equal(("A", 101L, TaskState.Ready), LastTask(appInstanceId));
+
+            (guid, appInstanceId) = AtC();
+            Run(guid, appInstanceId, 103, "carol");
+            Assert.Equal(WfExecutedStatus.Success, Uow(() => Workflow.ReverseProcess(Runner(guid, appInstanceId, 103, "carol"))).Status);
+            Assert.Equal(WfExecutedStatus.Success, SendBack(guid, appInstanceId, 103, "carol"));
+            Assert.Equal(("B", 102L, TaskState.Ready), LastTask(appInstanceId));
+
+            (guid, appInstanceId) = AtC();
+            var jumper = Runner(guid, appInstanceId, 103, "carol");
+            jumper.NextActivityPerformers = new Dictionary<string, PerformerList> { ["A"] = new PerformerList { new Performer(101, "alice") } };
+            Assert.Equal(WfExecutedStatus.Success, Uow(() => Workflow.JumpProcess(jumper)).Status);
+            Assert.Equal(WfExecutedStatus.Success, SendBack(guid, appInstanceId, 101, "alice"));
+            Assert.Equal(("C", 103L, TaskState.Ready), LastTask(appInstanceId));
+        }
+
+        [Fact]
+        public void PrevStepInt_returns_a_sent_back_task_to_its_sender_instead_of_routing()
+        {
+            var (guid, appInstanceId) = AtC(new Dictionary<string, PerformerList> { ["C"] = new PerformerList { new Performer(104, "dave") } });
+            Assert.Equal(WfExecutedStatus.Success, SendBack(guid, appInstanceId, 104, "dave"));
+            Assert.Equal(WfExecutedStatus.Success, UowAsync(() => Workflow.CreateRunner(Runner(guid, appInstanceId, 102, "bob")).PrevStepInt().RunAsync()).Result.Status);
+            Assert.Equal(("C", 104L, TaskState.Ready), LastTask(appInstanceId));
+
+            Assert.Equal(WfExecutedStatus.Success, SendBack(guid, appInstanceId, 104, "dave"));
+            Assert.Equal(WfExecutedStatus.Success, Run(guid, appInstanceId, 102, "bob").Status);
+            Assert.Equal(("C", 103L, TaskState.Ready), LastTask(appInstanceId));
         }
 
         [Fact]

@@ -87,6 +87,8 @@ namespace Bpm.Workflow.Engine.Tests
             var appInstanceId = NewAppInstance(guid, Tenant, $"{{\"orderId\":{ids[0]}}}");
             IWorkflowService Runner() => Workflow.CreateRunner(Tenant, 101, "alice").UseApp(appInstanceId, "App", "APP").UseProcess(guid, "1");
             Assert.Equal(WfExecutedStatus.Success, UowAsync(() => Runner().StartAsync(), Tenant).Result.Status);
+            RunJobs();
+            Assert.Equal(9, (int)Rows(key).First().Document["ref"]);
             Assert.Equal(WfExecutedStatus.Success, UowAsync(() => Runner().RunAsync(), Tenant).Result.Status);
 
             RunJobs();

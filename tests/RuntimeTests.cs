@@ -55,6 +55,9 @@ namespace Bpm.Workflow.Engine.Tests
             var noTask = Run(guid, appInstanceId, 999, "nobody");
             Assert.Equal(WfExecutedStatus.Exception, noTask.Status);
             Assert.Contains("no task to run", noTask.Message);
+            var othersTask = UowAsync(() => Workflow.CreateRunner(999, "nobody").UseApp(appInstanceId, "App", "APP").UseProcess(guid, "1")
+                .OnTask(Tasks(appInstanceId).Single().Id).RunAsync()).Result;
+            Assert.Contains("no task to run", othersTask.Message);
 
             // Inner, the task after A in sub.bpmn, names no performer.
             var noPerformerGuid = CreateProcess("sub.bpmn");
@@ -69,6 +72,18 @@ namespace Bpm.Workflow.Engine.Tests
             Assert.Equal(WfExecutedStatus.Exception, failed.Status);
             Assert.Equal(new[] { ("A", TaskState.Ready) }, Tasks(appInstanceId).Select(t => (t.ActivityGuid, t.TaskState)));
             Assert.Equal(ActivityState.Running, Activities(appInstanceId).Last().ActivityState);
+        }
+
+        [Fact]
+        public void A_service_task_after_the_start_runs_at_start()
+        {
+            var guid = CreateProcess("service.bpmn");
+            var appInstanceId = NewAppInstance(guid);
+            Assert.Equal(WfExecutedStatus.Success, Start(guid, appInstanceId).Status);
+            Assert.Equal(new[] { "Start", "Check", "A" }, Activities(appInstanceId).Select(a => a.ActivityGuid));
+            Assert.Equal(new[] { "F0", "F1" }, Uow(() => Workflow.GetTransitionInstanceList(new Entity.TransitionInstanceQuery { AppInstanceId = appInstanceId, ProcessGuid = guid }))
+                .Select(t => t.TransitionGuid));
+            Assert.Contains(RecordingJobStore.ArgsOf<ManageResourceJob, ManageResourceJobArgs>(), a => a.AppInstanceId == appInstanceId && a.Service.ResourceKey == "tickets");
         }
 
         [Fact]
@@ -151,6 +166,8 @@ namespace Bpm.Workflow.Engine.Tests
             var notifying = UowAsync(() => Workflow.StartTaskWithPerformersAsync(app, "A", (long?)101, "alice", Performers((105, "erin")), "{}", null)).Result;
             Assert.Equal(WfExecutedStatus.Success, notifying.Status);
 
+            Assert.All(Uow(() => Repository<TaskEntity>().GetAll().Where(t => t.ProcessGuid == guid && t.ActivityGuid == "A").ToList()),
+                t => Assert.Equal("alice", t.EndedByUserName));
             var bTasks = Uow(() => Repository<TaskEntity>().GetAll().Where(t => t.ProcessGuid == guid && t.ActivityGuid == "B").OrderBy(t => t.Id).ToList());
             Assert.Equal(new long[] { 103, 104, 105 }, bTasks.Select(t => t.AssignedToUserId));
             var notifications = Uow(() => Resolve<IUserNotificationManager>().GetUserNotifications(new Abp.UserIdentifier(null, 105)));

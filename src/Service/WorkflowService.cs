@@ -192,11 +192,10 @@ namespace Bpm.Workflow.Engine.Service
 
             dict.TryAdd(nextActivity.ActivityGuid, performerList);
             // This chain reuses the runner filled by the start call. CreateRunner only overwrites
-            // UserId and UserName, and UseApp and UseProcess set the same values again. The user
-            // name here is the id as text; for example, 1001 becomes "1001". IfCondition keeps
-            // keys already on the runner, so a condition left by an earlier call wins over the one
-            // passed in.
-            wfResult = await CreateRunner(currentUserId.Value, currentUserId.Value.ToString())
+            // UserId and UserName, and UseApp and UseProcess set the same values again. IfCondition
+            // keeps keys already on the runner, so a condition left by an earlier call wins over
+            // the one passed in.
+            wfResult = await CreateRunner(currentUserId.Value, currentUsername)
                 .UseApp(appInstanceId, app.Name, app.Code)
                 .UseProcess(app.ProcessGuid, app.ProcessVersion)
                 .IfCondition(conditions)
@@ -259,7 +258,7 @@ namespace Bpm.Workflow.Engine.Service
             // The whole performerList goes only to the first next activity. When the tree is
             // empty, nextActivity is null and this line throws NullReferenceException.
             dict.TryAdd(nextActivity.ActivityGuid, performerList);
-            wfResult = await CreateRunner(currentUserId.Value, currentUserId.Value.ToString())
+            wfResult = await CreateRunner(currentUserId.Value, currentUsername)
                 .UseApp(appInstanceId, app.Name, app.Code)
                 .UseProcess(app.ProcessGuid, app.ProcessVersion)
                 .IfCondition(conditions)

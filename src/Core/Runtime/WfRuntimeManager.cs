@@ -227,6 +227,18 @@ namespace Bpm.Workflow.Engine.Core.Runtime
         }
 
         /// <summary>
+        /// Gives a new instance of an activity the path that led to its earlier instance, so that
+        /// the previous-task lookup finds the same steps behind it.
+        /// </summary>
+        protected void CopyIncomingTransitions(ActivityInstance earlier, ActivityInstance recreated)
+        {
+            foreach (var transition in TransitionInstances.GetAll().Where(t => t.ToActivityInstanceId == earlier.Id).ToList())
+            {
+                InsertTransition(transition.TransitionGuid, ActivityInstances.Get(transition.FromActivityInstanceId), recreated);
+            }
+        }
+
+        /// <summary>
         /// The performers given for the activity on the runner, or null.
         /// </summary>
         protected PerformerList GivenPerformers(string activityGuid)
@@ -240,7 +252,7 @@ namespace Bpm.Workflow.Engine.Core.Runtime
         /// <summary>
         /// The performers given for the activity on the runner, else the activity's own.
         /// </summary>
-        protected PerformerList ResolvePerformers(ActivityEntity activity)
+        protected virtual PerformerList ResolvePerformers(ActivityEntity activity)
         {
             if (GivenPerformers(activity.ActivityGuid) is { } given) return given;
             using var performerBuilder = IocResolver.ResolveAsDisposable<PerformerBuilder>();
@@ -394,6 +406,19 @@ namespace Bpm.Workflow.Engine.Core.Runtime
         }
 
         /// <summary>
+        /// The activity instance that sent the given one back, or null when it was not made by a
+        /// send back.
+        /// </summary>
+        internal ActivityInstance GetSendBackSender(ActivityInstance activityInstance)
+        {
+            var fromIds = TransitionInstances.GetAll().Where(t => t.ToActivityInstanceId == activityInstance.Id).Select(t => t.FromActivityInstanceId).ToList();
+            return ActivityInstances.GetAll()
+                .Where(a => fromIds.Contains(a.Id) && a.ActivityState == ActivityState.SendBack)
+                .OrderByDescending(a => a.Id)
+                .FirstOrDefault();
+        }
+
+        /// <summary>
         /// The task activity instances that came before the given one, walking back through
         /// gateways; whether a gateway was crossed is reported.
         /// </summary>
@@ -414,6 +439,11 @@ namespace Bpm.Workflow.Engine.Core.Runtime
                 var fromIds = transitionInstances.GetAll().Where(t => t.ToActivityInstanceId == id).Select(t => t.FromActivityInstanceId).ToList();
                 foreach (var from in activityInstances.GetAll().Where(a => fromIds.Contains(a.Id)).OrderByDescending(a => a.Id).ToList())
                 {
+                    if (from.ActivityState == ActivityState.SendBack)
+                    {
+                        // The activity that sent this one back is not a step before it.
+                        continue;
+                    }
                     if (from.ActivityType == ActivityType.Task)
                     {
                         previous.Add(from);

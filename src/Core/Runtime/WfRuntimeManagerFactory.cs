@@ -63,13 +63,15 @@ namespace Bpm.Workflow.Engine.Core.Runtime
         }
 
         /// <summary>
-        /// The runner's task: TaskId, else the runner user's ready task in the app instance.
+        /// The runner's task: TaskId when it is assigned to the runner's user (to anyone when any
+        /// state is taken, as a forced re-run does), else the runner user's ready task in the app
+        /// instance.
         /// </summary>
         internal static TaskEntity FindRunnerTask(WfAppRunner runner, IIocResolver iocResolver, bool anyState)
         {
             using var tasks = iocResolver.ResolveAsDisposable<IRepository<TaskEntity, long>>();
             var task = runner.TaskId.HasValue
-                ? tasks.Object.FirstOrDefault(runner.TaskId.Value)
+                ? tasks.Object.FirstOrDefault(t => t.Id == runner.TaskId.Value && (anyState || t.AssignedToUserId == runner.UserId))
                 : tasks.Object.GetAll()
                     .Where(t => t.AppInstanceId == runner.AppInstanceId && t.ProcessGuid == runner.ProcessGuid
                                 && t.AssignedToUserId == runner.UserId && (anyState || t.TaskState == TaskState.Ready))

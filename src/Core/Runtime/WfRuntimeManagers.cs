@@ -2,6 +2,7 @@ using Abp.Dependency;
 using Bpm.Workflow.Engine.Business.Manager;
 using Bpm.Workflow.Engine.Common;
 using Bpm.Workflow.Engine.Xpdl;
+using Bpm.Workflow.Engine.Xpdl.Entity;
 
 namespace Bpm.Workflow.Engine.Core.Runtime
 {
@@ -37,12 +38,19 @@ namespace Bpm.Workflow.Engine.Core.Runtime
             LoadProcessInstance(ProcessInstances.InsertAndGetId(ProcessInstance));
             var start = ProcessModel.GetStartActivity();
             var startInstance = CreateActivityInstance(start, ActivityState.Completed);
-            var first = ProcessModel.GetFirstActivity()
-                ?? throw new XmlDefinitionException(Abp.Localization.LocalizationHelper.GetString(BpmCoreModule.LocalizationSourceName, "processmodel.getstartactivity.error"));
-            var performers = GivenPerformers(first.ActivityGuid) ?? PerformerBuilder.CreatePerformerList(AppRunner.UserId, AppRunner.UserName);
-            var firstInstance = CreateTaskActivityInstance(first, performers);
-            var transition = ProcessModel.GetForwardTransitionList(start.ActivityGuid).FirstOrDefault();
-            InsertTransition(transition?.TransitionGuid, startInstance, firstInstance);
+            if (ProcessModel.GetFirstActivity() == null)
+            {
+                throw new XmlDefinitionException(Abp.Localization.LocalizationHelper.GetString(BpmCoreModule.LocalizationSourceName, "processmodel.getstartactivity.error"));
+            }
+            ContinueFrom(start, startInstance);
+        }
+
+        /// <summary>
+        /// The first tasks go to the performers given on the runner, else to the runner's user.
+        /// </summary>
+        protected override PerformerList ResolvePerformers(ActivityEntity activity)
+        {
+            return GivenPerformers(activity.ActivityGuid) ?? PerformerBuilder.CreatePerformerList(AppRunner.UserId, AppRunner.UserName);
         }
     }
 
@@ -68,6 +76,18 @@ namespace Bpm.Workflow.Engine.Core.Runtime
             var activityInstance = ActivityInstances.Get(task.ActivityInstanceId);
             CloseTasks(activityInstance.Id, TaskState.Closed, task.Id);
             CompleteActivityInstance(activityInstance);
+            if (AppRunner.NextPerformerType == NextPerformerIntType.BackwardPrevious)
+            {
+                // A task made by a send back goes straight back to the user who sent it back.
+                var sender = GetSendBackSender(activityInstance);
+                if (sender != null)
+                {
+                    var senderActivity = ProcessModel.GetActivity(sender.ActivityGuid);
+                    var returned = CreateTaskActivityInstance(senderActivity, PerformerBuilder.CreatePerformerList(sender.EndedByUserId.Value, sender.EndedByUserName));
+                    InsertTransition(null, activityInstance, returned);
+                    return;
+                }
+            }
             ContinueFrom(ProcessModel.GetActivity(task.ActivityGuid), activityInstance);
         }
     }
@@ -93,8 +113,9 @@ namespace Bpm.Workflow.Engine.Core.Runtime
         {
             LoadProcessInstance(ProcessInstanceId);
             CloseActivityInstances(_next.Select(a => ActivityInstances.Get(a.Id)), ActivityState.Withdrawn, TaskState.Withdrawn);
-            CreateTaskActivityInstance(ProcessModel.GetActivity(_previous.ActivityGuid),
+            var withdrawn = CreateTaskActivityInstance(ProcessModel.GetActivity(_previous.ActivityGuid),
                 PerformerBuilder.CreatePerformerList(AppRunner.UserId, AppRunner.UserName));
+            CopyIncomingTransitions(_previous, withdrawn);
         }
     }
 
@@ -117,11 +138,15 @@ namespace Bpm.Workflow.Engine.Core.Runtime
         {
             LoadProcessInstance(ProcessInstanceId);
             BackwardContext.ProcessInstance = ProcessInstance;
-            CloseActivityInstances(new[] { ActivityInstances.Get(_current.Id) }, ActivityState.SendBack, TaskState.SendBack);
+            var current = ActivityInstances.Get(_current.Id);
+            CloseActivityInstances(new[] { current }, ActivityState.SendBack, TaskState.SendBack);
             var activity = ProcessModel.GetActivity(_previous.ActivityGuid);
             var performers = GivenPerformers(activity.ActivityGuid)
                 ?? PerformerBuilder.CreatePerformerList(_previous.EndedByUserId ?? AppRunner.UserId, _previous.EndedByUserName);
-            CreateTaskActivityInstance(activity, performers, AppRunner.SendBackReason);
+            var sentBack = CreateTaskActivityInstance(activity, performers, AppRunner.SendBackReason);
+            CopyIncomingTransitions(_previous, sentBack);
+            // Records who sent it back, for PrevStepInt; the previous-task lookup passes over it.
+            InsertTransition(null, current, sentBack);
         }
     }
 
@@ -146,8 +171,9 @@ namespace Bpm.Workflow.Engine.Core.Runtime
             ProcessInstance.EndedDateTime = null;
             ProcessInstance.EndedByUserId = null;
             ProcessInstance.EndedByUserName = null;
-            CreateTaskActivityInstance(ProcessModel.GetActivity(_lastTask.ActivityGuid),
+            var reopened = CreateTaskActivityInstance(ProcessModel.GetActivity(_lastTask.ActivityGuid),
                 PerformerBuilder.CreatePerformerList(_lastTask.EndedByUserId ?? AppRunner.UserId, _lastTask.EndedByUserName));
+            CopyIncomingTransitions(_lastTask, reopened);
         }
     }
 
@@ -169,7 +195,8 @@ namespace Bpm.Workflow.Engine.Core.Runtime
         protected override void ExecuteInstanceImp()
         {
             LoadProcessInstance(ProcessInstanceId);
-            CloseActivityInstances(OpenActivityInstances(), ActivityState.Closed, TaskState.Closed);
+            var open = OpenActivityInstances();
+            CloseActivityInstances(open, ActivityState.Closed, TaskState.Closed);
             var target = ProcessModel.GetActivity(_targetGuid);
             if (target.ActivityType == ActivityType.EndNode)
             {
@@ -179,7 +206,11 @@ namespace Bpm.Workflow.Engine.Core.Runtime
             }
             ProcessInstance.ProcessState = ProcessState.Running;
             ProcessInstance.EndedDateTime = null;
-            CreateTaskActivityInstance(target, ResolvePerformers(target));
+            var landed = CreateTaskActivityInstance(target, ResolvePerformers(target));
+            foreach (var jumpedFrom in open.Where(a => a.ActivityType == ActivityType.Task))
+            {
+                InsertTransition(null, jumpedFrom, landed);
+            }
         }
     }
 }
