@@ -13,6 +13,7 @@ using Bpm.Workflow.Engine.Scheduler;
 using Bpm.Workflow.Engine.Tests.Infrastructure;
 using Bpm.Workflow.Engine.Xpdl.Entity;
 using Newtonsoft.Json.Linq;
+using Quartz;
 using Xunit;
 
 namespace Bpm.Workflow.Engine.Tests
@@ -184,10 +185,15 @@ namespace Bpm.Workflow.Engine.Tests
         }
 
         [Fact]
-        public void A_timer_process_starts_when_its_schedule_fires()
+        public void A_timer_process_starts_when_its_schedule_fires_and_resumes_after_a_pause()
         {
             EnsureUsers();
             var guid = CreateProcess("linear.bpmn", startType: ProcessStartType.Timer, startExpression: "* * * * * ?");
+            var trigger = new TriggerKey($"trigger_host_{guid}_1", "host_" + guid);
+            Resolve<TimerProcessJobManager>().PauseJob(null, guid, 1).Wait();
+            Assert.Equal(TriggerState.Paused, Resolve<IScheduler>().GetTriggerState(trigger).Result);
+            Resolve<TimerProcessJobManager>().ResumeJob(guid).Wait();
+            Assert.Equal(TriggerState.Normal, Resolve<IScheduler>().GetTriggerState(trigger).Result);
             var deadline = DateTime.UtcNow.AddSeconds(15);
             while (DateTime.UtcNow < deadline && Uow(() => Repository<ProcessInstance>().Count(p => p.ProcessGuid == guid)) == 0)
             {

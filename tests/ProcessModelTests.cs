@@ -33,8 +33,7 @@ namespace Bpm.Workflow.Engine.Tests
                 Assert.Contains("Process_linear", Workflow.GetProcessFile(guid, "1").XmlContent);
             });
 
-            var importedGuid = Guid.NewGuid().ToString("N");
-            Uow(() => Workflow.ImportProcess(new ProcessDto { ProcessGuid = importedGuid, Version = "1", XmlContent = ReadData("linear.bpmn") }));
+            var importedGuid = Uow(() => Workflow.GetProcessById(Workflow.ImportProcess(new ProcessDto { Version = "1", XmlContent = ReadData("linear.bpmn") })).ProcessGuid);
             var insertedId = Uow(() => Workflow.InsertProcess(new Process { ProcessGuid = importedGuid, Version = "9", XmlContent = ReadData("linear.bpmn") }));
             Uow(() =>
             {
@@ -88,9 +87,18 @@ namespace Bpm.Workflow.Engine.Tests
         }
 
         [Fact]
-        public void ResetCache_makes_the_model_read_updated_xml()
+        public void The_caches_keep_committed_definitions_and_a_reset_rereads_them()
         {
             var guid = CreateProcess("linear.bpmn");
+            Uow(() => Assert.Equal(2, Workflow.GetTaskActivityList(guid, "1").Count));
+            Assert.ThrowsAny<Exception>(() => Uow(() => Workflow.SaveProcessFilePool(new ProcessFilePool
+            {
+                ProcessFileList =
+                {
+                    new ProcessFile { ProcessGuid = guid, Version = "1", XmlContent = ReadData("chain.bpmn") },
+                    new ProcessFile { ProcessGuid = guid, Version = "7", XmlContent = ReadData("chain.bpmn") }
+                }
+            })));
             Uow(() => Assert.Equal(2, Workflow.GetTaskActivityList(guid, "1").Count));
             Uow(() =>
             {
@@ -100,6 +108,7 @@ namespace Bpm.Workflow.Engine.Tests
             Uow(() => Assert.Equal(2, Workflow.GetTaskActivityList(guid, "1").Count));
             Uow(() => Workflow.ResetCache(guid));
             Uow(() => Assert.Equal(5, Workflow.GetTaskActivityList(guid, "1").Count));
+            Uow(() => Assert.Contains("Process_full", Workflow.GetProcessFile(guid, "1").XmlContent));
         }
 
         [Fact]

@@ -154,8 +154,9 @@ namespace Bpm.Workflow.Engine.Business.Manager
 
         public async Task ResumeJob(string processGuid)
         {
-            var jobKey = new JobKey(processGuid);
-            await _scheduler.ResumeJob(jobKey);
+            // PauseJob pauses the job in the group "{tenant}_{processGuid}" that GenerateJobKey
+            // builds; the tenant is not given here, so every tenant's job of the process resumes.
+            await _scheduler.ResumeJobs(GroupMatcher<JobKey>.GroupEndsWith("_" + processGuid));
         }
 
         public async Task RemoveAllJobsInGroup(string group)

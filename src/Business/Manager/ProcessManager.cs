@@ -165,10 +165,15 @@ namespace Bpm.Workflow.Engine.Business.Manager
         /// </summary>
         public long CreateProcess(ProcessDto entity, IXPDLStorage storage = null)
         {
+            if (string.IsNullOrEmpty(entity.ProcessGuid))
+            {
+                // The caller saves the file under the guid of the DTO, as ImportProcess does.
+                entity.ProcessGuid = Guid.NewGuid().ToString("N");
+            }
             var process = new Process
             {
                 TenantId = entity.TenantId ?? CurrentUnitOfWork.GetTenantId(),
-                ProcessGuid = entity.ProcessGuid ?? Guid.NewGuid().ToString("N"),
+                ProcessGuid = entity.ProcessGuid,
                 Version = entity.Version ?? "1",
                 ProcessName = entity.ProcessName,
                 ProcessCode = entity.ProcessCode,
@@ -182,7 +187,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
             var id = Insert(process);
             if (storage != null)
             {
-                MemoryCachedHelper.TryUpdate(process.ProcessGuid, process.Version, storage.Read(process));
+                CacheOnCommit(process, storage);
             }
             return id;
         }
@@ -222,9 +227,25 @@ namespace Bpm.Workflow.Engine.Business.Manager
             ProcessCache.Clear();
             if (!string.IsNullOrWhiteSpace(entity.XmlContent))
             {
-                MemoryCachedHelper.TryUpdate(entity.ProcessGuid, entity.Version, Storage.XPDLStorageFactory.CreateXPDLStorage().Read(entity));
+                CacheOnCommit(entity, Storage.XPDLStorageFactory.CreateXPDLStorage());
             }
             ScheduleTimerStart(entity);
+        }
+
+        /// <summary>
+        /// The caches take a saved version once its unit of work has committed; a save that fails
+        /// leaves the committed definition in them.
+        /// </summary>
+        private void CacheOnCommit(Process entity, IXPDLStorage storage)
+        {
+            CurrentUnitOfWork.Disposed += (sender, args) =>
+            {
+                ProcessCache.Clear();
+            };
+            CurrentUnitOfWork.Completed += (sender, args) =>
+            {
+                MemoryCachedHelper.TryUpdate(entity.ProcessGuid, entity.Version, storage.Read(entity));
+            };
         }
 
         public void DeleteProcess(string processGuid, string version, IXPDLStorage storage)
@@ -249,10 +270,13 @@ namespace Bpm.Workflow.Engine.Business.Manager
             }
         }
 
+        /// <summary>
+        /// Reads the version afresh; the looked-up rows are dropped, so that they show it too.
+        /// </summary>
         public XmlDocument GetProcessXmlDocument(string processGuid, string version, IXPDLStorage storage)
         {
-            var entity = GetByVersion(processGuid, version, true);
-            return storage.Read(_processRepository.Get(entity.Id));
+            ProcessCache.Clear();
+            return storage.Read(GetByVersion(processGuid, version, true));
         }
 
         /// <summary>
