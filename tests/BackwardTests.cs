@@ -30,14 +30,20 @@ namespace Bpm.Workflow.Engine.Tests
             return (guid, appInstanceId);
         }
 
-        private static WfExecutedStatus SendBack(string guid, long appInstanceId, long userId, string userName) =>
-            UowAsync(() => Workflow.SendBackProcessAsync(Runner(guid, appInstanceId, userId, userName))).Result.Status;
+        private static WfExecutedStatus SendBack(string guid, long appInstanceId, long userId, string userName)
+        {
+            return UowAsync(() => Workflow.SendBackProcessAsync(Runner(guid, appInstanceId, userId, userName))).Result.Status;
+        }
 
-        private static (string, long, TaskState) LastTask(long appInstanceId) =>
-            Tasks(appInstanceId).Select(t => (t.ActivityGuid, t.AssignedToUserId, t.TaskState)).Last();
+        private static (string, long, TaskState) LastTask(long appInstanceId)
+        {
+            return Tasks(appInstanceId).Select(t => (t.ActivityGuid, t.AssignedToUserId, t.TaskState)).Last();
+        }
 
-        private static (string, ActivityState)[] States(long appInstanceId) =>
-            Activities(appInstanceId).Where(a => a.ActivityType == ActivityType.Task).Select(a => (a.ActivityGuid, a.ActivityState)).ToArray();
+        private static (string, ActivityState)[] States(long appInstanceId)
+        {
+            return Activities(appInstanceId).Where(a => a.ActivityType == ActivityType.Task).Select(a => (a.ActivityGuid, a.ActivityState)).ToArray();
+        }
 
         [Fact]
         public void Withdraw_returns_the_next_task_to_its_sender_until_it_is_handled()

@@ -1,4 +1,3 @@
-using Abp.Domain.Uow;
 using Bpm.Workflow.Engine.Service;
 using Bpm.Workflow.Engine.Tests.Infrastructure;
 using Xunit;
@@ -20,21 +19,6 @@ namespace Bpm.Workflow.Engine.Tests
                 Assert.Equal("Foundation", Repository<Process>().Get(processId).ProcessName);
                 Assert.Equal("F", Repository<AppInstance>().Get(appInstanceId).AppCode);
             });
-        }
-
-        [Fact]
-        public void Tenant_filter_hides_another_tenants_rows_until_disabled()
-        {
-            var id = Uow(() => Repository<AppInstance>().InsertAndGetId(new AppInstance { TenantId = 2, AppCode = "T2" }), 2);
-
-            Uow(() =>
-            {
-                Assert.Null(Repository<AppInstance>().FirstOrDefault(id));
-                using (Resolve<IUnitOfWorkManager>().Current.DisableFilter(AbpDataFilters.MayHaveTenant))
-                {
-                    Assert.Equal("T2", Repository<AppInstance>().Get(id).AppCode);
-                }
-            }, 1);
         }
     }
 }

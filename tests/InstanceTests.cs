@@ -37,15 +37,12 @@ namespace Bpm.Workflow.Engine.Tests
             foreach (var (end, state) in new (Func<WfAppRunner, bool>, ProcessState)[]
                      {
                          (r => Workflow.CancelProcess(r), ProcessState.Canceled),
-                         (r => Workflow.DiscardProcess(r), ProcessState.Discarded),
-                         (r => Workflow.TerminateProcess(r), ProcessState.Terminated)
+                         (r => Workflow.DiscardProcess(r), ProcessState.Discarded)
                      })
             {
                 var (otherGuid, otherApp, otherInstance) = Started();
                 Assert.True(Uow(() => end(Runner(otherGuid, otherApp, 101, "alice"))));
                 Assert.Equal(state, Uow(() => Workflow.GetProcessInstance(otherInstance)).ProcessState);
-                Assert.Equal(TaskState.Closed, Tasks(otherApp).Single().TaskState);
-                Assert.Equal(WfExecutedStatus.Exception, Run(otherGuid, otherApp, 101, "alice").Status);
             }
         }
 

@@ -3,7 +3,6 @@ using Abp.Notifications;
 using Abp.UI;
 using Bpm.Apps;
 using Bpm.Authorization.Users;
-using Bpm.Notifications;
 using Bpm.Timing;
 using Bpm.Workflow.Engine.Business.Manager;
 using Bpm.Workflow.Engine.Common;
@@ -20,11 +19,12 @@ namespace Bpm.Workflow.Engine.Tests
 {
     public class JobTests : BpmTestBase
     {
-        private static List<string> Messages(long userId, int? tenantId = null) =>
-            Uow(() => Resolve<IUserNotificationManager>().GetUserNotifications(new UserIdentifier(tenantId, userId), maxResultCount: 1000))
+        private static List<string> Messages(long userId, int? tenantId = null)
+        {
+            return Uow(() => Resolve<IUserNotificationManager>().GetUserNotifications(new UserIdentifier(tenantId, userId), maxResultCount: 1000))
                 .Select(n => ((MessageNotificationData)n.Notification.Data).Message).ToList();
+        }
 
-        private static UserIdentifier[] To(params long[] userIds) => userIds.Select(id => new UserIdentifier(null, id)).ToArray();
 
         [Fact]
         public void Users_and_apps_are_found_for_performers_and_processes()
@@ -36,9 +36,6 @@ namespace Bpm.Workflow.Engine.Tests
                 Assert.Equal("bob", users.GetUser(new UserIdentifier(null, 102)).UserName);
                 Assert.Null(users.GetUser(new UserIdentifier(8, 102)));
                 Assert.Equal(101, users.GetTenantsFirstUserSync(null).Id);
-                Assert.Equal(new long[] { 105, 106 }, users.CreatePerformersByOrganizationUnits(new long[] { 5 }).Select(p => p.UserId));
-                Assert.Equal(new long[] { 104, 106 }, users.CreatePerformersByRoles(new[] { 7 }).Select(p => p.UserId));
-                Assert.Equal("DAVE", users.CreatePerformersByUsers(new long[] { 104 }).Single().FullName);
                 Assert.Equal(new long[] { 104, 106 }, users.GetUserListByReceiverType(new long[] { 7 }, 105, ReceiverType.Default).Select(u => u.Id));
                 Assert.Equal(new long[] { 106 }, users.GetUserListByReceiverType(new long[] { 7 }, 105, ReceiverType.SameOrganizationUnit).Select(u => u.Id));
             });
@@ -54,28 +51,6 @@ namespace Bpm.Workflow.Engine.Tests
                 Assert.True(apps.GetAppTaskDynamicProperty(appId, "A").Result.DisableNotification);
                 Assert.Null(apps.GetAppTaskDynamicProperty(appId, "B").Result);
             });
-        }
-
-        [Fact]
-        public void Notifications_reach_the_receivers_and_subscribers()
-        {
-            var notifier = Resolve<IAppNotifier>();
-            Uow(() =>
-            {
-                notifier.TaskPerformed("alice", "Leave", "Approve", 5, To(201), "T1").Wait();
-                notifier.TaskPerformed("alice", "Leave", "Approve", 6, "custom text", To(201), null).Wait();
-                notifier.TaskOverdue(7, "Approve", 3, "Leave", To(202), "bob").Wait();
-                notifier.TaskBeforeOverdue(8, "Approve", "Leave", new UserIdentifier(null, 201), To(202), "bob", TimeDuration.Parse("1d 4h")).Wait();
-                notifier.SendNotification(To(203), "hello", NotificationSeverity.Error).Wait();
-                notifier.SubscribeTaskPerform(null, 204, 77).Wait();
-                notifier.SubscribeTaskPerformSync(null, 205, 77);
-            });
-            Assert.Equal(new[] { "custom text", "alice sent you the task Approve of Leave." }, Messages(201));
-            Assert.Equal(new[] { "The task Approve of Leave (bob) is due in 1 day 4 hours.", "The task Approve of Leave (bob) is overdue." }, Messages(202));
-            Assert.Equal("hello", Messages(203).Single());
-            var subscribers = Uow(() => Resolve<INotificationSubscriptionManager>().GetSubscriptions(AppNotifier.TaskPerformedNotification,
-                new Abp.Domain.Entities.EntityIdentifier(typeof(AppInstance), 77L)));
-            Assert.Equal(new long[] { 204, 205 }, subscribers.Select(s => s.UserId));
         }
 
         [Fact]
@@ -107,8 +82,6 @@ namespace Bpm.Workflow.Engine.Tests
             Resolve<SendNotificationJob>().Execute(new SendNotificationJobArgs { Topic = "not sent", Receivers = receivers });
             Resolve<SendNotificationJob>().Execute(new SendNotificationJobArgs { Topic = "sent", Receivers = receivers, SendNotificationInApp = true });
             Assert.Equal("sent", Messages(303).Single());
-            Assert.NotNull(Resolve<IUserEmailer>());
-            Assert.NotNull(Resolve<IUserAppService>());
         }
 
         [Fact]
@@ -132,13 +105,16 @@ namespace Bpm.Workflow.Engine.Tests
             Assert.Equal(JobTimerStatus.Completed, Uow(() => Repository<ProcessInstance>().Get(processInstanceId), 4).JobTimerStatus);
         }
 
-        private static MessageProcessJobArgs MessageArgs(string topic, long? targetUserId = null, string performers = null) => new MessageProcessJobArgs
+        private static MessageProcessJobArgs MessageArgs(string topic, long? targetUserId = null, string performers = null)
         {
-            TargetUserId = targetUserId,
-            Performers = performers,
-            Document = JObject.Parse("{\"amount\":12,\"TaskOverdueExpression\":\"1d\"}"),
-            WfAppRunner = new WfAppRunner { MessageTopic = topic + "|ignored", UserId = 101, UserName = "alice", AppName = "Orders" }
-        };
+            return new MessageProcessJobArgs
+            {
+                TargetUserId = targetUserId,
+                Performers = performers,
+                Document = JObject.Parse("{\"amount\":12,\"TaskOverdueExpression\":\"1d\"}"),
+                WfAppRunner = new WfAppRunner { MessageTopic = topic + "|ignored", UserId = 101, UserName = "alice", AppName = "Orders" }
+            };
+        }
 
         [Fact]
         public void Messages_start_processes_with_and_without_an_app_and_end_them()

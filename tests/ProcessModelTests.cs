@@ -71,7 +71,7 @@ namespace Bpm.Workflow.Engine.Tests
         [Fact]
         public void Validation_reports_broken_definitions_and_passes_sound_ones()
         {
-            Assert.True(Workflow.ValidateProcess(new ProcessValidateEntity { XmlContent = ReadData("full.bpmn") }).IsValid);
+            Assert.Empty(Workflow.ValidateProcess(new ProcessValidateEntity { XmlContent = ReadData("full.bpmn") }).Errors);
 
             var broken = ReadData("linear.bpmn")
                 .Replace("<startEvent id=\"Start\" />", "")
@@ -83,7 +83,7 @@ namespace Bpm.Workflow.Engine.Tests
             Assert.Contains(errors, e => e.Contains("no end"));
             Assert.Contains(errors, e => e.Contains("unknown node Nowhere"));
             Assert.Contains("Node B has no outgoing flow.", errors);
-            Assert.False(Workflow.ValidateProcess(new ProcessValidateEntity { XmlContent = "<definitions" }).IsValid);
+            Assert.NotEmpty(Workflow.ValidateProcess(new ProcessValidateEntity { XmlContent = "<definitions" }).Errors);
         }
 
         [Fact]

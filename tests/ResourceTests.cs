@@ -27,24 +27,33 @@ namespace Bpm.Workflow.Engine.Tests
         }
 
         private static ManageResourceJobArgs Args(string key, CrudOperation operation, string setValues, string where,
-            Dictionary<string, string> conditions = null, long appInstanceId = 0, string document = "{}") => new ManageResourceJobArgs
+            Dictionary<string, string> conditions = null, long appInstanceId = 0, string document = "{}")
         {
-            TenantId = Tenant,
-            UserId = 101,
-            AppInstanceId = appInstanceId,
-            Service = new ServiceEntity { ResourceKey = key, CrudOperation = operation, SetValues = setValues, Where = where },
-            ConditionKeyPairValue = conditions ?? new Dictionary<string, string>(),
-            Document = JObject.Parse(document)
-        };
+            return new ManageResourceJobArgs
+            {
+                TenantId = Tenant,
+                UserId = 101,
+                AppInstanceId = appInstanceId,
+                Service = new ServiceEntity { ResourceKey = key, CrudOperation = operation, SetValues = setValues, Where = where },
+                ConditionKeyPairValue = conditions ?? new Dictionary<string, string>(),
+                Document = JObject.Parse(document)
+            };
+        }
 
-        private static void Execute(ManageResourceJobArgs args) => Enqueue<ManageResourceJob, ManageResourceJobArgs>(args);
-
-        private static List<(long Id, JObject Document)> Rows(string key) => Uow(() =>
+        private static void Execute(ManageResourceJobArgs args)
         {
-            var definitionId = Resolve<IResourceDefinitionManager>().GetByKey(key).Id;
-            return Repository<DynamicEntity>().GetAll().Where(e => e.DynamicEntityDefinitionId == definitionId).OrderBy(e => e.Id)
-                .ToList().Select(e => (e.Id, JObject.Parse(e.Document))).ToList();
-        }, Tenant);
+            Enqueue<ManageResourceJob, ManageResourceJobArgs>(args);
+        }
+
+        private static List<(long Id, JObject Document)> Rows(string key)
+        {
+            return Uow(() =>
+            {
+                var definitionId = Resolve<IResourceDefinitionManager>().GetByKey(key).Id;
+                return Repository<DynamicEntity>().GetAll().Where(e => e.DynamicEntityDefinitionId == definitionId).OrderBy(e => e.Id)
+                    .ToList().Select(e => (e.Id, JObject.Parse(e.Document))).ToList();
+            }, Tenant);
+        }
 
         [Fact]
         public void A_service_task_job_inserts_reads_updates_and_deletes_documents()

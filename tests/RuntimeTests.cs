@@ -11,8 +11,10 @@ namespace Bpm.Workflow.Engine.Tests
 {
     public class RuntimeTests : BpmTestBase
     {
-        private static PerformerList Performers(params (long Id, string Name)[] users) =>
-            new PerformerList().Also(list => list.AddRange(users.Select(u => new Performer(u.Id, u.Name))));
+        private static PerformerList Performers(params (long Id, string Name)[] users)
+        {
+            return new PerformerList().Also(list => list.AddRange(users.Select(u => new Performer(u.Id, u.Name))));
+        }
 
         [Fact]
         public void A_process_runs_through_gateways_and_a_service_task_to_the_end()

@@ -58,7 +58,6 @@ namespace Bpm
 
         public override void Initialize()
         {
-            IocManager.RegisterAssemblyByConvention(Assembly.GetExecutingAssembly());
             var options = new DbContextOptionsBuilder<BpmDbContext>()
                 .UseNpgsql(Configuration.DefaultNameOrConnectionString)
                 .Options;

@@ -1,4 +1,5 @@
 using Abp.Dependency;
+using Abp.EntityFrameworkCore.Repositories;
 using Abp.Extensions;
 using Abp.UI;
 using Bpm.Authorization.Users;

@@ -33,9 +33,15 @@ namespace Bpm.Workflow.Engine.Delegate
         public string ProcessGuid { get; set; }
         public string ProcessVersion { get; set; }
 
-        public IIocResolver GetResolver() => _iocResolver;
+        public IIocResolver GetResolver()
+        {
+            return _iocResolver;
+        }
 
-        public long GetProcessInstanceId() => ProcessInstanceId;
+        public long GetProcessInstanceId()
+        {
+            return ProcessInstanceId;
+        }
 
         private T WithAppInstance<T>(Func<AppInstance, IRepository<AppInstance, long>, T> action)
         {
@@ -92,11 +98,20 @@ namespace Bpm.Workflow.Engine.Delegate
             });
         }
 
-        public void SetObjectCondition(string name, object value) => SetCondition(name, value == null ? null : JToken.FromObject(value));
+        public void SetObjectCondition(string name, object value)
+        {
+            SetCondition(name, value == null ? null : JToken.FromObject(value));
+        }
 
-        public void SetArrayCondition(string name, JArray value) => SetCondition(name, value);
+        public void SetArrayCondition(string name, JArray value)
+        {
+            SetCondition(name, value);
+        }
 
-        public void SetLongCondition(string name, long value) => SetCondition(name, new JValue(value));
+        public void SetLongCondition(string name, long value)
+        {
+            SetCondition(name, new JValue(value));
+        }
 
         public IDictionary<string, JToken> GetConditionKeyValuePairs()
         {

@@ -13,7 +13,10 @@ namespace Bpm.Workflow.Engine.Utility
 
         private static ICache XpdlCache => IocManager.Instance.Resolve<ICacheManager>().GetCache(XpdlCacheName);
 
-        private static string Key(string processGuid, string version) => $"{processGuid}@{version}";
+        private static string Key(string processGuid, string version)
+        {
+            return $"{processGuid}@{version}";
+        }
 
         public static XmlDocument GetXpdlCache(string processGuid, string version)
         {

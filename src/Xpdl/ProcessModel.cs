@@ -50,23 +50,32 @@ namespace Bpm.Workflow.Engine.Xpdl
 
         private static ActivityType ToActivityType(string localName, out GatewayType gatewayType)
         {
-            gatewayType = localName switch
+            gatewayType = GatewayType.None;
+            switch (localName)
             {
-                "exclusiveGateway" => GatewayType.Exclusive,
-                "parallelGateway" => GatewayType.Parallel,
-                "inclusiveGateway" => GatewayType.Inclusive,
-                _ => GatewayType.None
-            };
-            if (gatewayType != GatewayType.None) return ActivityType.GatewayNode;
-            return localName switch
-            {
-                "startEvent" => ActivityType.StartNode,
-                "endEvent" => ActivityType.EndNode,
-                "task" or "userTask" => ActivityType.Task,
-                "serviceTask" => ActivityType.ServiceNode,
-                "subProcess" => ActivityType.SubProcess,
-                _ => ActivityType.Unknown
-            };
+                case "exclusiveGateway":
+                    gatewayType = GatewayType.Exclusive;
+                    return ActivityType.GatewayNode;
+                case "parallelGateway":
+                    gatewayType = GatewayType.Parallel;
+                    return ActivityType.GatewayNode;
+                case "inclusiveGateway":
+                    gatewayType = GatewayType.Inclusive;
+                    return ActivityType.GatewayNode;
+                case "startEvent":
+                    return ActivityType.StartNode;
+                case "endEvent":
+                    return ActivityType.EndNode;
+                case "task":
+                case "userTask":
+                    return ActivityType.Task;
+                case "serviceTask":
+                    return ActivityType.ServiceNode;
+                case "subProcess":
+                    return ActivityType.SubProcess;
+                default:
+                    return ActivityType.Unknown;
+            }
         }
 
         private static ActivityEntity ReadActivity(XElement element, ActivityType activityType, GatewayType gatewayType)
@@ -104,12 +113,20 @@ namespace Bpm.Workflow.Engine.Xpdl
             return activity;
         }
 
-        public ActivityEntity GetActivity(string activityGuid) => Activities.FirstOrDefault(a => a.ActivityGuid == activityGuid);
+        public ActivityEntity GetActivity(string activityGuid)
+        {
+            return Activities.FirstOrDefault(a => a.ActivityGuid == activityGuid);
+        }
 
-        public ActivityEntity GetStartActivity(string subProcessGuid = null) =>
-            Activities.FirstOrDefault(a => a.ActivityType == ActivityType.StartNode && a.ParentGuid == subProcessGuid);
+        public ActivityEntity GetStartActivity(string subProcessGuid = null)
+        {
+            return Activities.FirstOrDefault(a => a.ActivityType == ActivityType.StartNode && a.ParentGuid == subProcessGuid);
+        }
 
-        public ActivityEntity GetEndActivity() => Activities.FirstOrDefault(a => a.ActivityType == ActivityType.EndNode && a.ParentGuid == null);
+        public ActivityEntity GetEndActivity()
+        {
+            return Activities.FirstOrDefault(a => a.ActivityType == ActivityType.EndNode && a.ParentGuid == null);
+        }
 
         public ActivityEntity GetFirstActivity()
         {
@@ -131,17 +148,25 @@ namespace Bpm.Workflow.Engine.Xpdl
             return transition == null ? null : GetActivity(transition.ToActivityGuid);
         }
 
-        public IList<ActivityEntity> GetTaskActivityList() =>
-            Activities.Where(a => a.ActivityType == ActivityType.Task && a.ParentGuid == null).ToList();
+        public IList<ActivityEntity> GetTaskActivityList()
+        {
+            return Activities.Where(a => a.ActivityType == ActivityType.Task && a.ParentGuid == null).ToList();
+        }
 
-        public IList<ActivityEntity> GetAllTaskActivityList() =>
-            Activities.Where(a => a.ActivityType == ActivityType.Task).ToList();
+        public IList<ActivityEntity> GetAllTaskActivityList()
+        {
+            return Activities.Where(a => a.ActivityType == ActivityType.Task).ToList();
+        }
 
-        public IList<TransitionEntity> GetForwardTransitionList(string activityGuid) =>
-            Transitions.Where(t => t.FromActivityGuid == activityGuid).ToList();
+        public IList<TransitionEntity> GetForwardTransitionList(string activityGuid)
+        {
+            return Transitions.Where(t => t.FromActivityGuid == activityGuid).ToList();
+        }
 
-        public IList<TransitionEntity> GetBackwardTransitionList(string activityGuid) =>
-            Transitions.Where(t => t.ToActivityGuid == activityGuid).ToList();
+        public IList<TransitionEntity> GetBackwardTransitionList(string activityGuid)
+        {
+            return Transitions.Where(t => t.ToActivityGuid == activityGuid).ToList();
+        }
 
         /// <summary>
         /// An exclusive gateway takes the first flow whose condition holds, else its default flow
@@ -211,7 +236,10 @@ namespace Bpm.Workflow.Engine.Xpdl
             };
         }
 
-        public IList<PerformerXml> GetActivityPerformers(string activityGuid) => GetActivity(activityGuid)?.Performers ?? new List<PerformerXml>();
+        public IList<PerformerXml> GetActivityPerformers(string activityGuid)
+        {
+            return GetActivity(activityGuid)?.Performers ?? new List<PerformerXml>();
+        }
 
         public IList<PerformerXml> GetPerformers()
         {
@@ -240,7 +268,8 @@ namespace Bpm.Workflow.Engine.Xpdl
             try
             {
                 var lambda = DynamicExpressionParser.ParseLambda(parameters.ToArray(), typeof(bool), expression);
-                return lambda.Compile().DynamicInvoke(values.ToArray()) is true;
+                var result = lambda.Compile().DynamicInvoke(values.ToArray());
+                return result is bool && (bool)result;
             }
             catch (ParseException)
             {
@@ -258,15 +287,21 @@ namespace Bpm.Workflow.Engine.Xpdl
             try
             {
                 var token = JToken.Parse(json);
-                return token.Type switch
+                switch (token.Type)
                 {
-                    JTokenType.Integer => token.Value<long>(),
-                    JTokenType.Float => token.Value<double>(),
-                    JTokenType.Boolean => token.Value<bool>(),
-                    JTokenType.String => token.Value<string>(),
-                    JTokenType.Null => null,
-                    _ => json
-                };
+                    case JTokenType.Integer:
+                        return token.Value<long>();
+                    case JTokenType.Float:
+                        return token.Value<double>();
+                    case JTokenType.Boolean:
+                        return token.Value<bool>();
+                    case JTokenType.String:
+                        return token.Value<string>();
+                    case JTokenType.Null:
+                        return null;
+                    default:
+                        return json;
+                }
             }
             catch (JsonReaderException)
             {

@@ -21,11 +21,20 @@ namespace Abp.EntityFrameworkCore.Repositories
 
         public virtual DbSet<TEntity> Table => Context.Set<TEntity>();
 
-        public override IQueryable<TEntity> GetAll() => Table;
+        public override IQueryable<TEntity> GetAll()
+        {
+            return Table;
+        }
 
-        public override Task<IQueryable<TEntity>> GetAllAsync() => Task.FromResult(GetAll());
+        public override Task<IQueryable<TEntity>> GetAllAsync()
+        {
+            return Task.FromResult(GetAll());
+        }
 
-        public override TEntity Insert(TEntity entity) => Table.Add(entity).Entity;
+        public override TEntity Insert(TEntity entity)
+        {
+            return Table.Add(entity).Entity;
+        }
 
         public override TPrimaryKey InsertAndGetId(TEntity entity)
         {

@@ -13,10 +13,15 @@ namespace Abp.Notifications
         private readonly List<TenantNotificationInfo> _tenantNotifications = new List<TenantNotificationInfo>();
         private readonly List<UserNotificationInfo> _userNotifications = new List<UserNotificationInfo>();
 
-        private static bool Same(UserIdentifier user, int? tenantId, long userId) => user.TenantId == tenantId && user.UserId == userId;
+        private static bool Same(UserIdentifier user, int? tenantId, long userId)
+        {
+            return user.TenantId == tenantId && user.UserId == userId;
+        }
 
-        private static bool Matches(NotificationSubscriptionInfo s, string notificationName, string entityTypeName, string entityId) =>
-            s.NotificationName == notificationName && s.EntityTypeName == entityTypeName && s.EntityId == entityId;
+        private static bool Matches(NotificationSubscriptionInfo s, string notificationName, string entityTypeName, string entityId)
+        {
+            return s.NotificationName == notificationName && s.EntityTypeName == entityTypeName && s.EntityId == entityId;
+        }
 
         public void InsertSubscription(NotificationSubscriptionInfo subscription)
         {
@@ -56,7 +61,10 @@ namespace Abp.Notifications
             lock (_lock) return _notifications.FirstOrDefault(n => n.Id == notificationId);
         }
 
-        public Task<NotificationInfo> GetNotificationOrNullAsync(Guid notificationId) => Task.FromResult(GetNotificationOrNull(notificationId));
+        public Task<NotificationInfo> GetNotificationOrNullAsync(Guid notificationId)
+        {
+            return Task.FromResult(GetNotificationOrNull(notificationId));
+        }
 
         public void InsertUserNotification(UserNotificationInfo userNotification)
         {
@@ -74,31 +82,40 @@ namespace Abp.Notifications
             lock (_lock) return _subscriptions.Where(s => Matches(s, notificationName, entityTypeName, entityId)).ToList();
         }
 
-        public Task<List<NotificationSubscriptionInfo>> GetSubscriptionsAsync(string notificationName, string entityTypeName, string entityId, string targetNotifiers) =>
-            Task.FromResult(GetSubscriptions(notificationName, entityTypeName, entityId, targetNotifiers));
+        public Task<List<NotificationSubscriptionInfo>> GetSubscriptionsAsync(string notificationName, string entityTypeName, string entityId, string targetNotifiers)
+        {
+            return Task.FromResult(GetSubscriptions(notificationName, entityTypeName, entityId, targetNotifiers));
+        }
 
         public List<NotificationSubscriptionInfo> GetSubscriptions(int?[] tenantIds, string notificationName, string entityTypeName, string entityId, string targetNotifiers)
         {
             lock (_lock) return _subscriptions.Where(s => tenantIds.Contains(s.TenantId) && Matches(s, notificationName, entityTypeName, entityId)).ToList();
         }
 
-        public Task<List<NotificationSubscriptionInfo>> GetSubscriptionsAsync(int?[] tenantIds, string notificationName, string entityTypeName, string entityId, string targetNotifiers) =>
-            Task.FromResult(GetSubscriptions(tenantIds, notificationName, entityTypeName, entityId, targetNotifiers));
+        public Task<List<NotificationSubscriptionInfo>> GetSubscriptionsAsync(int?[] tenantIds, string notificationName, string entityTypeName, string entityId, string targetNotifiers)
+        {
+            return Task.FromResult(GetSubscriptions(tenantIds, notificationName, entityTypeName, entityId, targetNotifiers));
+        }
 
         public List<NotificationSubscriptionInfo> GetSubscriptions(UserIdentifier user)
         {
             lock (_lock) return _subscriptions.Where(s => Same(user, s.TenantId, s.UserId)).ToList();
         }
 
-        public Task<List<NotificationSubscriptionInfo>> GetSubscriptionsAsync(UserIdentifier user) => Task.FromResult(GetSubscriptions(user));
+        public Task<List<NotificationSubscriptionInfo>> GetSubscriptionsAsync(UserIdentifier user)
+        {
+            return Task.FromResult(GetSubscriptions(user));
+        }
 
         public bool IsSubscribed(UserIdentifier user, string notificationName, string entityTypeName, string entityId, string targetNotifiers)
         {
             lock (_lock) return _subscriptions.Any(s => Same(user, s.TenantId, s.UserId) && Matches(s, notificationName, entityTypeName, entityId));
         }
 
-        public Task<bool> IsSubscribedAsync(UserIdentifier user, string notificationName, string entityTypeName, string entityId, string targetNotifiers) =>
-            Task.FromResult(IsSubscribed(user, notificationName, entityTypeName, entityId, targetNotifiers));
+        public Task<bool> IsSubscribedAsync(UserIdentifier user, string notificationName, string entityTypeName, string entityId, string targetNotifiers)
+        {
+            return Task.FromResult(IsSubscribed(user, notificationName, entityTypeName, entityId, targetNotifiers));
+        }
 
         public void UpdateUserNotificationState(int? tenantId, Guid userNotificationId, UserNotificationState state)
         {
@@ -164,16 +181,20 @@ namespace Abp.Notifications
             lock (_lock) return Query(user, state).Skip(skipCount).Take(maxResultCount).ToList();
         }
 
-        public Task<List<UserNotificationInfoWithNotificationInfo>> GetUserNotificationsWithNotificationsAsync(UserIdentifier user, UserNotificationState? state, int skipCount, int maxResultCount, DateTime? startDate, DateTime? endDate) =>
-            Task.FromResult(GetUserNotificationsWithNotifications(user, state, skipCount, maxResultCount, startDate, endDate));
+        public Task<List<UserNotificationInfoWithNotificationInfo>> GetUserNotificationsWithNotificationsAsync(UserIdentifier user, UserNotificationState? state, int skipCount, int maxResultCount, DateTime? startDate, DateTime? endDate)
+        {
+            return Task.FromResult(GetUserNotificationsWithNotifications(user, state, skipCount, maxResultCount, startDate, endDate));
+        }
 
         public int GetUserNotificationCount(UserIdentifier user, UserNotificationState? state, DateTime? startDate, DateTime? endDate)
         {
             lock (_lock) return Query(user, state).Count();
         }
 
-        public Task<int> GetUserNotificationCountAsync(UserIdentifier user, UserNotificationState? state, DateTime? startDate, DateTime? endDate) =>
-            Task.FromResult(GetUserNotificationCount(user, state, startDate, endDate));
+        public Task<int> GetUserNotificationCountAsync(UserIdentifier user, UserNotificationState? state, DateTime? startDate, DateTime? endDate)
+        {
+            return Task.FromResult(GetUserNotificationCount(user, state, startDate, endDate));
+        }
 
         public UserNotificationInfoWithNotificationInfo GetUserNotificationWithNotificationOrNull(int? tenantId, Guid userNotificationId)
         {
@@ -185,8 +206,10 @@ namespace Abp.Notifications
             }
         }
 
-        public Task<UserNotificationInfoWithNotificationInfo> GetUserNotificationWithNotificationOrNullAsync(int? tenantId, Guid userNotificationId) =>
-            Task.FromResult(GetUserNotificationWithNotificationOrNull(tenantId, userNotificationId));
+        public Task<UserNotificationInfoWithNotificationInfo> GetUserNotificationWithNotificationOrNullAsync(int? tenantId, Guid userNotificationId)
+        {
+            return Task.FromResult(GetUserNotificationWithNotificationOrNull(tenantId, userNotificationId));
+        }
 
         public void InsertTenantNotification(TenantNotificationInfo tenantNotificationInfo)
         {

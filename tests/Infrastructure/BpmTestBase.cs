@@ -9,12 +9,12 @@ using Abp.TestBase;
 using Abp.Threading.Timers;
 using Bpm;
 using Bpm.Authorization.Users;
+using Bpm.EntityFrameworkCore;
 using Bpm.Workflow.Dto;
+using Bpm.Workflow.Engine;
 using Bpm.Workflow.Engine.Common;
 using Bpm.Workflow.Engine.Core.Result;
 using Bpm.Workflow.Engine.Service;
-using Bpm.EntityFrameworkCore;
-using Bpm.Workflow.Engine;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 
@@ -50,7 +50,10 @@ namespace Bpm.Workflow.Engine.Tests.Infrastructure
         {
         }
 
-        public Task RunWaitingJobsAsync() => DoWorkAsync();
+        public Task RunWaitingJobsAsync()
+        {
+            return DoWorkAsync();
+        }
     }
 
     /// <summary>
@@ -66,7 +69,10 @@ namespace Bpm.Workflow.Engine.Tests.Infrastructure
             return base.InsertAsync(jobInfo);
         }
 
-        public new void Insert(BackgroundJobInfo jobInfo) => InsertAsync(jobInfo).Wait();
+        public new void Insert(BackgroundJobInfo jobInfo)
+        {
+            InsertAsync(jobInfo).Wait();
+        }
 
         /// <summary>
         /// The args of the enqueued jobs of this type, as ABP reads them back from its job store.
@@ -122,7 +128,10 @@ namespace Bpm.Workflow.Engine.Tests.Infrastructure
             RunJobs();
         }
 
-        protected static string ReadData(string file) => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", file));
+        protected static string ReadData(string file)
+        {
+            return File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", file));
+        }
 
         /// <summary>
         /// Imports a definition from tests/Data as version 1 of a new process.
@@ -168,13 +177,18 @@ namespace Bpm.Workflow.Engine.Tests.Infrastructure
         /// Host users 101 alice, 102 bob, 103 carol, 104 dave (role 7, unit 9), 105 erin (unit 5),
         /// 106 frank (role 7, unit 5).
         /// </summary>
-        protected static void EnsureUsers() => _ = Users.Value;
+        protected static void EnsureUsers()
+        {
+            _ = Users.Value;
+        }
 
-        protected static long NewAppInstance(string processGuid, int? tenantId = null, string document = "{}") =>
-            Uow(() => Repository<AppInstance>().InsertAndGetId(new AppInstance
+        protected static long NewAppInstance(string processGuid, int? tenantId = null, string document = "{}")
+        {
+            return Uow(() => Repository<AppInstance>().InsertAndGetId(new AppInstance
             {
                 TenantId = tenantId, AppCode = "APP", ProcessGuid = processGuid, ProcessVersion = "1", Document = document
             }), tenantId);
+        }
 
         protected static WfExecutedResult Start(string processGuid, long appInstanceId, long userId = 101, string userName = "alice")
         {
@@ -196,21 +210,33 @@ namespace Bpm.Workflow.Engine.Tests.Infrastructure
             }).Result;
         }
 
-        protected static WfAppRunner Runner(string processGuid, long appInstanceId, long userId, string userName) => new WfAppRunner
+        protected static WfAppRunner Runner(string processGuid, long appInstanceId, long userId, string userName)
         {
-            ProcessGuid = processGuid, Version = "1", AppInstanceId = appInstanceId, AppName = "App", UserId = userId, UserName = userName
-        };
+            return new WfAppRunner
+            {
+                ProcessGuid = processGuid, Version = "1", AppInstanceId = appInstanceId, AppName = "App", UserId = userId, UserName = userName
+            };
+        }
 
-        protected static List<TaskEntity> Tasks(long appInstanceId) =>
-            Uow(() => Repository<TaskEntity>().GetAll().Where(t => t.AppInstanceId == appInstanceId).OrderBy(t => t.Id).ToList());
+        protected static List<TaskEntity> Tasks(long appInstanceId)
+        {
+            return Uow(() => Repository<TaskEntity>().GetAll().Where(t => t.AppInstanceId == appInstanceId).OrderBy(t => t.Id).ToList());
+        }
 
-        protected static List<ActivityInstance> Activities(long appInstanceId) =>
-            Uow(() => Repository<ActivityInstance>().GetAll().Where(a => a.AppInstanceId == appInstanceId).OrderBy(a => a.Id).ToList());
+        protected static List<ActivityInstance> Activities(long appInstanceId)
+        {
+            return Uow(() => Repository<ActivityInstance>().GetAll().Where(a => a.AppInstanceId == appInstanceId).OrderBy(a => a.Id).ToList());
+        }
 
-        protected static T Resolve<T>() => IocManager.Instance.Resolve<T>();
+        protected static T Resolve<T>()
+        {
+            return IocManager.Instance.Resolve<T>();
+        }
 
-        protected static IRepository<TEntity, long> Repository<TEntity>() where TEntity : class, Abp.Domain.Entities.IEntity<long> =>
-            Resolve<IRepository<TEntity, long>>();
+        protected static IRepository<TEntity, long> Repository<TEntity>() where TEntity : class, Abp.Domain.Entities.IEntity<long>
+        {
+            return Resolve<IRepository<TEntity, long>>();
+        }
 
         protected static T Uow<T>(Func<T> action, int? tenantId = null)
         {
@@ -224,7 +250,10 @@ namespace Bpm.Workflow.Engine.Tests.Infrastructure
             }
         }
 
-        protected static void Uow(Action action, int? tenantId = null) => Uow(() => { action(); return true; }, tenantId);
+        protected static void Uow(Action action, int? tenantId = null)
+        {
+            Uow(() => { action(); return true; }, tenantId);
+        }
 
         protected static async Task<T> UowAsync<T>(Func<Task<T>> action, int? tenantId = null)
         {

@@ -15,13 +15,19 @@ namespace Bpm.Common
 
         private static object ToPlainValue(JToken token)
         {
-            return token switch
+            if (token is JObject)
             {
-                JObject obj => obj.JTokenToDictionary(),
-                JArray array => array.Select(ToPlainValue).ToList(),
-                JValue value => value.Value,
-                _ => null
-            };
+                return token.JTokenToDictionary();
+            }
+            if (token is JArray)
+            {
+                return ((JArray)token).Select(ToPlainValue).ToList();
+            }
+            if (token is JValue)
+            {
+                return ((JValue)token).Value;
+            }
+            return null;
         }
     }
 }

@@ -31,10 +31,15 @@ namespace Bpm.Notifications
             _localizationManager = localizationManager;
         }
 
-        private string L(string name, params object[] args) =>
-            string.Format(_localizationManager.GetString(BpmCoreModule.LocalizationSourceName, name), args);
+        private string L(string name, params object[] args)
+        {
+            return string.Format(_localizationManager.GetString(BpmCoreModule.LocalizationSourceName, name), args);
+        }
 
-        private static EntityIdentifier AppInstanceEntity(long appInstanceId) => new EntityIdentifier(typeof(AppInstance), appInstanceId);
+        private static EntityIdentifier AppInstanceEntity(long appInstanceId)
+        {
+            return new EntityIdentifier(typeof(AppInstance), appInstanceId);
+        }
 
         public Task TaskPerformed(string currentUserName, string appName, string activityName, long taskId, string message, UserIdentifier[] receivers, string fromTaskCode)
         {

@@ -31,7 +31,10 @@ namespace Bpm.Npgsql
             return new FilterParser(where, ReadDefinition(jsonDefinition), conditions, new JValue(value)).Parse();
         }
 
-        public static bool ContainsArrayFilter(string where) => where != null && where.Contains("[]");
+        public static bool ContainsArrayFilter(string where)
+        {
+            return where != null && where.Contains("[]");
+        }
 
         public static string JsonbInsertion(string setValues, IDictionary<string, string> conditions, string jsonDefinition, ILogger logger = null)
         {
@@ -114,14 +117,14 @@ namespace Bpm.Npgsql
             switch (type)
             {
                 case "number":
-                    return value.Type is JTokenType.Integer or JTokenType.Float
+                    return value.Type == JTokenType.Integer || value.Type == JTokenType.Float
                         ? value
                         : new JValue(decimal.Parse(value.ToString(), CultureInfo.InvariantCulture));
                 case "boolean":
                     return value.Type == JTokenType.Boolean ? value : new JValue(bool.Parse(value.ToString()));
                 case "string":
                 case "date":
-                    return value.Type is JTokenType.Object or JTokenType.Array ? new JValue(value.ToString(Formatting.None)) : new JValue(value.ToString());
+                    return value.Type == JTokenType.Object || value.Type == JTokenType.Array ? new JValue(value.ToString(Formatting.None)) : new JValue(value.ToString());
                 default:
                     return value;
             }
@@ -156,8 +159,10 @@ namespace Bpm.Npgsql
                 return sql;
             }
 
-            private FormatException Error(string what) =>
-                new FormatException($"Where expression '{_text}': {what} at position {_position}.");
+            private FormatException Error(string what)
+            {
+                return new FormatException($"Where expression '{_text}': {what} at position {_position}.");
+            }
 
             private void SkipSpaces()
             {
@@ -253,14 +258,22 @@ namespace Bpm.Npgsql
                 return "(" + string.Join(" OR ", sqlValues.Select(v => $"{column} {op} {v}")) + ")";
             }
 
-            private static string Cast(string type, string sql) => type switch
+            private static string Cast(string type, string sql)
             {
-                "id" => $"{sql}::bigint",
-                "number" => $"{sql}::numeric",
-                "boolean" => $"{sql}::boolean",
-                "date" => $"{sql}::timestamptz",
-                _ => sql
-            };
+                switch (type)
+                {
+                    case "id":
+                        return $"{sql}::bigint";
+                    case "number":
+                        return $"{sql}::numeric";
+                    case "boolean":
+                        return $"{sql}::boolean";
+                    case "date":
+                        return $"{sql}::timestamptz";
+                    default:
+                        return sql;
+                }
+            }
 
             private static string Literal(string text)
             {

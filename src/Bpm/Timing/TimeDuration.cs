@@ -15,7 +15,10 @@ namespace Bpm.Timing
 
         public int Minutes { get; set; }
 
-        public TimeSpan ToTimeSpan() => new TimeSpan(Days, Hours, Minutes, 0);
+        public TimeSpan ToTimeSpan()
+        {
+            return new TimeSpan(Days, Hours, Minutes, 0);
+        }
 
         public static TimeDuration Parse(string expression)
         {

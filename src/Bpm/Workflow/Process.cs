@@ -37,8 +37,6 @@ namespace Bpm.Workflow
         public string EndExpression { get; set; }
 
         public DateTime CreationTime { get; set; }
-
-        public DateTime? LastUpdatedDateTime { get; set; }
     }
 
     public enum ProcessStartType

@@ -40,11 +40,6 @@ namespace Bpm.Workflow
 
         public DateTime? ReadedDateTime { get; set; }
 
-        /// <summary>
-        /// The task this one was entrusted from.
-        /// </summary>
-        public long? EntrustedTaskId { get; set; }
-
         public DateTime? EndedDateTime { get; set; }
 
         public long? EndedByUserId { get; set; }

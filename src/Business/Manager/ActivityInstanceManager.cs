@@ -14,7 +14,10 @@ namespace Bpm.Workflow.Engine.Business.Manager
 
         public static readonly ActivityState[] OpenStates = { ActivityState.Ready, ActivityState.Running };
 
-        public ActivityInstance GetById(long id) => _activityInstanceRepository.FirstOrDefault(id);
+        public ActivityInstance GetById(long id)
+        {
+            return _activityInstanceRepository.FirstOrDefault(id);
+        }
 
         public IList<ActivityInstance> GetActivityInstanceListCompleted(long appInstanceId, string processGuid)
         {

@@ -64,13 +64,25 @@ namespace Bpm.Workflow.Engine.Business.Manager
             entity.ProcessState = ProcessState.Suspended;
         }
 
-        public bool Cancel(WfAppRunner runner) => End(runner, ProcessState.Canceled, ProcessState.Running);
+        public bool Cancel(WfAppRunner runner)
+        {
+            return End(runner, ProcessState.Canceled, ProcessState.Running);
+        }
 
-        public bool Discard(WfAppRunner runner) => End(runner, ProcessState.Discarded, ProcessState.Running, ProcessState.Suspended, ProcessState.Completed);
+        public bool Discard(WfAppRunner runner)
+        {
+            return End(runner, ProcessState.Discarded, ProcessState.Running, ProcessState.Suspended, ProcessState.Completed);
+        }
 
-        public bool Terminate(WfAppRunner runner) => End(runner, ProcessState.Terminated, ProcessState.Running, ProcessState.Suspended);
+        public bool Terminate(WfAppRunner runner)
+        {
+            return End(runner, ProcessState.Terminated, ProcessState.Running, ProcessState.Suspended);
+        }
 
-        public Task<bool> TerminateAsync(WfAppRunner runner) => Task.FromResult(Terminate(runner));
+        public Task<bool> TerminateAsync(WfAppRunner runner)
+        {
+            return Task.FromResult(Terminate(runner));
+        }
 
         /// <summary>
         /// Ends the latest instance of the runner's app instance and process when it is in one of the
@@ -98,10 +110,15 @@ namespace Bpm.Workflow.Engine.Business.Manager
             return true;
         }
 
-        public ProcessInstance GetById(long id) => _processInstanceRepository.FirstOrDefault(id);
+        public ProcessInstance GetById(long id)
+        {
+            return _processInstanceRepository.FirstOrDefault(id);
+        }
 
-        public IQueryable<ProcessInstance> GetProcessInstance(long appInstanceId) =>
-            _processInstanceRepository.GetAll().Where(p => p.AppInstanceId == appInstanceId).OrderBy(p => p.Id);
+        public IQueryable<ProcessInstance> GetProcessInstance(long appInstanceId)
+        {
+            return _processInstanceRepository.GetAll().Where(p => p.AppInstanceId == appInstanceId).OrderBy(p => p.Id);
+        }
 
         public ProcessInstance GetByActivity(long activityInstanceId)
         {
@@ -117,8 +134,10 @@ namespace Bpm.Workflow.Engine.Business.Manager
                 .FirstOrDefault();
         }
 
-        public int GetProcessInstanceCount(string processGuid, string version) =>
-            _processInstanceRepository.Count(p => p.ProcessGuid == processGuid && p.Version == version);
+        public int GetProcessInstanceCount(string processGuid, string version)
+        {
+            return _processInstanceRepository.Count(p => p.ProcessGuid == processGuid && p.Version == version);
+        }
 
         public User GetProcessInitiator(long processInstanceId)
         {

@@ -56,15 +56,25 @@ namespace Bpm.Workflow.Engine.Business.Manager
             return versions.OrderByDescending(p => p.IsUsing).ThenByDescending(p => p.Id).FirstOrDefault();
         }
 
-        public Process GetByName(string processName, string version) =>
-            PickVersion(_processRepository.GetAll().Where(p => p.ProcessName == processName), version);
+        public Process GetByName(string processName, string version)
+        {
+            return PickVersion(_processRepository.GetAll().Where(p => p.ProcessName == processName), version);
+        }
 
-        public Process GetByCode(string processCode, string version = null) =>
-            PickVersion(_processRepository.GetAll().Where(p => p.ProcessCode == processCode), version);
+        public Process GetByCode(string processCode, string version = null)
+        {
+            return PickVersion(_processRepository.GetAll().Where(p => p.ProcessCode == processCode), version);
+        }
 
-        public Process GetVersionUsing(string processGuid) => GetByVersion(processGuid, null, false);
+        public Process GetVersionUsing(string processGuid)
+        {
+            return GetByVersion(processGuid, null, false);
+        }
 
-        public Process GetById(long id) => _processRepository.FirstOrDefault(id);
+        public Process GetById(long id)
+        {
+            return _processRepository.FirstOrDefault(id);
+        }
 
         /// <summary>
         /// The tenant's process that starts on this message topic.
@@ -92,16 +102,22 @@ namespace Bpm.Workflow.Engine.Business.Manager
             return ToProcessFile(entity, entity.XmlContent);
         }
 
-        private static ProcessFile ToProcessFile(Process entity, string xmlContent) => new ProcessFile
+        private static ProcessFile ToProcessFile(Process entity, string xmlContent)
         {
-            ProcessGuid = entity.ProcessGuid,
-            Version = entity.Version,
-            ProcessName = entity.ProcessName,
-            ProcessCode = entity.ProcessCode,
-            XmlContent = xmlContent
-        };
+            return new ProcessFile
+            {
+                ProcessGuid = entity.ProcessGuid,
+                Version = entity.Version,
+                ProcessName = entity.ProcessName,
+                ProcessCode = entity.ProcessCode,
+                XmlContent = xmlContent
+            };
+        }
 
-        public IQueryable<Process> GetAll() => _processRepository.GetAll();
+        public IQueryable<Process> GetAll()
+        {
+            return _processRepository.GetAll();
+        }
 
         /// <summary>
         /// All versions without their XML.
@@ -221,7 +237,6 @@ namespace Bpm.Workflow.Engine.Business.Manager
 
         public void Update(Process entity)
         {
-            entity.LastUpdatedDateTime = Abp.Timing.Clock.Now;
             _processRepository.Update(entity);
             CurrentUnitOfWork.SaveChanges();
             ProcessCache.Clear();

@@ -37,7 +37,10 @@ namespace Bpm.Workflow.Engine.Business.Manager
             _iocResolver = iocResolver;
         }
 
-        public long InsertAppInstanceAndGetId(AppInstance appInstance) => _appInstanceRepository.InsertAndGetId(appInstance);
+        public long InsertAppInstanceAndGetId(AppInstance appInstance)
+        {
+            return _appInstanceRepository.InsertAndGetId(appInstance);
+        }
 
         /// <summary>
         /// The user's task at the activity of the app instance, a ready one first.
@@ -89,25 +92,31 @@ namespace Bpm.Workflow.Engine.Business.Manager
             }
         }
 
-        public Task<TaskViewDto> GetTaskViewAsync(long taskId) => Task.FromResult(GetTaskView(taskId));
-
-        private static TaskViewDto ToView(TaskEntity task) => new TaskViewDto
+        public Task<TaskViewDto> GetTaskViewAsync(long taskId)
         {
-            Id = task.Id,
-            TenantId = task.TenantId,
-            AppInstanceId = task.AppInstanceId,
-            AppName = task.AppName,
-            ProcessGuid = task.ProcessGuid,
-            Version = task.Version,
-            ProcessInstanceId = task.ProcessInstanceId,
-            ActivityInstanceId = task.ActivityInstanceId,
-            ActivityGuid = task.ActivityGuid,
-            ActivityName = task.ActivityName,
-            TaskState = task.TaskState,
-            IsEMailSent = task.IsEMailSent,
-            AssignedUserId = new[] { task.AssignedToUserId },
-            AssignedUserName = new[] { task.AssignedToUserName }
-        };
+            return Task.FromResult(GetTaskView(taskId));
+        }
+
+        private static TaskViewDto ToView(TaskEntity task)
+        {
+            return new TaskViewDto
+            {
+                Id = task.Id,
+                TenantId = task.TenantId,
+                AppInstanceId = task.AppInstanceId,
+                AppName = task.AppName,
+                ProcessGuid = task.ProcessGuid,
+                Version = task.Version,
+                ProcessInstanceId = task.ProcessInstanceId,
+                ActivityInstanceId = task.ActivityInstanceId,
+                ActivityGuid = task.ActivityGuid,
+                ActivityName = task.ActivityName,
+                TaskState = task.TaskState,
+                IsEMailSent = task.IsEMailSent,
+                AssignedUserId = new[] { task.AssignedToUserId },
+                AssignedUserName = new[] { task.AssignedToUserName }
+            };
+        }
 
         /// <summary>
         /// Marks the runner's task (TaskId, else the runner's ready task of the app instance) as read.
@@ -174,7 +183,6 @@ namespace Bpm.Workflow.Engine.Business.Manager
             var original = _taskRepository.FirstOrDefault(entrusted.TaskId);
             if (original == null || original.TaskState != TaskState.Ready) return false;
             var copy = CopyTask(original, entrusted.EntrustToUserId, entrusted.EntrustToUserName, entrusted.RunnerId, entrusted.RunnerName);
-            copy.EntrustedTaskId = original.Id;
             _taskRepository.Insert(copy);
             if (cancalOriginalTask)
             {
@@ -184,28 +192,37 @@ namespace Bpm.Workflow.Engine.Business.Manager
             return true;
         }
 
-        private static TaskEntity CopyTask(TaskEntity task, long userId, string userName, long creatorUserId, string creatorUserName) => new TaskEntity
+        private static TaskEntity CopyTask(TaskEntity task, long userId, string userName, long creatorUserId, string creatorUserName)
         {
-            TenantId = task.TenantId,
-            AppName = task.AppName,
-            AppInstanceId = task.AppInstanceId,
-            ProcessGuid = task.ProcessGuid,
-            Version = task.Version,
-            ProcessInstanceId = task.ProcessInstanceId,
-            ActivityInstanceId = task.ActivityInstanceId,
-            ActivityGuid = task.ActivityGuid,
-            ActivityName = task.ActivityName,
-            ActivityCode = task.ActivityCode,
-            TaskState = TaskState.Ready,
-            AssignedToUserId = userId,
-            AssignedToUserName = userName,
-            CreatorUserId = creatorUserId,
-            CreatorUserName = creatorUserName
-        };
+            return new TaskEntity
+            {
+                TenantId = task.TenantId,
+                AppName = task.AppName,
+                AppInstanceId = task.AppInstanceId,
+                ProcessGuid = task.ProcessGuid,
+                Version = task.Version,
+                ProcessInstanceId = task.ProcessInstanceId,
+                ActivityInstanceId = task.ActivityInstanceId,
+                ActivityGuid = task.ActivityGuid,
+                ActivityName = task.ActivityName,
+                ActivityCode = task.ActivityCode,
+                TaskState = TaskState.Ready,
+                AssignedToUserId = userId,
+                AssignedToUserName = userName,
+                CreatorUserId = creatorUserId,
+                CreatorUserName = creatorUserName
+            };
+        }
 
-        public TaskEntity GetTask(long taskId) => _taskRepository.Get(taskId);
+        public TaskEntity GetTask(long taskId)
+        {
+            return _taskRepository.Get(taskId);
+        }
 
-        public Task<TaskEntity> GetTaskAsync(long taskId) => _taskRepository.GetAsync(taskId);
+        public Task<TaskEntity> GetTaskAsync(long taskId)
+        {
+            return _taskRepository.GetAsync(taskId);
+        }
 
         /// <summary>
         /// The activity's ready tasks are closed and go to the replacing users.

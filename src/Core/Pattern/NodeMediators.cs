@@ -61,11 +61,14 @@ namespace Bpm.Workflow.Engine.Core.Pattern
             return Forward(joining);
         }
 
-        private static NodeAutoExecutedResult Forward(ActivityInstance activityInstance) => new NodeAutoExecutedResult
+        private static NodeAutoExecutedResult Forward(ActivityInstance activityInstance)
         {
-            Feedback = WfNodeMediatedFeedback.ForwardToNextSequenceTask,
-            ActivityInstance = activityInstance
-        };
+            return new NodeAutoExecutedResult
+            {
+                Feedback = WfNodeMediatedFeedback.ForwardToNextSequenceTask,
+                ActivityInstance = activityInstance
+            };
+        }
     }
 
     /// <summary>

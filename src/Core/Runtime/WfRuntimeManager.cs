@@ -3,9 +3,8 @@ using Abp.Dependency;
 using Abp.Domain.Repositories;
 using Abp.Domain.Uow;
 using Abp.EntityFrameworkCore;
-using Bpm.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore;
 using Abp.Timing;
+using Bpm.EntityFrameworkCore;
 using Bpm.Flow.Web.Api;
 using Bpm.Timing;
 using Bpm.Workflow.Engine.Business.Manager;
@@ -16,6 +15,7 @@ using Bpm.Workflow.Engine.Core.Result;
 using Bpm.Workflow.Engine.Scheduler;
 using Bpm.Workflow.Engine.Xpdl;
 using Bpm.Workflow.Engine.Xpdl.Entity;
+using Microsoft.EntityFrameworkCore;
 
 namespace Bpm.Workflow.Engine.Core.Runtime
 {
@@ -254,7 +254,8 @@ namespace Bpm.Workflow.Engine.Core.Runtime
         /// </summary>
         protected virtual PerformerList ResolvePerformers(ActivityEntity activity)
         {
-            if (GivenPerformers(activity.ActivityGuid) is { } given) return given;
+            var given = GivenPerformers(activity.ActivityGuid);
+            if (given != null) return given;
             using var performerBuilder = IocResolver.ResolveAsDisposable<PerformerBuilder>();
             return performerBuilder.Object.CreatePerformerListByPerformerXmlList(activity.Performers);
         }

@@ -89,8 +89,6 @@ namespace Bpm.Workflow.Engine.Xpdl.Entity
 
     public class ProcessValidateResult
     {
-        public bool IsValid => Errors.Count == 0;
-
         public IList<string> Errors { get; } = new List<string>();
     }
 }

@@ -14,8 +14,6 @@ namespace Bpm.Authorization.Users
 
         public string Title { get; set; }
 
-        public string EmailAddress { get; set; }
-
         public bool IsActive { get; set; } = true;
     }
 

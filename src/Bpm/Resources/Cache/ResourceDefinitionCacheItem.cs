@@ -13,10 +13,5 @@ namespace Bpm.Resources.Cache
         public string JsonDefinition { get; set; }
 
         public bool IsCommon { get; set; }
-
-        public static string GenerateCacheKey(int? tenantId, string resourceKey)
-        {
-            return (tenantId?.ToString() ?? "host") + "@" + resourceKey;
-        }
     }
 }
