@@ -21,11 +21,13 @@ namespace Bpm.Workflow.Engine.Tests
         }
 
         /// <summary>
-        /// chain.bpmn after alice ran A and bob ran B (giving C to the next performers, if any).
+        /// chain.bpmn after alice ran A and bob ran B, giving C, which names no performer, to carol
+        /// or to the next performers given.
         /// </summary>
         private static (string Guid, long AppInstanceId) AtC(IDictionary<string, PerformerList> next = null)
         {
             var (guid, appInstanceId) = AtB("chain.bpmn");
+            next ??= new Dictionary<string, PerformerList> { ["C"] = new PerformerList { new Performer(103, "carol") } };
             Assert.Equal(WfExecutedStatus.Success, Run(guid, appInstanceId, 102, "bob", next: next).Status);
             return (guid, appInstanceId);
         }
@@ -125,8 +127,7 @@ namespace Bpm.Workflow.Engine.Tests
             Assert.Equal(("C", 104L, TaskState.Ready), LastTask(appInstanceId));
 
             Assert.Equal(WfExecutedStatus.Success, SendBack(guid, appInstanceId, 104, "dave"));
-            Assert.Equal(WfExecutedStatus.Success, Run(guid, appInstanceId, 102, "bob").Status);
-            Assert.Equal(("C", 103L, TaskState.Ready), LastTask(appInstanceId));
+            Assert.Equal(WfExecutedStatus.PerformerIsNull, Run(guid, appInstanceId, 102, "bob").Status);
         }
 
         [Fact]

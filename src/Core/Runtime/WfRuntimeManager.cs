@@ -410,9 +410,9 @@ namespace Bpm.Workflow.Engine.Core.Runtime
         /// The activity instance that sent the given one back, or null when it was not made by a
         /// send back.
         /// </summary>
-        internal ActivityInstance GetSendBackSender(ActivityInstance activityInstance)
+        internal ActivityInstance GetSendBackSender(long activityInstanceId)
         {
-            var fromIds = TransitionInstances.GetAll().Where(t => t.ToActivityInstanceId == activityInstance.Id).Select(t => t.FromActivityInstanceId).ToList();
+            var fromIds = TransitionInstances.GetAll().Where(t => t.ToActivityInstanceId == activityInstanceId).Select(t => t.FromActivityInstanceId).ToList();
             return ActivityInstances.GetAll()
                 .Where(a => fromIds.Contains(a.Id) && a.ActivityState == ActivityState.SendBack)
                 .OrderByDescending(a => a.Id)

@@ -48,6 +48,11 @@ namespace Bpm.Workflow.Engine.Core.Runtime
             var model = ProcessModelFactory.Create(task.ProcessGuid, task.Version, iocResolver);
             var runtime = new WfRuntimeManagerAppRunning(runner, iocResolver, task, model);
 
+            if (runner.NextPerformerType == NextPerformerIntType.BackwardPrevious && runtime.GetSendBackSender(task.ActivityInstanceId) != null)
+            {
+                // The task goes back to the user who sent it back; the model's next steps are not taken.
+                return runtime;
+            }
             runtime.LoadConditions(task.AppInstanceId);
             using var performerBuilder = iocResolver.ResolveAsDisposable<PerformerBuilder>();
             foreach (var step in model.GetNextActivityTree(task.ActivityGuid, task.Id, runtime.Conditions).StepList.Where(s => s.ActivityType == ActivityType.Task))

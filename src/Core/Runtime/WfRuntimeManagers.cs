@@ -79,7 +79,7 @@ namespace Bpm.Workflow.Engine.Core.Runtime
             if (AppRunner.NextPerformerType == NextPerformerIntType.BackwardPrevious)
             {
                 // A task made by a send back goes straight back to the user who sent it back.
-                var sender = GetSendBackSender(activityInstance);
+                var sender = GetSendBackSender(activityInstance.Id);
                 if (sender != null)
                 {
                     var senderActivity = ProcessModel.GetActivity(sender.ActivityGuid);
