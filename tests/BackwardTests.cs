@@ -170,6 +170,9 @@ namespace Bpm.Workflow.Engine.Tests
             Assert.Equal(WfExecutedStatus.Success, UowAsync(() => Workflow.JumpProcessAsync(Runner(beginGuid, beginApp, 102, "bob"), JumpOption.End)).Result.Status);
             Assert.Equal(ProcessState.Completed, Uow(() => Workflow.GetProcessInstances(beginApp)).Single().ProcessState);
             Assert.DoesNotContain(Tasks(beginApp), t => t.TaskState == TaskState.Ready);
+            Assert.Equal(WfExecutedStatus.Success, Uow(() => Workflow.JumpProcess(Runner(beginGuid, beginApp, 102, "bob"), JumpOption.Begin)).Status);
+            var reopened = Uow(() => Workflow.GetProcessInstances(beginApp)).Single();
+            Assert.Equal((ProcessState.Running, null, null), (reopened.ProcessState, reopened.EndedByUserId, reopened.EndedByUserName));
         }
 
         [Fact]

@@ -68,8 +68,13 @@ namespace Bpm.Workflow.Engine.Tests
 
             Assert.True(Uow(() => Workflow.EntrustTask(new TaskEntrustedEntity { TaskId = task.Id, RunnerId = 101, RunnerName = "alice", EntrustToUserId = 104, EntrustToUserName = "dave" }, false)));
             Assert.Equal(new[] { (101L, TaskState.Ready), (104L, TaskState.Ready) }, Tasks(appInstanceId).Select(t => (t.AssignedToUserId, t.TaskState)));
+            Assert.Equal("101,104", Uow(() => Workflow.GetActivityInstance(task.ActivityInstanceId)).AssignedToUserIds);
             Assert.True(Uow(() => Workflow.EntrustTask(new TaskEntrustedEntity { TaskId = task.Id, RunnerId = 101, RunnerName = "alice", EntrustToUserId = 105, EntrustToUserName = "erin" })));
             Assert.Equal(new[] { (101L, TaskState.Canceled), (104L, TaskState.Ready), (105L, TaskState.Ready) }, Tasks(appInstanceId).Select(t => (t.AssignedToUserId, t.TaskState)));
+            var entrusted = Uow(() => Workflow.GetActivityInstance(task.ActivityInstanceId));
+            Assert.Equal(("104,105", "dave,erin"), (entrusted.AssignedToUserIds, entrusted.AssignedToUserNames));
+            Assert.True(Uow(() => Workflow.IsMineTask(entrusted, 105)));
+            Assert.False(Uow(() => Workflow.IsMineTask(entrusted, 101)));
             Assert.False(Uow(() => Workflow.EntrustTask(new TaskEntrustedEntity { TaskId = task.Id, EntrustToUserId = 106 })));
 
             Assert.True(UowAsync(() => Workflow.ReplaceTask(task.Id, new List<TaskReplacedEntity> { new TaskReplacedEntity { ReplacedByUserId = 106, ReplacedByUserName = "frank" } },

@@ -109,6 +109,10 @@ namespace Bpm.Workflow.Engine.Tests
             Uow(() => Workflow.ResetCache(guid));
             Uow(() => Assert.Equal(5, Workflow.GetTaskActivityList(guid, "1").Count));
             Uow(() => Assert.Contains("Process_full", Workflow.GetProcessFile(guid, "1").XmlContent));
+
+            var unreadable = new ProcessDto { ProcessGuid = Guid.NewGuid().ToString(), Version = "1", ProcessName = "unreadable", XmlContent = "" };
+            Assert.ThrowsAny<WfXpdlException>(() => Uow(() => Workflow.CreateProcess(unreadable)));
+            Uow(() => Assert.DoesNotContain(Workflow.GetProcessList(), p => p.ProcessGuid == unreadable.ProcessGuid));
         }
 
         [Fact]

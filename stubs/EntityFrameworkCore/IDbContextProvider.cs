@@ -22,7 +22,8 @@ namespace Abp.EntityFrameworkCore
 
         public TDbContext GetDbContext()
         {
-            if (_currentUnitOfWorkProvider.Current is not Abp.Domain.Uow.EfCoreUnitOfWork unitOfWork)
+            var unitOfWork = _currentUnitOfWorkProvider.Current as Abp.Domain.Uow.EfCoreUnitOfWork;
+            if (unitOfWork == null)
             {
                 throw new AbpException("A DbContext can only be used inside a unit of work.");
             }

@@ -248,18 +248,20 @@ namespace Bpm.Workflow.Engine.Business.Manager
         }
 
         /// <summary>
-        /// The caches take a saved version once its unit of work has committed; a save that fails
+        /// The saved version is read where it is saved, so a definition that cannot be read fails
+        /// the save; the caches take it once its unit of work has committed, and a save that fails
         /// leaves the committed definition in them.
         /// </summary>
         private void CacheOnCommit(Process entity, IXPDLStorage storage)
         {
+            var xmlDocument = storage.Read(entity);
             CurrentUnitOfWork.Disposed += (sender, args) =>
             {
                 ProcessCache.Clear();
             };
             CurrentUnitOfWork.Completed += (sender, args) =>
             {
-                MemoryCachedHelper.TryUpdate(entity.ProcessGuid, entity.Version, storage.Read(entity));
+                MemoryCachedHelper.TryUpdate(entity.ProcessGuid, entity.Version, xmlDocument);
             };
         }
 

@@ -184,10 +184,23 @@ namespace Bpm.Workflow.Engine.Business.Manager
             if (original == null || original.TaskState != TaskState.Ready) return false;
             var copy = CopyTask(original, entrusted.EntrustToUserId, entrusted.EntrustToUserName, entrusted.RunnerId, entrusted.RunnerName);
             _taskRepository.Insert(copy);
+            var activity = _activityInstanceRepository.Get(original.ActivityInstanceId);
+            var userIds = (activity.AssignedToUserIds ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
+            var userNames = (activity.AssignedToUserNames ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
             if (cancalOriginalTask)
             {
                 original.End(TaskState.Canceled, entrusted.RunnerId, entrusted.RunnerName);
+                var index = userIds.IndexOf(original.AssignedToUserId.ToString());
+                if (index >= 0)
+                {
+                    userIds.RemoveAt(index);
+                    if (index < userNames.Count) userNames.RemoveAt(index);
+                }
             }
+            userIds.Add(entrusted.EntrustToUserId.ToString());
+            userNames.Add(entrusted.EntrustToUserName);
+            activity.AssignedToUserIds = string.Join(",", userIds);
+            activity.AssignedToUserNames = string.Join(",", userNames);
             CurrentUnitOfWork.SaveChanges();
             return true;
         }

@@ -206,6 +206,8 @@ namespace Bpm.Workflow.Engine.Core.Runtime
             }
             ProcessInstance.ProcessState = ProcessState.Running;
             ProcessInstance.EndedDateTime = null;
+            ProcessInstance.EndedByUserId = null;
+            ProcessInstance.EndedByUserName = null;
             var landed = CreateTaskActivityInstance(target, ResolvePerformers(target));
             foreach (var jumpedFrom in open.Where(a => a.ActivityType == ActivityType.Task))
             {
