@@ -46,6 +46,17 @@ namespace Bpm.Workflow
             EndedByUserId = userId;
             EndedByUserName = userName;
         }
+
+        /// <summary>
+        /// Runs an ended instance again; nobody has ended it any more.
+        /// </summary>
+        public void Reopen()
+        {
+            ProcessState = ProcessState.Running;
+            EndedDateTime = null;
+            EndedByUserId = null;
+            EndedByUserName = null;
+        }
     }
 
     public enum ProcessState

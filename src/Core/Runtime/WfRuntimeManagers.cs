@@ -167,10 +167,7 @@ namespace Bpm.Workflow.Engine.Core.Runtime
         protected override void ExecuteInstanceImp()
         {
             LoadProcessInstance(ProcessInstanceId);
-            ProcessInstance.ProcessState = ProcessState.Running;
-            ProcessInstance.EndedDateTime = null;
-            ProcessInstance.EndedByUserId = null;
-            ProcessInstance.EndedByUserName = null;
+            ProcessInstance.Reopen();
             var reopened = CreateTaskActivityInstance(ProcessModel.GetActivity(_lastTask.ActivityGuid),
                 PerformerBuilder.CreatePerformerList(_lastTask.EndedByUserId ?? AppRunner.UserId, _lastTask.EndedByUserName));
             CopyIncomingTransitions(_lastTask, reopened);
@@ -204,10 +201,7 @@ namespace Bpm.Workflow.Engine.Core.Runtime
                 CompleteProcessInstance();
                 return;
             }
-            ProcessInstance.ProcessState = ProcessState.Running;
-            ProcessInstance.EndedDateTime = null;
-            ProcessInstance.EndedByUserId = null;
-            ProcessInstance.EndedByUserName = null;
+            ProcessInstance.Reopen();
             var landed = CreateTaskActivityInstance(target, ResolvePerformers(target));
             foreach (var jumpedFrom in open.Where(a => a.ActivityType == ActivityType.Task))
             {
