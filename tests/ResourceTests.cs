@@ -83,6 +83,11 @@ namespace Bpm.Workflow.Engine.Tests
             Assert.Equal(new[] { rows[1].Id, rows[2].Id }, inserted.Rows.Select(r => (long)r["id"]));
             Assert.Equal(new[] { "cy", "di" }, rows.Skip(1).Select(r => (string)r.Document["customer"]));
             Assert.Contains($"\"id\": {rows[2].Id}", args.ConditionKeyPairValue["items"]);
+
+            // With a Where, an element is inserted only where no row matches it.
+            Uow(() => Resolve<IResourceServiceManager>().InsertResources(Args(key, CrudOperation.Insert, "customer=@items[].name", "customer=@items[].name",
+                new Dictionary<string, string> { ["items"] = "[{\"name\":\"cy\"},{\"name\":\"ed\"}]" })), Tenant);
+            Assert.Equal(new[] { "ann", "cy", "di", "ed" }, Rows(key).Select(r => (string)r.Document["customer"]));
         }
 
         [Fact]
@@ -134,6 +139,23 @@ namespace Bpm.Workflow.Engine.Tests
             Assert.Equal(2, Uow(() => manager.DeleteResource(Args(key, CrudOperation.Delete, null, "id=@picked[]",
                 new Dictionary<string, string> { ["picked"] = $"[{ids[0]},{ids[1]}]" })), Tenant));
             Assert.Equal(new[] { ids[2] }, Rows(key).Select(r => r.Id));
+
+            // The host's resources have no tenant.
+            var hostKey = "host" + Guid.NewGuid().ToString("N");
+            Uow(() => Resolve<IRepository<DynamicEntityDefinition, int>>().Insert(new DynamicEntityDefinition { Key = hostKey, Name = hostKey, JsonDefinition = "{\"ref\":\"number\"}" }));
+            ManageResourceJobArgs Host(string setValues, string where, Dictionary<string, string> conditions = null)
+            {
+                var args = Args(hostKey, CrudOperation.Insert, setValues, where, conditions);
+                args.TenantId = null;
+                return args;
+            }
+            Uow(() => manager.InsertResources(Host("ref=@items[]", "ref=@items[]", new Dictionary<string, string> { ["items"] = "[1,2]" })));
+            Uow(() =>
+            {
+                Assert.Equal(0, manager.InsertResource(Host("ref=2", "ref=2")));
+                Assert.Equal(2, manager.ReadResource(Host(null, "ref>0")).Count);
+                Assert.Equal(2, (long)JObject.Parse(manager.ReadResourceDescendingFirstOrDefault(Host(null, "ref>1")).Document)["ref"]);
+            });
         }
     }
 }

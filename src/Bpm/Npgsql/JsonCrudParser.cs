@@ -28,7 +28,7 @@ namespace Bpm.Npgsql
 
         public static string ConvertBatchInsertFilterExpression(string where, string jsonDefinition, string value, IDictionary<string, string> conditions, ILogger logger = null)
         {
-            return new FilterParser(where, ReadDefinition(jsonDefinition), conditions, new JValue(value)).Parse();
+            return new FilterParser(where, ReadDefinition(jsonDefinition), conditions, ParseJson(value)).Parse();
         }
 
         public static bool ContainsArrayFilter(string where)

@@ -62,7 +62,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
           {
             throw new UserFriendlyException("ResourceNotFound");
           }
-          var where = $"{RawSqlNaming.Property.TenantId} = {args.TenantId} AND {RawSqlNaming.Property.DynamicEntityDefinitionId} = {resourceDefinition.Id}";
+          var where = $"{RawSqlNaming.Property.TenantId} IS NOT DISTINCT FROM {args.TenantId?.ToString() ?? "NULL"} AND {RawSqlNaming.Property.DynamicEntityDefinitionId} = {resourceDefinition.Id}";
           if (args.Service.Where != null)
           {
             where = where + " AND (";
@@ -86,7 +86,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
           {
             throw new UserFriendlyException("ResourceNotFound");
           }
-          var where = $"{RawSqlNaming.Property.TenantId} = {args.TenantId} AND {RawSqlNaming.Property.DynamicEntityDefinitionId} = {resourceDefinition.Id}";
+          var where = $"{RawSqlNaming.Property.TenantId} IS NOT DISTINCT FROM {args.TenantId?.ToString() ?? "NULL"} AND {RawSqlNaming.Property.DynamicEntityDefinitionId} = {resourceDefinition.Id}";
 
           if (args.Service.Where != null)
           {
@@ -150,9 +150,9 @@ namespace Bpm.Workflow.Engine.Business.Manager
             if (!string.IsNullOrEmpty(args.Service.Where))
             {
               var where = " WHERE NOT EXISTS ( SELECT 1 FROM " + RawSqlNaming.Table.DynamicEntity + " WHERE ";
-              where += $"{RawSqlNaming.Property.TenantId} = {args.TenantId} AND {RawSqlNaming.Property.DynamicEntityDefinitionId} = {resourceDefinition.Id}";
+              where += $"{RawSqlNaming.Property.TenantId} IS NOT DISTINCT FROM {strTenantId} AND {RawSqlNaming.Property.DynamicEntityDefinitionId} = {resourceDefinition.Id}";
               where += " AND (";
-              var value = jsonValue.Value<string>();
+              var value = jsonValue.ToString();
               var condition = JsonCrudParser.ConvertBatchInsertFilterExpression(args.Service.Where, resourceDefinition.JsonDefinition, value, args.ConditionKeyPairValue, _logger);
               where += condition;
               where += "))";
@@ -216,7 +216,10 @@ namespace Bpm.Workflow.Engine.Business.Manager
               var resultId = command.ExecuteScalar();
               _logger.Info("new Id:::" + resultId?.ToString());
               long.TryParse(resultId?.ToString(), out long newRowId);
-              jsonValue["id"] = newRowId;
+              if (jsonValue.Type == JTokenType.Object)
+              {
+                jsonValue["id"] = newRowId;
+              }
               insertedRows++;
             }
 
@@ -336,6 +339,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
                     catch (Exception)
                     {
                       _logger.Error("Error occured while updating resource with id:" + Id.ToString());
+                      throw;
                     }
                   }
                 }
@@ -412,6 +416,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
                     catch (Exception)
                     {
                       _logger.Error("Error occured while updating resource with id:" + Id.ToString());
+                      throw;
                     }
                   }
                 }
@@ -579,8 +584,8 @@ namespace Bpm.Workflow.Engine.Business.Manager
       {
         using (_unitOfWorkManager.Current.SetTenantId(args.TenantId))
         {
-          var where = args.Service.Where.Trim();
-          var clearWhere = where.Replace(" ", string.Empty);
+          var where = args.Service.Where?.Trim();
+          var clearWhere = where?.Replace(" ", string.Empty);
 
           if (string.IsNullOrEmpty(clearWhere))
           {
@@ -631,6 +636,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
 
             rawSql += ")";
 
+            args.UserId ??= 1;
             var deleteSql = $@"
                             UPDATE {RawSqlNaming.Table.DynamicEntity}
                             SET {RawSqlNaming.Property.DeletionTime} = '{Abp.Timing.Clock.Now.ToString("yyyy-MM-dd HH:mm:ss.ffffffzzz")}',
@@ -667,7 +673,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
           if (!string.IsNullOrWhiteSpace(args.Service.Where))
           {
             var where = " WHERE NOT EXISTS ( SELECT 1 FROM " + RawSqlNaming.Table.DynamicEntity + $" WHERE ";
-            where += $"{RawSqlNaming.Property.TenantId} = {args.TenantId} AND {RawSqlNaming.Property.DynamicEntityDefinitionId} = {resourceDefinition.Id}";
+            where += $"{RawSqlNaming.Property.TenantId} IS NOT DISTINCT FROM {strTenantId} AND {RawSqlNaming.Property.DynamicEntityDefinitionId} = {resourceDefinition.Id}";
             where += " AND (";
             var condition = JsonCrudParser.ConvertFilterExpression(args.Service.Where, resourceDefinition.JsonDefinition, args.ConditionKeyPairValue);
             where += condition;

@@ -40,23 +40,29 @@ namespace Bpm.Workflow.Engine.Core.Pattern
             {
                 if (args.service.SetValues.Contains("[]"))
                 {
-                    return ArrayInsertResource(args, _unitOfWorkManager);
+                    return ArrayInsertResource(args, _unitOfWorkManager, dbTransaction);
                 }
                 return SingleInsertResourceTransactional(args, _unitOfWorkManager,dbTransaction, logger);
             });
         }
 
 
-        private static long ArrayInsertResource(ManageResourceJobArgs args, IUnitOfWorkManager _unitOfWorkManager)
+        private static long ArrayInsertResource(ManageResourceJobArgs args, IUnitOfWorkManager _unitOfWorkManager,
+            System.Data.Common.DbTransaction dbTransaction = null)
         {
             return _unitOfWorkManager.WithUnitOfWork(() =>
             {
                 var partternName = GetArrayName(args.service.SetValues);
                 var json = JsonConvert.DeserializeObject(args.ConditionKeyPairValue[partternName]);
                 JArray array = JArray.FromObject(json);
-                using (var conn = new NpgsqlConnection(args.TenantDatabaseConnectionString))
+                // With a transaction, the rows are inserted on its connection, inside it.
+                using (var ownConnection = dbTransaction == null ? new NpgsqlConnection(args.TenantDatabaseConnectionString) : null)
                 {
-                    conn.Open();
+                    var conn = ownConnection ?? (NpgsqlConnection)dbTransaction.Connection;
+                    if (ownConnection != null)
+                    {
+                        conn.Open();
+                    }
                     var resourceDefinitionItem = GetJsonDefinitionByResourceKey(conn, args.TenantId, 
                         args.service.ResourceKey, args.CacheManager, _unitOfWorkManager);
                     long id = 0;
@@ -69,7 +75,7 @@ namespace Bpm.Workflow.Engine.Core.Pattern
                         var rawSql = "INSERT INTO \"DynamicEntity\" (\"DynamicEntityDefinitionId\", \"Document\", " +
                                         "\"CreationTime\",\"IsDeleted\"," +
                                         "\"CreatorUserId\",\"TenantId\") " +
-                                        $"VALUES ({resourceDefinitionItem.Id}, @document_param, '{Clock.Normalize(Clock.Now)}', false, {args.UserId}, {args.TenantId}) RETURNING  \"Id\"";
+                                        $"VALUES ({resourceDefinitionItem.Id}, @document_param, '{Clock.Normalize(Clock.Now)}', false, {args.UserId}, {args.TenantId?.ToString() ?? "NULL"}) RETURNING  \"Id\"";
                         using (var cmd = new NpgsqlCommand(rawSql, conn))
                         {
                             NpgsqlParameter pDocument = new NpgsqlParameter
@@ -85,7 +91,7 @@ namespace Bpm.Workflow.Engine.Core.Pattern
                                 long.TryParse(result.ToString(), out id);
                         }
                     }
-                    if (conn.State != System.Data.ConnectionState.Closed)
+                    if (ownConnection != null && conn.State != System.Data.ConnectionState.Closed)
                     {
                         conn.Close();
                     }
@@ -110,7 +116,7 @@ namespace Bpm.Workflow.Engine.Core.Pattern
                     var rawSql = "INSERT INTO \"DynamicEntity\" (\"DynamicEntityDefinitionId\", \"Document\", " +
                                     "\"CreationTime\",\"IsDeleted\"," +
                                     "\"CreatorUserId\",\"TenantId\") " +
-                                    $"VALUES ({resourceDefinitionItem.Id}, @document_param, '{Clock.Normalize(Clock.Now)}', false, {args.UserId}, {args.TenantId}) RETURNING  \"Id\"";
+                                    $"VALUES ({resourceDefinitionItem.Id}, @document_param, '{Clock.Normalize(Clock.Now)}', false, {args.UserId}, {args.TenantId?.ToString() ?? "NULL"}) RETURNING  \"Id\"";
 
                     using (var cmd = new NpgsqlCommand(rawSql, conn))
                     {
@@ -145,9 +151,14 @@ namespace Bpm.Workflow.Engine.Core.Pattern
             {
                 var conditions = args.ConditionKeyPairValue;
                 var connectionString = args.TenantDatabaseConnectionString;
-                using (var conn = new NpgsqlConnection(connectionString))
+                // With a transaction, the row is inserted on its connection, inside it.
+                using (var ownConnection = dbTransaction == null ? new NpgsqlConnection(connectionString) : null)
                 {
-                    conn.Open();
+                    var conn = ownConnection ?? (NpgsqlConnection)dbTransaction.Connection;
+                    if (ownConnection != null)
+                    {
+                        conn.Open();
+                    }
                     var resourceDefinitionItem = GetJsonDefinitionByResourceKey(conn, args.TenantId, args.service.ResourceKey,
                         args.CacheManager, _unitOfWorkManager);
                     var parsedJsonDocument = JsonCrudParser.JsonbInsertion(args.service.SetValues, conditions, 
@@ -155,7 +166,7 @@ namespace Bpm.Workflow.Engine.Core.Pattern
                     var rawSql = "INSERT INTO \"DynamicEntity\" (\"DynamicEntityDefinitionId\", \"Document\", " +
                                     "\"CreationTime\",\"IsDeleted\"," +
                                     "\"CreatorUserId\",\"TenantId\") " +
-                                    $"VALUES ({resourceDefinitionItem.Id}, @document_param, '{Clock.Normalize(Clock.Now)}', false, {args.UserId}, {args.TenantId}) RETURNING  \"Id\"";
+                                    $"VALUES ({resourceDefinitionItem.Id}, @document_param, '{Clock.Normalize(Clock.Now)}', false, {args.UserId}, {args.TenantId?.ToString() ?? "NULL"}) RETURNING  \"Id\"";
 
                     using (var cmd = new NpgsqlCommand(rawSql, conn))
                     {
@@ -179,7 +190,7 @@ namespace Bpm.Workflow.Engine.Core.Pattern
                         long id = 0;
                         if (result != null)
                             long.TryParse(result.ToString(), out id);
-                        if (conn.State != System.Data.ConnectionState.Closed)
+                        if (ownConnection != null && conn.State != System.Data.ConnectionState.Closed)
                         {
                             conn.Close();
                         }
@@ -214,7 +225,7 @@ namespace Bpm.Workflow.Engine.Core.Pattern
             {
                 long updatedId = 0;
                 var where = args.service.Where;
-                var whereExp = where.Replace(" ", string.Empty);
+                var whereExp = where?.Replace(" ", string.Empty);
                 if (string.IsNullOrEmpty(whereExp))
                 {
                     throw new Exception("You must set where expression in update resource.");
@@ -228,18 +239,23 @@ namespace Bpm.Workflow.Engine.Core.Pattern
                         if (condition.Key.Equals(idKey))
                         {
                             var id = condition.Value.ToString();
-                            UpdateResourceById(id, args, _unitOfWorkManager);
+                            UpdateResourceById(id, args, _unitOfWorkManager, DbTransaction);
                             long.TryParse(id, out updatedId);
                             return updatedId;
                         }
                     }
                     return updatedId;
                 }
-                using NpgsqlConnection conn = new NpgsqlConnection(args.TenantDatabaseConnectionString);
-                conn.Open();
+                // With a transaction, the rows are read and updated on its connection, inside it.
+                using NpgsqlConnection ownConnection = DbTransaction == null ? new NpgsqlConnection(args.TenantDatabaseConnectionString) : null;
+                var conn = ownConnection ?? (NpgsqlConnection)DbTransaction.Connection;
+                if (ownConnection != null)
+                {
+                    conn.Open();
+                }
                 var resourceDefinitionItem = GetJsonDefinitionByResourceKey(conn, args.TenantId, args.service.ResourceKey,
                     args.CacheManager, _unitOfWorkManager);
-                var whereClause = $"\"TenantId\" = {args.TenantId} " +
+                var whereClause = $"\"TenantId\" IS NOT DISTINCT FROM {args.TenantId?.ToString() ?? "NULL"} " +
                     $"AND \"DynamicEntityDefinitionId\" = {resourceDefinitionItem.Id}";
                 whereClause += " AND (";
                 var filter = JsonCrudParser.ConvertFilterExpression(where, resourceDefinitionItem.JsonDefinition, args.ConditionKeyPairValue, loggger);
@@ -294,7 +310,7 @@ namespace Bpm.Workflow.Engine.Core.Pattern
                         updatedId = r.Id;
                     }
 
-                    if (conn.State != System.Data.ConnectionState.Closed)
+                    if (ownConnection != null && conn.State != System.Data.ConnectionState.Closed)
                     {
                         conn.Close();
                     }
@@ -312,7 +328,7 @@ namespace Bpm.Workflow.Engine.Core.Pattern
             {
                 long updatedId = 0;
                 var where = args.service.Where;
-                var whereExp = where.Replace(" ", string.Empty);
+                var whereExp = where?.Replace(" ", string.Empty);
                 if (string.IsNullOrEmpty(whereExp))
                 {
                     throw new Exception("You must set where expression in update resource.");
@@ -337,7 +353,7 @@ namespace Bpm.Workflow.Engine.Core.Pattern
                 conn.Open();
 
                 var resourceDefinitionItem = GetJsonDefinitionByResourceKey(conn, args.TenantId, args.service.ResourceKey, args.CacheManager, _unitOfWorkManager);
-                var whereClause = $"\"TenantId\" = {args.TenantId} " +
+                var whereClause = $"\"TenantId\" IS NOT DISTINCT FROM {args.TenantId?.ToString() ?? "NULL"} " +
                     $"AND \"DynamicEntityDefinitionId\" = {resourceDefinitionItem.Id}";
                 whereClause += " AND (";
                 var filter = JsonCrudParser.ConvertFilterExpression(where, resourceDefinitionItem.JsonDefinition, args.ConditionKeyPairValue, loggger);
@@ -405,8 +421,8 @@ namespace Bpm.Workflow.Engine.Core.Pattern
         {
             _unitOfWorkManager.WithUnitOfWork(() =>
             {
-                var where = args.service.Where.Trim();
-                var whereExp = where.Replace(" ", string.Empty);
+                var where = args.service.Where?.Trim();
+                var whereExp = where?.Replace(" ", string.Empty);
                 if (string.IsNullOrEmpty(whereExp))
                 {
                     throw new Exception("You must set where expression in delete resource.");
@@ -433,7 +449,7 @@ namespace Bpm.Workflow.Engine.Core.Pattern
                     conn.Open();
                     var resourceDefinitionItem = GetJsonDefinitionByResourceKey(conn, args.TenantId, 
                         args.service.ResourceKey, args.CacheManager, _unitOfWorkManager);
-                    var whereClause = $"\"TenantId\" = {args.TenantId} " +
+                    var whereClause = $"\"TenantId\" IS NOT DISTINCT FROM {args.TenantId?.ToString() ?? "NULL"} " +
                         $"AND \"DynamicEntityDefinitionId\" = {resourceDefinitionItem.Id} AND (";
                     var filter = JsonCrudParser.ConvertFilterExpression(where, resourceDefinitionItem.JsonDefinition, args.ConditionKeyPairValue, null);
                     whereClause += filter;
@@ -467,7 +483,7 @@ namespace Bpm.Workflow.Engine.Core.Pattern
                     conn.Open();
                     var resourceDefinitionItem = GetJsonDefinitionByResourceKey(conn, args.TenantId, args.service.ResourceKey, args.CacheManager, _unitOfWorkManager);
                     logger?.Info("resourceDefinitionItem is:"+ resourceDefinitionItem.Id.ToString());
-                    var whereClause = $"\"TenantId\" = {args.TenantId} AND \"DynamicEntityDefinitionId\" = {resourceDefinitionItem.Id}";
+                    var whereClause = $"\"TenantId\" IS NOT DISTINCT FROM {args.TenantId?.ToString() ?? "NULL"} AND \"DynamicEntityDefinitionId\" = {resourceDefinitionItem.Id}";
 
                     if (args.service.Where != null)
                     {
@@ -516,13 +532,19 @@ namespace Bpm.Workflow.Engine.Core.Pattern
                 }
             });
         }
-        private static void UpdateResourceById(string Id, ManageResourceJobArgs args, IUnitOfWorkManager _unitOfWorkManager)
+        private static void UpdateResourceById(string Id, ManageResourceJobArgs args, IUnitOfWorkManager _unitOfWorkManager,
+            System.Data.Common.DbTransaction dbTransaction = null)
         {
             _unitOfWorkManager.WithUnitOfWork(() =>
             {
-                using (var conn = new NpgsqlConnection(args.TenantDatabaseConnectionString))
+                // With a transaction, the row is read and updated on its connection, inside it.
+                using (var ownConnection = dbTransaction == null ? new NpgsqlConnection(args.TenantDatabaseConnectionString) : null)
                 {
-                    conn.Open();
+                    var conn = ownConnection ?? (NpgsqlConnection)dbTransaction.Connection;
+                    if (ownConnection != null)
+                    {
+                        conn.Open();
+                    }
                     var resourceDefinitionItem = GetJsonDefinitionByResourceKey(conn, args.TenantId, 
                         args.service.ResourceKey, args.CacheManager, _unitOfWorkManager);
 
@@ -573,7 +595,7 @@ namespace Bpm.Workflow.Engine.Core.Pattern
                         cmd2.Parameters.Add(pDocument);
                         cmd2.Parameters.Add(new NpgsqlParameter("id", NpgsqlDbType.Bigint) { Value = idValue });
                         cmd2.ExecuteNonQuery();
-                        if (conn.State != System.Data.ConnectionState.Closed)
+                        if (ownConnection != null && conn.State != System.Data.ConnectionState.Closed)
                         {
                             conn.Close();
                         }
@@ -635,7 +657,7 @@ namespace Bpm.Workflow.Engine.Core.Pattern
         {
             return _unitOfWorkManager.WithUnitOfWork(() =>
             {
-                var sql = $"SELECT \"Id\",\"Name\", \"JsonDefinition\" FROM \"DynamicEntityDefinitions\" WHERE \"TenantId\"={tenantId} AND \"Key\" = @resourceKey";
+                var sql = $"SELECT \"Id\",\"Name\", \"JsonDefinition\" FROM \"DynamicEntityDefinitions\" WHERE \"TenantId\" IS NOT DISTINCT FROM {tenantId?.ToString() ?? "NULL"} AND \"Key\" = @resourceKey";
                 using (var cmd = new NpgsqlCommand(sql, conn))
                 {
                     NpgsqlParameter keysParam = new NpgsqlParameter
