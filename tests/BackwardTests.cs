@@ -162,6 +162,8 @@ namespace Bpm.Workflow.Engine.Tests
             Assert.Single(events);
             Assert.Equal(new[] { ("A", ActivityState.Completed), ("B", ActivityState.Closed), ("A", ActivityState.Running) }, States(appInstanceId));
             Assert.Equal(("A", 103L), Tasks(appInstanceId).Select(t => (t.ActivityGuid, t.AssignedToUserId)).Last());
+            Assert.Equal(WfExecutedStatus.Exception, Uow(() => Workflow.CreateRunner(Runner(guid, appInstanceId, 103, "carol"))
+                .NextStep(new Dictionary<string, PerformerList> { ["Nowhere"] = new PerformerList { new Performer(103, "carol") } }).Jump()).Status);
 
             var (beginGuid, beginApp) = AtB();
             Assert.Equal(WfExecutedStatus.Success, Uow(() => Workflow.JumpProcess(Runner(beginGuid, beginApp, 102, "bob"), JumpOption.Begin)).Status);

@@ -1,8 +1,10 @@
 using Abp;
+using Abp.BackgroundJobs;
 using Abp.Notifications;
 using Abp.UI;
 using Bpm.Apps;
 using Bpm.Authorization.Users;
+using Bpm.Quartz;
 using Bpm.Timing;
 using Bpm.Workflow.Engine.Business.Manager;
 using Bpm.Workflow.Engine.Common;
@@ -82,6 +84,11 @@ namespace Bpm.Workflow.Engine.Tests
             Resolve<SendNotificationJob>().Execute(new SendNotificationJobArgs { Topic = "not sent", Receivers = receivers });
             Resolve<SendNotificationJob>().Execute(new SendNotificationJobArgs { Topic = "sent", Receivers = receivers, SendNotificationInApp = true });
             Assert.Equal("sent", Messages(303).Single());
+
+            // A job that fails is left in ABP's store for a later try.
+            var failing = Resolve<IBackgroundJobManager>().Enqueue<SendNotificationJob, SendNotificationJobArgs>(new SendNotificationJobArgs { Topic = "nobody", SendNotificationInApp = true });
+            RunJobs();
+            Assert.True(Resolve<IBackgroundJobStore>().Get(long.Parse(failing)).NextTryTime > DateTime.Now);
         }
 
         [Fact]
@@ -170,15 +177,26 @@ namespace Bpm.Workflow.Engine.Tests
             Assert.Equal(TriggerState.Paused, Resolve<IScheduler>().GetTriggerState(trigger).Result);
             Resolve<TimerProcessJobManager>().ResumeJob(guid).Wait();
             Assert.Equal(TriggerState.Normal, Resolve<IScheduler>().GetTriggerState(trigger).Result);
-            var deadline = DateTime.UtcNow.AddSeconds(15);
-            while (DateTime.UtcNow < deadline && Uow(() => Repository<ProcessInstance>().Count(p => p.ProcessGuid == guid)) == 0)
+            List<ProcessInstance> Started(string processGuid)
             {
-                Thread.Sleep(250);
+                var deadline = DateTime.UtcNow.AddSeconds(15);
+                while (DateTime.UtcNow < deadline && Uow(() => Repository<ProcessInstance>().Count(p => p.ProcessGuid == processGuid)) == 0)
+                {
+                    Thread.Sleep(250);
+                }
+                return Uow(() => Repository<ProcessInstance>().GetAll().Where(p => p.ProcessGuid == processGuid).ToList());
             }
+            var started = Started(guid);
             Uow(() => Workflow.DeleteProcess(guid));
-            var started = Uow(() => Repository<ProcessInstance>().GetAll().Where(p => p.ProcessGuid == guid).ToList());
             Assert.NotEmpty(started);
             Assert.Equal("NoApp", started[0].AppName);
+
+            // A group that names a version starts that version.
+            var upgraded = CreateProcess("linear.bpmn");
+            Uow(() => Workflow.UpgradeProcess(upgraded, "1", "2"));
+            Resolve<IQuartzScheduleJobManager>().ScheduleAsync<TimerStartTaskJob>(job => job.WithIdentity($"job_host_{upgraded}_1", $"host_{upgraded}_2"),
+                t => t.StartNow()).Wait();
+            Assert.Equal("2", Started(upgraded).Single().Version);
         }
 
         [Fact]

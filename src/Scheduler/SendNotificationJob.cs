@@ -34,7 +34,7 @@ namespace Bpm.Workflow.Engine.Scheduler
             _logger = logger;
         }
         [UnitOfWork]
-        public override async void Execute(SendNotificationJobArgs args)
+        public override void Execute(SendNotificationJobArgs args)
         {
             // Expands each receiver into a tenant-scoped identifier, then sends an in-app notice
             // only when SendNotificationInApp is set.

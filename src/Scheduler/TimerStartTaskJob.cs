@@ -57,19 +57,24 @@ namespace Bpm.Workflow.Engine.Scheduler
         public override async Task Execute(IJobExecutionContext context)
         {
             string processGuid = string.Empty;
-            // The group is split on '_' and the second part is taken as the process guid, for
-            // example "embed_abc_2" gives "abc"; with no underscore the guid stays empty.
+            string version = "1";
+            // The group is split on '_': the second part is the process guid and a third part the
+            // version, for example "embed_abc_2" gives "abc" version "2"; with no underscore the
+            // guid stays empty, and with no third part the version is "1".
             var parts = context.JobDetail.Key.Group.Split('_');
             if (parts.Length > 1)
             {
                 processGuid = parts[1];
             }
+            if (parts.Length > 2)
+            {
+                version = parts[2];
+            }
             var jobName = context.JobDetail.Key.Name;
             var description = context.JobDetail.Description;
             var dataMap = context.JobDetail.JobDataMap;
 
-            // Version "1" is always loaded, whatever version the group names.
-            Process process = _processManager.GetByVersion(processGuid, "1", true);
+            Process process = _processManager.GetByVersion(processGuid, version, true);
             // The tenant is read from the job name, because no session exists in a scheduled job.
             var tenantId = ParseTenantIdFromJobName(jobName);
             using (_unitOfWorkManager.Current.SetTenantId(tenantId))

@@ -5,6 +5,7 @@ using Abp.Domain.Uow;
 using Abp.Linq.Extensions;
 using Abp.Localization;
 using Abp.Runtime.Session;
+using Abp.Threading;
 using Abp.Timing;
 using Abp.UI;
 using Bpm.Workflow.Dto;
@@ -646,7 +647,7 @@ namespace Bpm.Workflow.Engine.Service
 
             // Only the guid, version, start and end settings and the XML content are passed on to
             // be saved as the process file. Other fields of the imported DTO are not part of it.
-            _processManager.SaveProcessFile(processDto);
+            AsyncHelper.RunSync(() => _processManager.SaveProcessFile(processDto));
 
             return id;
         }
@@ -1743,8 +1744,9 @@ namespace Bpm.Workflow.Engine.Service
             }
             catch (Exception ex)
             {
-                // On failure the result carries ExceptionType "Jump_OtherError", plus the
-                // localized message and the cause.
+                // On failure the result carries the Exception status, ExceptionType
+                // "Jump_OtherError", plus the localized message and the cause.
+                jumpResult.Status = WfExecutedStatus.Exception;
                 jumpResult.ExceptionType = "Jump_OtherError";
                 var exceptionContent = ex.InnerException != null ? ex.InnerException.Message : ex.Message;
                 jumpResult.Message = LocalizationHelper.GetSource("Bpm").GetString("workflowservice.jumpprocess.error") + ":" + exceptionContent;

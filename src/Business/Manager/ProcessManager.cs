@@ -142,8 +142,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
         }
 
         /// <summary>
-        /// Saves the XML and the start and end settings of an existing version. It completes before
-        /// it returns, since ImportProcess does not await it.
+        /// Saves the XML and the start and end settings of an existing version.
         /// </summary>
         public Task SaveProcessFile(ProcessDto entity)
         {

@@ -296,9 +296,7 @@ namespace Bpm.Workflow.Engine.Essential.MessageEventJobs
                                                 CurrentTenantId = args.WfAppRunner.TenantId
                                             }, BackgroundJobPriority.AboveNormal);
 
-                                            // The subscription is always for the first performer,
-                                            // whichever performer the loop is on.
-                                            _appNotifier.SubscribeTaskPerformSync(wfApp.TenantId, firstPerformer.UserId, appInstanceId);
+                                            _appNotifier.SubscribeTaskPerformSync(wfApp.TenantId, performer.UserId, appInstanceId);
                                         }
                                         else
                                         {
@@ -317,7 +315,7 @@ namespace Bpm.Workflow.Engine.Essential.MessageEventJobs
                                                     CurrentTenantId = args.WfAppRunner.TenantId
                                                 }, BackgroundJobPriority.AboveNormal);
 
-                                                _appNotifier.SubscribeTaskPerformSync(wfApp.TenantId, firstPerformer.UserId, appInstanceId);
+                                                _appNotifier.SubscribeTaskPerformSync(wfApp.TenantId, performer.UserId, appInstanceId);
                                             }
                                         }
                                     }
@@ -396,10 +394,10 @@ namespace Bpm.Workflow.Engine.Essential.MessageEventJobs
 
                 foreach (var user in users)
                 {
-                    // Duplicates are matched on the user id and the tenant the user had in the
-                    // JSON, before the current tenant is filled in.
+                    // Duplicates are matched on the user id and the tenant the performer gets,
+                    // with the current tenant for a user without one.
                     if (!firstActivityPerformers.Any(x => x.UserId == user.Id 
-                    && x.TenantId == user.TenantId))
+                    && x.TenantId == (user.TenantId ?? CurrentTenantId)))
                     {
                         var userTenantId = user.TenantId;
 
@@ -415,7 +413,7 @@ namespace Bpm.Workflow.Engine.Essential.MessageEventJobs
                 }
 
             }
-            catch (JsonSerializationException ex)
+            catch (JsonException ex)
             {
                 _logger.Error("Error occured while parsing dyanmic Performers: " + ex.Message);
             }
