@@ -81,7 +81,6 @@ namespace Bpm.Workflow.Engine.Scheduler
                     var taskId = activity.task.Id;
                     var taskName = activity.task.ActivityName;
                     var taskUsersNames = activity.activity.AssignedToUserNames;
-                    var appinstaceId = activity.task.AppInstanceId;
                     var appName = activity.task.AppName;
                     // Blocks on the async notifier because Execute is synchronous; the notice must
                     // be sent inside this unit of work.

@@ -71,8 +71,6 @@ namespace Bpm.Workflow.Engine.Scheduler
                 version = parts[2];
             }
             var jobName = context.JobDetail.Key.Name;
-            var description = context.JobDetail.Description;
-            var dataMap = context.JobDetail.JobDataMap;
 
             Process process = _processManager.GetByVersion(processGuid, version, true);
             // The tenant is read from the job name, because no session exists in a scheduled job.
@@ -85,10 +83,6 @@ namespace Bpm.Workflow.Engine.Scheduler
                 if (apps.Count == 0)
                 {
                     StartProcess(tenantId, process).Wait();
-                }
-                else
-                {
-                    var app = apps.FirstOrDefault();
                 }
             }
         }

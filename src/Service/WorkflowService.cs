@@ -298,9 +298,8 @@ namespace Bpm.Workflow.Engine.Service
             foreach (var nextStep in nextStepPerformers)
             {
                 var userids = new List<long>();
-                // UserId is cast to long, so every performer must carry a user id. All identifiers
-                // use the sender's tenant, not each performer's own TenantId.
-                userids.AddRange(nextStep.Value.Select(x => (long)x.UserId));
+                // All identifiers use the sender's tenant, not each performer's own TenantId.
+                userids.AddRange(nextStep.Value.Select(x => x.UserId));
                 var userIdentifiers = new List<UserIdentifier>();
                 foreach (var userId in userids)
                 {
@@ -314,7 +313,7 @@ namespace Bpm.Workflow.Engine.Service
                     //任务已经生成之后（GetTaskByAppInstance有时候任务可能还没有生成），通知出去
                     await _appNotifier.TaskPerformed(currentUsername, task.AppName,
                         task.ActivityName,
-                        (long)task.Id, userIdentifiers.ToArray(),null);
+                        task.Id, userIdentifiers.ToArray(),null);
                 }
                 else
                 {
@@ -340,7 +339,7 @@ namespace Bpm.Workflow.Engine.Service
                             //任务已经生成之后（GetTaskByAppInstance有时候任务可能还没有生成），通知出去
                             await _appNotifier.TaskPerformed(currentUsername, task.AppName,
                                 task.ActivityName,
-                                (long)task.Id, userIdentifiers.ToArray(),null);
+                                task.Id, userIdentifiers.ToArray(),null);
                             // Stops retrying after the first successful notification, so each
                             // activity is notified at most once.
                             break;
@@ -959,12 +958,11 @@ namespace Bpm.Workflow.Engine.Service
                 // Performer ids on each next node are treated as role ids and resolved to users by
                 // the node's receiver type, relative to runner.UserId. The nodes in StepList are
                 // changed in place.
-                var roleIds = node.Performers.Select(x => (long)x.Id).ToArray();
+                var roleIds = node.Performers.Select(x => x.Id).ToArray();
                 node.Users = _userManager.GetUserListByReceiverType(roleIds, runner.UserId, node.ReceiverType);
             }
 
-            var nextSteps2 = (IList<NodeView>)nextSteps.StepList;
-            return nextSteps2;
+            return nextSteps.StepList;
         }
 
         /// <summary>
@@ -1175,7 +1173,7 @@ namespace Bpm.Workflow.Engine.Service
                 // Execute, so events raised during Execute reach them.
                 WfRuntimeManagerFactory.RegisterEvent(runtimeInstance, onProcessStarting, onProcessStarted);
 
-                var state = runtimeInstance.Execute();
+                runtimeInstance.Execute();
 
                 // The wait has no timeout. The method returns only after onProcessStarted calls
                 // Set or an exception reaches the catch block. Execute is expected to raise the
@@ -1240,7 +1238,7 @@ namespace Bpm.Workflow.Engine.Service
                 }
                 WfRuntimeManagerFactory.RegisterEvent(runtimeInstance, onProcessStarting, onProcessStarted);
 
-                var isStarted = runtimeInstance.Execute();
+                runtimeInstance.Execute();
 
                 // The blocking WaitOne runs on a thread-pool thread. The caller's thread is freed
                 // while waiting, but one pool thread is held until onProcessStarted signals.
@@ -1338,7 +1336,7 @@ namespace Bpm.Workflow.Engine.Service
                 //注册事件
                 WfRuntimeManagerFactory.RegisterEvent(runtimeInstance, onTaskRunning, onTaskRunned);
 
-                var state = runtimeInstance.Execute();
+                runtimeInstance.Execute();
 
                 waitHandler.WaitOne();
             }
@@ -1395,7 +1393,7 @@ namespace Bpm.Workflow.Engine.Service
                 //注册事件
                 WfRuntimeManagerFactory.RegisterEvent(runtimeInstance, onTaskRunning, onTaskRunned);
 
-                var isRun = runtimeInstance.Execute();
+                runtimeInstance.Execute();
                 await Task.Run(waitHandler.WaitOne);
             }
             catch (Exception ex)
@@ -1450,7 +1448,7 @@ namespace Bpm.Workflow.Engine.Service
                 //注册事件
                 WfRuntimeManagerFactory.RegisterEvent(runtimeInstance, onTaskRunning, onTaskRunned);
 
-                var isRun = runtimeInstance.Execute();
+                runtimeInstance.Execute();
 
                 await Task.Run(waitHandler.WaitOne);
             }
@@ -1518,7 +1516,7 @@ namespace Bpm.Workflow.Engine.Service
                 }
                 WfRuntimeManagerFactory.RegisterEvent(runtimeInstance, onProcessWithdrawing, onProcessWithdrawed);
 
-                var isWithdrawn = runtimeInstance.Execute();
+                runtimeInstance.Execute();
                 await Task.Run(waitHandler.WaitOne);
             }
             catch (Exception ex)
@@ -1586,7 +1584,7 @@ namespace Bpm.Workflow.Engine.Service
                 }
                 WfRuntimeManagerFactory.RegisterEvent(runtimeInstance, onProcessSendbacking, onProcessSendbacked);
 
-                var isSendBacked = runtimeInstance.Execute();
+                runtimeInstance.Execute();
                 await Task.Run(waitHandler.WaitOne);
             }
             catch (Exception ex)
@@ -1652,7 +1650,7 @@ namespace Bpm.Workflow.Engine.Service
 
                 WfRuntimeManagerFactory.RegisterEvent(runtimeInstance, onProcessReversing, onProcessReversed);
 
-                var state = runtimeInstance.Execute();
+                runtimeInstance.Execute();
 
                 // Waits on the calling thread; ReverseProcessAsync moves the whole call to a pool
                 // thread.
@@ -1739,7 +1737,7 @@ namespace Bpm.Workflow.Engine.Service
 
                 //注册事件
                 WfRuntimeManagerFactory.RegisterEvent(runtimeInstance, onProcessJumping, onProcessJumped);
-                var isJumped = runtimeInstance.Execute();
+                runtimeInstance.Execute();
                 waitHandler.WaitOne();
             }
             catch (Exception ex)

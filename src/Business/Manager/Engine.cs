@@ -37,10 +37,9 @@ namespace Bpm.Workflow.Engine.Business.Manager
             var nextDelimiterIndex = cutFolder.IndexOf(">");
             // if nextDelimiterIndex == -1 ? then was reached last folder name
             if (nextDelimiterIndex == -1)
-                return cutFolder.Substring(0);
+                return cutFolder;
 
-            var result = cutFolder.Substring(0, nextDelimiterIndex);
-            return result;
+            return cutFolder.Substring(0, nextDelimiterIndex);
         }
     }
 
@@ -88,7 +87,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
             {
                 // The tenant is set so that repository access inside this unit of work is filtered
                 // to TenantId. A null TenantId means the host.
-                using (var unitOfWork = _unitOfWorkManager.Current.SetTenantId(TenantId))
+                using (_unitOfWorkManager.Current.SetTenantId(TenantId))
                 {
                     int minMinute = 5;
                     _logger.Info("--Scheduling Start Task ...");
@@ -99,8 +98,8 @@ namespace Bpm.Workflow.Engine.Business.Manager
 
                     // Each tenant and process has exactly one job, so the index is fixed at 1. A
                     // later call for the same process replaces the earlier schedule.
-                    var jobId = GenerateJobKey(TenantId, processGuid.ToString(), 1); //jobnya berdasarkan proses
-                    var triggerKey = GenerateTriggerKey(TenantId, processGuid.ToString(), 1);
+                    var jobId = GenerateJobKey(TenantId, processGuid, 1); //jobnya berdasarkan proses
+                    var triggerKey = GenerateTriggerKey(TenantId, processGuid, 1);
                     var isAlreadyScheduled = await IsJobScheduled(jobId);
                     if (isAlreadyScheduled)
                     {
@@ -127,10 +126,10 @@ namespace Bpm.Workflow.Engine.Business.Manager
         {
             await _unitOfWorkManager.WithUnitOfWorkAsync(async () =>
             {
-                using (var unitOfWork = _unitOfWorkManager.Current.SetTenantId(TenantId))
+                using (_unitOfWorkManager.Current.SetTenantId(TenantId))
                 {
                     _logger.Info("UnScheduleStartTask: " + processGuid);
-                    var triggerKey = GenerateTriggerKey(TenantId, processGuid.ToString(), 1);
+                    var triggerKey = GenerateTriggerKey(TenantId, processGuid, 1);
                     // Only the trigger is removed, using the same key that ScheduleStartTask built
                     // with index 1.
                     await _jobManager.UnscheduleAsync(triggerKey);

@@ -33,7 +33,7 @@ namespace Bpm.Workflow.Engine.Essential.Job
         {
             using (_unitOfWorkManager.Current.SetTenantId(args.CurrentTenantId))
             {
-                var values = new []{args.Receiver};
+                var receivers = new []{args.Receiver};
                 // Only a ready task assigned to this receiver in this activity counts; if several
                 // match, the newest is used.
                 var task = this.GetTask(args.AppInstaneId, args.ActiviytyGuid, args.Receiver.UserId);
@@ -46,11 +46,11 @@ namespace Bpm.Workflow.Engine.Essential.Job
                     if (document.ContainsKey("customNotificationMessage"))
                     {
                         var message = document["customNotificationMessage"];
-                        _appNotifier.TaskPerformed(args.CurrentUserName, args.AppName, task.ActivityName, task.Id, message.ToString(), values.ToArray(),args.FromTaskCode).Wait();
+                        _appNotifier.TaskPerformed(args.CurrentUserName, args.AppName, task.ActivityName, task.Id, message.ToString(), receivers,args.FromTaskCode).Wait();
                     }
                     else
                     {
-                        _appNotifier.TaskPerformed(args.CurrentUserName, args.AppName, task.ActivityName, task.Id, values.ToArray(),args.FromTaskCode).Wait();
+                        _appNotifier.TaskPerformed(args.CurrentUserName, args.AppName, task.ActivityName, task.Id, receivers,args.FromTaskCode).Wait();
 
                     }
                 }
@@ -69,11 +69,11 @@ namespace Bpm.Workflow.Engine.Essential.Job
                             if (document.ContainsKey("customNotificationMessage"))
                             {
                                 var message = document["customNotificationMessage"];
-                                _appNotifier.TaskPerformed(args.CurrentUserName, args.AppName, task.ActivityName, task.Id, message.ToString(), values.ToArray(), args.FromTaskCode).Wait();
+                                _appNotifier.TaskPerformed(args.CurrentUserName, args.AppName, task.ActivityName, task.Id, message.ToString(), receivers, args.FromTaskCode).Wait();
                             }
                             else
                             {
-                                _appNotifier.TaskPerformed(args.CurrentUserName, args.AppName, task.ActivityName, task.Id, values.ToArray(),args.FromTaskCode).Wait();
+                                _appNotifier.TaskPerformed(args.CurrentUserName, args.AppName, task.ActivityName, task.Id, receivers,args.FromTaskCode).Wait();
 
                             }
                             break;

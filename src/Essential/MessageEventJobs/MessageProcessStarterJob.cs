@@ -418,8 +418,7 @@ namespace Bpm.Workflow.Engine.Essential.MessageEventJobs
                 _logger.Error("Error occured while parsing dyanmic Performers: " + ex.Message);
             }
 
-            PerformerList result = firstActivityPerformers;
-            return result;
+            return firstActivityPerformers;
         }
 
         /// <summary>
