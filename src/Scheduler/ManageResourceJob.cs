@@ -17,10 +17,10 @@ public class ManageResourceJob : BackgroundJob<ManageResourceJobArgs>, ITransien
     private readonly IResourceServiceManager _resourceManager;
     private readonly TaskManager _taskManager;
 
-    public ManageResourceJob(IUnitOfWorkManager unitOfWorkManager, IResourceServiceManager resoureManager, TaskManager taskManager)
+    public ManageResourceJob(IUnitOfWorkManager unitOfWorkManager, IResourceServiceManager resourceManager, TaskManager taskManager)
     {
         _unitOfWorkManager = unitOfWorkManager;
-        _resourceManager = resoureManager;
+        _resourceManager = resourceManager;
         _taskManager = taskManager;
     }
 

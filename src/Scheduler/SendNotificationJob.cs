@@ -23,10 +23,10 @@ namespace Bpm.Workflow.Engine.Scheduler
         private readonly IUserAppService _userAppService;
         private readonly ILogger _logger;
 
-        public SendNotificationJob(IUnitOfWorkManager unitOfWorkManager, IResourceServiceManager resoureManager, IAppNotifier notifier, IUserEmailer emailer, TaskManager taskManager, IUserAppService userAppService, ILogger logger)
+        public SendNotificationJob(IUnitOfWorkManager unitOfWorkManager, IResourceServiceManager resourceManager, IAppNotifier notifier, IUserEmailer emailer, TaskManager taskManager, IUserAppService userAppService, ILogger logger)
         {
             _unitOfWorkManager = unitOfWorkManager;
-            _resourceManager = resoureManager;
+            _resourceManager = resourceManager;
             _taskManager = taskManager;
             _notifier = notifier;
             _emailer = emailer;

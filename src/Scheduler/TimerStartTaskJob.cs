@@ -31,7 +31,7 @@ namespace Bpm.Workflow.Engine.Scheduler
         private readonly IRepository<AppInstance, long> _appInstanceRepository;
         private readonly UserManager _userManager;
         private readonly IAppNotifier _appNotifier;
-        public TimerStartTaskJob(ProcessManager processManager, AppManager appManage,
+        public TimerStartTaskJob(ProcessManager processManager, AppManager appManager,
             IUnitOfWorkManager unitOfWorkManager, 
             IRepository<AppInstance, long> appInstanceRepository,
             IWorkflowService workflowService,
@@ -40,7 +40,7 @@ namespace Bpm.Workflow.Engine.Scheduler
             ILogger logger)
         {
             _processManager = processManager;
-            _appManager = appManage;
+            _appManager = appManager;
             _unitOfWorkManager = unitOfWorkManager;
             _appInstanceRepository = appInstanceRepository;
             _workflowService = workflowService;
@@ -100,14 +100,14 @@ namespace Bpm.Workflow.Engine.Scheduler
                 ProcessVersion = process.Version,
                 Document = document,
             };
-            var appInstaneId = await _appInstanceRepository.InsertAndGetIdAsync(fakeAppInstance);
+            var appInstanceId = await _appInstanceRepository.InsertAndGetIdAsync(fakeAppInstance);
             // The run is attributed to the tenant's first user; the same user receives the failure
             // notice.
             var firstUser = _userManager.GetTenantsFirstUserSync(tenantId);
             var wfStartedResult = await _workflowService
                 .CreateRunner(tenantId, firstUser.Id, firstUser.UserName)
                 .CreateSender(firstUser.Id, firstUser.UserName)
-                .UseApp(appInstaneId, "NoApp", "NoApp")
+                .UseApp(appInstanceId, "NoApp", "NoApp")
                 .UseProcess(process.ProcessGuid, process.Version)
                 .StartAsync();
             // A failed start is logged and reported in-app rather than thrown, so the Quartz job

@@ -170,7 +170,7 @@ namespace Bpm.Workflow.Engine.Essential.MessageEventJobs
                             {
                                 // A malformed performer list is logged and yields an empty list,
                                 // so selection moves on to the next source.
-                                firstActivityPerformers = GetDyanmicPerformers(args.TargetTenantId, args.Performers, _logger);
+                                firstActivityPerformers = GetDynamicPerformers(args.TargetTenantId, args.Performers, _logger);
                             }
 
                             if (args.TargetUserId.HasValue)
@@ -385,24 +385,24 @@ namespace Bpm.Workflow.Engine.Essential.MessageEventJobs
         /// Parses a JSON array of users into a performer list, skipping repeated users; users
         /// without a tenant are given the current tenant.
         /// </summary>
-        private static PerformerList GetDyanmicPerformers(int? CurrentTenantId, string Performers, ILogger _logger)
+        private static PerformerList GetDynamicPerformers(int? currentTenantId, string performers, ILogger logger)
         {
             PerformerList firstActivityPerformers = new PerformerList();
             try
             {
-                var users = JsonConvert.DeserializeObject<IList<User>>(Performers);
+                var users = JsonConvert.DeserializeObject<IList<User>>(performers);
 
                 foreach (var user in users)
                 {
                     // Duplicates are matched on the user id and the tenant the performer gets,
                     // with the current tenant for a user without one.
                     if (!firstActivityPerformers.Any(x => x.UserId == user.Id 
-                    && x.TenantId == (user.TenantId ?? CurrentTenantId)))
+                    && x.TenantId == (user.TenantId ?? currentTenantId)))
                     {
                         var userTenantId = user.TenantId;
 
                         if (!userTenantId.HasValue)
-                            userTenantId = CurrentTenantId;
+                            userTenantId = currentTenantId;
 
                         // FullName is preferred, and Name is used when FullName is absent.
                         var fullName = user.FullName ?? user.Name;
@@ -415,7 +415,7 @@ namespace Bpm.Workflow.Engine.Essential.MessageEventJobs
             }
             catch (JsonException ex)
             {
-                _logger.Error("Error occured while parsing dyanmic Performers: " + ex.Message);
+                logger.Error("Error occured while parsing dyanmic Performers: " + ex.Message);
             }
 
             return firstActivityPerformers;
