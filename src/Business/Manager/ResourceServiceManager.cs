@@ -141,7 +141,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
 
             }
 
-            // inserting new record in DyanmicEntity            
+            // inserting new record in DynamicEntity            
 
             string rawSql = string.Empty;
             string strUserId = args.UserId.HasValue ? args.UserId.Value.ToString() : "NULL";
@@ -329,16 +329,16 @@ namespace Bpm.Workflow.Engine.Business.Manager
                 var items = JToken.Parse(itemValue);
                 foreach (JToken item in items)
                 {
-                  if (long.TryParse(item.ToString().Replace("\"", ""), out long Id))
+                  if (long.TryParse(item.ToString().Replace("\"", ""), out long id))
                   {
                     try
                     {
-                      UpdateResourceById(Id, args);
+                      UpdateResourceById(id, args);
                       updatedRowCount++;
                     }
                     catch (Exception)
                     {
-                      _logger.Error("Error occured while updating resource with id:" + Id.ToString());
+                      _logger.Error("Error occured while updating resource with id:" + id.ToString());
                       throw;
                     }
                   }
@@ -356,9 +356,9 @@ namespace Bpm.Workflow.Engine.Business.Manager
         else
         {
           var value = fieldWillUpdated;
-          if (args.ConditionKeyPairValue.TryGetValue(value, out var itemVal) && long.TryParse(itemVal.Replace("\"", ""), out long Id))
+          if (args.ConditionKeyPairValue.TryGetValue(value, out var itemVal) && long.TryParse(itemVal.Replace("\"", ""), out long id))
           {
-            return UpdateResourceById(Id, args);
+            return UpdateResourceById(id, args);
           }
 
           JObject jObject = args.Document;
@@ -370,9 +370,9 @@ namespace Bpm.Workflow.Engine.Business.Manager
           if (jValue != null)
           {
             jValue = jValue.ToString().Replace("\"", "");
-            if (long.TryParse(jValue.ToString(), out long Id2))
+            if (long.TryParse(jValue.ToString(), out long documentId))
             {
-              return UpdateResourceById(Id2, args);
+              return UpdateResourceById(documentId, args);
             }
 
             throw new UserFriendlyException($"Failed to parse {fieldWillUpdated} as a long.");
@@ -406,16 +406,16 @@ namespace Bpm.Workflow.Engine.Business.Manager
                 var items = JToken.Parse(itemValue);
                 foreach (JToken item in items)
                 {
-                  if (long.TryParse(item.ToString().Replace("\"", ""), out long Id))
+                  if (long.TryParse(item.ToString().Replace("\"", ""), out long id))
                   {
                     try
                     {
-                      DeleteResourceById(Id, args);
+                      DeleteResourceById(id, args);
                       updatedRowCount++;
                     }
                     catch (Exception)
                     {
-                      _logger.Error("Error occured while updating resource with id:" + Id.ToString());
+                      _logger.Error("Error occured while updating resource with id:" + id.ToString());
                       throw;
                     }
                   }
@@ -434,9 +434,9 @@ namespace Bpm.Workflow.Engine.Business.Manager
         else
         {
           var value = fieldWillUpdated;
-          if (args.ConditionKeyPairValue.TryGetValue(value, out var itemVal) && long.TryParse(itemVal.Replace("\"", ""), out long Id))
+          if (args.ConditionKeyPairValue.TryGetValue(value, out var itemVal) && long.TryParse(itemVal.Replace("\"", ""), out long id))
           {
-            return DeleteResourceById(Id, args);
+            return DeleteResourceById(id, args);
           }
 
           JObject jObject = args.Document;
@@ -448,9 +448,9 @@ namespace Bpm.Workflow.Engine.Business.Manager
           if (jValue != null)
           {
             jValue = jValue.ToString().Replace("\"", "");
-            if (long.TryParse(jValue.ToString(), out long Id2))
+            if (long.TryParse(jValue.ToString(), out long documentId))
             {
-              return DeleteResourceById(Id2, args);
+              return DeleteResourceById(documentId, args);
             }
 
             throw new UserFriendlyException($"Failed to parse {fieldWillUpdated} as a long.");
@@ -497,17 +497,17 @@ namespace Bpm.Workflow.Engine.Business.Manager
           args.UserId ??= 1;
 
           var tenantFilter = String.Empty;
-          var setTenantParameter = "\"TenantId\" is null AND ";
+          var whereTenantFilter = "\"TenantId\" is null AND ";
           if (args.TenantId.HasValue)
           {
-            setTenantParameter = $"{RawSqlNaming.Property.TenantId}={args.TenantId} AND ";
+            whereTenantFilter = $"{RawSqlNaming.Property.TenantId}={args.TenantId} AND ";
           }
           var updateSql = $@"
                     UPDATE {RawSqlNaming.Table.DynamicEntity}
                     SET {RawSqlNaming.Property.LastModificationTime} = '{Abp.Timing.Clock.Now.ToString("yyyy-MM-dd HH:mm:ss.ffffffzzz")}',
                         {RawSqlNaming.Property.LastModifierUserId} = {args.UserId},
                         {RawSqlNaming.Property.Document} = @document
-                    WHERE {setTenantParameter} {tenantFilter} {RawSqlNaming.Property.Id} = {iteratedEntity.Id}";
+                    WHERE {whereTenantFilter} {tenantFilter} {RawSqlNaming.Property.Id} = {iteratedEntity.Id}";
           var documentParam = new NpgsqlParameter()
           {
             ParameterName = "document",
@@ -599,17 +599,17 @@ namespace Bpm.Workflow.Engine.Business.Manager
             {
               if (item.Key.Equals(fieldWillUpdated))
               {
-                var Id = item.Value.ToString();
-                Id = Id.Replace("\"", "");
-                long.TryParse(Id, out long Id2);
+                var idText = item.Value.ToString();
+                idText = idText.Replace("\"", "");
+                long.TryParse(idText, out long id);
 
                 try
                 {
-                  _resourceManager.Delete(Id2);
+                  _resourceManager.Delete(id);
                 }
                 catch (Exception)
                 {
-                  Logger.Error("Item not found when deleting item with id:" + Id2.ToString());
+                  Logger.Error("Item not found when deleting item with id:" + id.ToString());
                 }
 
               }
@@ -668,7 +668,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
           {
             strTenantId = args.TenantId.Value.ToString();
           }
-          // inserting new record in DyanmicEntity
+          // inserting new record in DynamicEntity
           string rawSql = string.Empty;
           if (!string.IsNullOrWhiteSpace(args.Service.Where))
           {
@@ -755,19 +755,19 @@ namespace Bpm.Workflow.Engine.Business.Manager
         }
       });
     }
-    private int UpdateResourceById(long Id, ManageResourceJobArgs args)
+    private int UpdateResourceById(long id, ManageResourceJobArgs args)
     {
       return _unitOfWorkManager.WithUnitOfWork(() =>
       {
         using (_unitOfWorkManager.Current.SetTenantId(args.TenantId))
         {
           var resourceDefinition = _resourceDefinitionManager.GetByKey(args.Service.ResourceKey);
-          var dynamicEntity = _resourceManager.Get(Id);
+          var dynamicEntity = _resourceManager.Get(id);
           if (dynamicEntity == null && (!args.TenantId.HasValue || args.TenantId == 1))
           {
             using (_unitOfWorkManager.Current.DisableFilter(AbpDataFilters.MayHaveTenant))
             {
-              dynamicEntity = _resourceManager.GetById(Id);
+              dynamicEntity = _resourceManager.GetById(id);
               resourceDefinition = _objectMapper.Map<ResourceDefinitionCacheItem>(_resourceDefinitionManager.GetById(dynamicEntity.DynamicEntityDefinitionId));
             }
           }
@@ -775,10 +775,10 @@ namespace Bpm.Workflow.Engine.Business.Manager
           var updatedDocument = JsonCrudParser.JsonbUpdating(args.Service.SetValues, dynamicEntity.Document, args.ConditionKeyPairValue, resourceDefinition.JsonDefinition, _logger);
 
           var tenantFilter = string.Empty;
-          var setTenantParameter = string.Empty;
+          var whereTenantFilter = string.Empty;
           if (args.TenantId.HasValue)
           {
-            setTenantParameter = $"{RawSqlNaming.Property.TenantId}={args.TenantId} AND ";
+            whereTenantFilter = $"{RawSqlNaming.Property.TenantId}={args.TenantId} AND ";
           }
 
           args.UserId ??= 1;
@@ -787,7 +787,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
                         SET {RawSqlNaming.Property.LastModificationTime} = '{Abp.Timing.Clock.Now.ToString("yyyy-MM-dd HH:mm:ss.ffffffzzz")}',
                             {RawSqlNaming.Property.LastModifierUserId} = {args.UserId},
                             {RawSqlNaming.Property.Document} = @document
-                        WHERE {setTenantParameter} {tenantFilter} ""Id"" = {Id}";
+                        WHERE {whereTenantFilter} {tenantFilter} ""Id"" = {id}";
           var documentParam = new NpgsqlParameter()
           {
             ParameterName = "document",
@@ -800,28 +800,28 @@ namespace Bpm.Workflow.Engine.Business.Manager
         }
       });
     }
-    private int DeleteResourceById(long Id, ManageResourceJobArgs args)
+    private int DeleteResourceById(long id, ManageResourceJobArgs args)
     {
       return _unitOfWorkManager.WithUnitOfWork(() =>
       {
         using (_unitOfWorkManager.Current.SetTenantId(args.TenantId))
         {
           var resourceDefinition = _resourceDefinitionManager.GetByKey(args.Service.ResourceKey);
-          var dynamicEntity = _resourceManager.Get(Id);
+          var dynamicEntity = _resourceManager.Get(id);
           if (dynamicEntity == null && (!args.TenantId.HasValue || args.TenantId == 1))
           {
             using (_unitOfWorkManager.Current.DisableFilter(AbpDataFilters.MayHaveTenant))
             {
-              dynamicEntity = _resourceManager.GetById(Id);
+              dynamicEntity = _resourceManager.GetById(id);
               resourceDefinition = _objectMapper.Map<ResourceDefinitionCacheItem>(_resourceDefinitionManager.GetById(dynamicEntity.DynamicEntityDefinitionId));
             }
           }
 
           var tenantFilter = string.Empty;
-          var setTenantParameter = string.Empty;
+          var whereTenantFilter = string.Empty;
           if (args.TenantId.HasValue)
           {
-            setTenantParameter = $"{RawSqlNaming.Property.TenantId}={args.TenantId} AND ";
+            whereTenantFilter = $"{RawSqlNaming.Property.TenantId}={args.TenantId} AND ";
           }
 
           args.UserId ??= 1;
@@ -830,7 +830,7 @@ namespace Bpm.Workflow.Engine.Business.Manager
                         SET {RawSqlNaming.Property.DeletionTime} = '{Abp.Timing.Clock.Now.ToString("yyyy-MM-dd HH:mm:ss.ffffffzzz")}',
                             {RawSqlNaming.Property.DeleterUserId} = {args.UserId},
                             {RawSqlNaming.Property.IsDeleted} = true
-                        WHERE {setTenantParameter} {tenantFilter} ""Id"" = {Id}";
+                        WHERE {whereTenantFilter} {tenantFilter} ""Id"" = {id}";
           using var updateCommand = new NpgsqlCommand(updateSql, (NpgsqlConnection)DbContext.Database.GetDbConnection(), (NpgsqlTransaction)DbContext.Database.CurrentTransaction.GetDbTransaction());
           return updateCommand.ExecuteNonQuery();
         }
@@ -845,10 +845,10 @@ namespace Bpm.Workflow.Engine.Business.Manager
         if (pair.Contains("[]"))
         {
           var jsonPath = '@';
-          var nameSeperator = '[';
+          var nameSeparator = '[';
           var jsonPathIndex = pair.IndexOf(jsonPath) + 1;
-          var nameSeperatorIndex = pair.IndexOf(nameSeperator);
-          return pair.Substring(jsonPathIndex, nameSeperatorIndex - jsonPathIndex);
+          var nameSeparatorIndex = pair.IndexOf(nameSeparator);
+          return pair.Substring(jsonPathIndex, nameSeparatorIndex - jsonPathIndex);
         }
       }
 

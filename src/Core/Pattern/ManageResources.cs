@@ -52,8 +52,8 @@ namespace Bpm.Workflow.Engine.Core.Pattern
         {
             return _unitOfWorkManager.WithUnitOfWork(() =>
             {
-                var partternName = GetArrayName(args.service.SetValues);
-                var json = JsonConvert.DeserializeObject(args.ConditionKeyPairValue[partternName]);
+                var arrayName = GetArrayName(args.service.SetValues);
+                var json = JsonConvert.DeserializeObject(args.ConditionKeyPairValue[arrayName]);
                 JArray array = JArray.FromObject(json);
                 // With a transaction, the rows are inserted on its connection, inside it.
                 using (var ownConnection = dbTransaction == null ? new NpgsqlConnection(args.TenantDatabaseConnectionString) : null)
@@ -219,7 +219,7 @@ namespace Bpm.Workflow.Engine.Core.Pattern
         internal static long UpdateResourceTransactional(ManageResourceJobArgs args,
             IUnitOfWorkManager _unitOfWorkManager,
             System.Data.Common.DbTransaction DbTransaction,
-            ILogger loggger = null)
+            ILogger logger = null)
         {
             return _unitOfWorkManager.WithUnitOfWork(() =>
             {
@@ -258,10 +258,10 @@ namespace Bpm.Workflow.Engine.Core.Pattern
                 var whereClause = $"\"TenantId\" IS NOT DISTINCT FROM {args.TenantId?.ToString() ?? "NULL"} " +
                     $"AND \"DynamicEntityDefinitionId\" = {resourceDefinitionItem.Id}";
                 whereClause += " AND (";
-                var filter = JsonCrudParser.ConvertFilterExpression(where, resourceDefinitionItem.JsonDefinition, args.ConditionKeyPairValue, loggger);
+                var filter = JsonCrudParser.ConvertFilterExpression(where, resourceDefinitionItem.JsonDefinition, args.ConditionKeyPairValue, logger);
                 whereClause += filter;
                 whereClause += ")";
-                loggger?.Info("JsonCrudParser.ConvertFilterExpression: where:" + whereClause);
+                logger?.Info("JsonCrudParser.ConvertFilterExpression: where:" + whereClause);
                 using (var cmd =
                     new NpgsqlCommand("SELECT * FROM \"DynamicEntity\" WHERE " + whereClause, conn))
                 using (var dr = cmd.ExecuteReader())
@@ -297,16 +297,16 @@ namespace Bpm.Workflow.Engine.Core.Pattern
                         var sql = "UPDATE \"DynamicEntity\" SET \"Document\" = @document " +
                             $" WHERE \"Id\" = {r.Id}";
 
-                        using var cmd2 = new NpgsqlCommand(sql, conn);
+                        using var updateCommand = new NpgsqlCommand(sql, conn);
                         NpgsqlParameter pDocument = new NpgsqlParameter
                         {
                             ParameterName = "document",
                             NpgsqlDbType = NpgsqlDbType.Jsonb,
                             Value = newJsonDocument
                         };
-                        cmd2.Transaction = DbTransaction as NpgsqlTransaction;
-                        cmd2.Parameters.Add(pDocument);
-                        cmd2.ExecuteNonQuery();
+                        updateCommand.Transaction = DbTransaction as NpgsqlTransaction;
+                        updateCommand.Parameters.Add(pDocument);
+                        updateCommand.ExecuteNonQuery();
                         updatedId = r.Id;
                     }
 
@@ -321,7 +321,7 @@ namespace Bpm.Workflow.Engine.Core.Pattern
         /// <summary>
         /// 更新现有节点
         /// </summary>
-        internal static long UpdateResource(ManageResourceJobArgs args, IUnitOfWorkManager _unitOfWorkManager, ILogger loggger = null)
+        internal static long UpdateResource(ManageResourceJobArgs args, IUnitOfWorkManager _unitOfWorkManager, ILogger logger = null)
         {
 
             return _unitOfWorkManager.WithUnitOfWork(() =>
@@ -356,10 +356,10 @@ namespace Bpm.Workflow.Engine.Core.Pattern
                 var whereClause = $"\"TenantId\" IS NOT DISTINCT FROM {args.TenantId?.ToString() ?? "NULL"} " +
                     $"AND \"DynamicEntityDefinitionId\" = {resourceDefinitionItem.Id}";
                 whereClause += " AND (";
-                var filter = JsonCrudParser.ConvertFilterExpression(where, resourceDefinitionItem.JsonDefinition, args.ConditionKeyPairValue, loggger);
+                var filter = JsonCrudParser.ConvertFilterExpression(where, resourceDefinitionItem.JsonDefinition, args.ConditionKeyPairValue, logger);
                 whereClause += filter;
                 whereClause += ")";
-                loggger?.Info("JsonCrudParser.ConvertFilterExpression: where:" + whereClause);
+                logger?.Info("JsonCrudParser.ConvertFilterExpression: where:" + whereClause);
                 using (var cmd =
                     new NpgsqlCommand("SELECT * FROM \"DynamicEntity\" WHERE " + whereClause, conn))
                 using (var dr = cmd.ExecuteReader())
@@ -394,15 +394,15 @@ namespace Bpm.Workflow.Engine.Core.Pattern
                         var sql = "UPDATE \"DynamicEntity\" SET \"Document\" = @document " +
                             $" WHERE \"Id\" = {r.Id}";
 
-                        using var cmd2 = new NpgsqlCommand(sql, conn);
+                        using var updateCommand = new NpgsqlCommand(sql, conn);
                         NpgsqlParameter pDocument = new NpgsqlParameter
                         {
                             ParameterName = "document",
                             NpgsqlDbType = NpgsqlDbType.Jsonb,
                             Value = newJsonDocument
                         };
-                        cmd2.Parameters.Add(pDocument);
-                        cmd2.ExecuteNonQuery();
+                        updateCommand.Parameters.Add(pDocument);
+                        updateCommand.ExecuteNonQuery();
                         updatedId = r.Id;
                     }
 
@@ -583,18 +583,18 @@ namespace Bpm.Workflow.Engine.Core.Pattern
                         var newJsonDocument = JsonCrudParser.JsonbUpdating(args.service.SetValues, resource.Document,
                             args.ConditionKeyPairValue, resourceDefinitionItem.JsonDefinition);
 
-                        var sql2 = "UPDATE \"DynamicEntity\" SET \"Document\" = @document "
+                        var updateSql = "UPDATE \"DynamicEntity\" SET \"Document\" = @document "
                             + " WHERE \"Id\" = @id";
-                        using var cmd2 = new NpgsqlCommand(sql2, conn);
+                        using var updateCommand = new NpgsqlCommand(updateSql, conn);
                         NpgsqlParameter pDocument = new NpgsqlParameter
                         {
                             ParameterName = "document",
                             NpgsqlDbType = NpgsqlDbType.Jsonb,
                             Value = newJsonDocument
                         };
-                        cmd2.Parameters.Add(pDocument);
-                        cmd2.Parameters.Add(new NpgsqlParameter("id", NpgsqlDbType.Bigint) { Value = idValue });
-                        cmd2.ExecuteNonQuery();
+                        updateCommand.Parameters.Add(pDocument);
+                        updateCommand.Parameters.Add(new NpgsqlParameter("id", NpgsqlDbType.Bigint) { Value = idValue });
+                        updateCommand.ExecuteNonQuery();
                         if (ownConnection != null && conn.State != System.Data.ConnectionState.Closed)
                         {
                             conn.Close();
@@ -645,7 +645,7 @@ namespace Bpm.Workflow.Engine.Core.Pattern
 
                 return cacheManager.GetCache("AppResourceDefinitionCache").AsTyped<string, ResourceDefinitionCacheItem>()
                     .Get(ResourceDefinitionCacheItem.GenerateCacheKey(tenantId, resourceKey)
-                    , resourKey => GetJsonDefinitionByResourceKeyFromDatabase(conn, tenantId, resourceKey, _unitOfWorkManager));
+                    , cacheKey => GetJsonDefinitionByResourceKeyFromDatabase(conn, tenantId, resourceKey, _unitOfWorkManager));
                 
             }); 
         }
