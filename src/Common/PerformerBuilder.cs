@@ -56,7 +56,7 @@ namespace Bpm.Workflow.Engine.Common
             var orgUnitIds = new List<long>();
             var roleIds = new List<int>();
             var userIds = new List<long>();
-            PerformerList orgUnitPerformers = new PerformerList();
+            PerformerList performerList = new PerformerList();
             foreach (var p in performers)
             {
                 switch (p.Type)
@@ -87,21 +87,21 @@ namespace Bpm.Workflow.Engine.Common
                 // role and direct assignment appears once. The first source wins: department, then
                 // role, then user. That order decides which Performer object is kept. Each check
                 // scans the whole list, so cost grows with the square of the count.
-                var existPerformer = orgUnitPerformers.Any(x => x.UserId.Equals(orgUser.UserId) && x.TenantId.Equals(orgUser.TenantId));
-                if (!existPerformer) orgUnitPerformers.Add(orgUser);
+                var existPerformer = performerList.Any(x => x.UserId.Equals(orgUser.UserId) && x.TenantId.Equals(orgUser.TenantId));
+                if (!existPerformer) performerList.Add(orgUser);
             }
             foreach (var roleUser in roleUsers)
             {
-                var existPerformer = orgUnitPerformers.Any(x => x.UserId.Equals(roleUser.UserId) && x.TenantId.Equals(roleUser.TenantId));
-                if (!existPerformer) orgUnitPerformers.Add(roleUser);
+                var existPerformer = performerList.Any(x => x.UserId.Equals(roleUser.UserId) && x.TenantId.Equals(roleUser.TenantId));
+                if (!existPerformer) performerList.Add(roleUser);
             }
             foreach (var user in users)
             {
-                var existPerformer = orgUnitPerformers.Any(x => x.UserId.Equals(user.UserId) && x.TenantId.Equals(user.TenantId));
-                if (!existPerformer) orgUnitPerformers.Add(user);
+                var existPerformer = performerList.Any(x => x.UserId.Equals(user.UserId) && x.TenantId.Equals(user.TenantId));
+                if (!existPerformer) performerList.Add(user);
             }
 
-            return orgUnitPerformers;
+            return performerList;
         }
 
         /// <summary>
@@ -132,14 +132,14 @@ namespace Bpm.Workflow.Engine.Common
         {
             // Walks the list in the same order as the id join and uses the same separator rule: a
             // comma only once something has been written.
-            var ids = new System.Text.StringBuilder();
+            var names = new System.Text.StringBuilder();
             foreach (var performer in performerList)
             {
-                if (!ids.ToString().IsNullOrEmpty()) ids.Append(',');
-                ids.Append(performer.UserName);
+                if (!names.ToString().IsNullOrEmpty()) names.Append(',');
+                names.Append(performer.UserName);
             }
 
-            return ids.ToString();
+            return names.ToString();
         }
     }
 }

@@ -118,8 +118,8 @@ namespace Bpm.Workflow.Engine.Service
         /// <returns></returns>
         public Process GetProcessByVersion(string processGuid, string version = null)
         {
-            var Entity = _processManager.GetByVersion(processGuid, version, true);
-            return Entity;
+            var entity = _processManager.GetByVersion(processGuid, version, true);
+            return entity;
         }
         /// <summary>
         /// 启动流程任务
@@ -425,8 +425,8 @@ namespace Bpm.Workflow.Engine.Service
         /// <returns></returns>
         public Process GetProcessByName(string processName, string version = null)
         {
-            var Entity = _processManager.GetByName(processName, version);
-            return Entity;
+            var entity = _processManager.GetByName(processName, version);
+            return entity;
         }
 
         /// <summary>
@@ -437,8 +437,8 @@ namespace Bpm.Workflow.Engine.Service
         /// <returns></returns>
         public Process GetProcessByCode(string processCode, string version = null)
         {
-            var Entity = _processManager.GetByCode(processCode, version);
-            return Entity;
+            var entity = _processManager.GetByCode(processCode, version);
+            return entity;
         }
 
         /// <summary>
@@ -448,8 +448,8 @@ namespace Bpm.Workflow.Engine.Service
         /// <returns></returns>
         public Process GetProcessUsing(string processGuid)
         {
-            var Entity = _processManager.GetVersionUsing(processGuid);
-            return Entity;
+            var entity = _processManager.GetVersionUsing(processGuid);
+            return entity;
         }
 
         /// <summary>
@@ -831,11 +831,11 @@ namespace Bpm.Workflow.Engine.Service
         /// <returns></returns>
         public async Task<IList<NodeView>> GetNextActivityTreeAsync(WfAppRunner runner, IDictionary<string, string> condition)
         {
-            var task = await Task.Run(() =>
+            var result = await Task.Run(() =>
             {
                 return GetNextActivityTree(runner, condition);
             });
-            return task;
+            return result;
 
         }
 
@@ -903,14 +903,14 @@ namespace Bpm.Workflow.Engine.Service
         /// <returns></returns>
         public async Task<IList<NodeView>> GetNextActivityOrganizationUnitUserTreeAsync(IDictionary<string, string> condition = null)
         {
-            var task = await Task.Run(() =>
+            var result = await Task.Run(() =>
              {
                  // Reads the service's own _wfAppRunner, so a runner must already have been set on
                  // this instance by an earlier fluent call.
                  return GetNextActivityOrganizationUnitUserTree(_wfAppRunner, condition);
              })
                   .ConfigureAwait(false);
-            return task;
+            return result;
         }
 
         /// <summary>
@@ -932,11 +932,11 @@ namespace Bpm.Workflow.Engine.Service
         /// <param name="condition">条件</param>
         public async Task<NextStepInfo> GetNextStepInfoAsync(WfAppRunner runner, IDictionary<string, string> condition = null)
         {
-            var task = await Task.Run(() =>
+            var result = await Task.Run(() =>
             {
                 return GetNextStepInfo(runner, condition);
             });
-            return task;
+            return result;
         }
 
         /// <summary>
@@ -972,11 +972,11 @@ namespace Bpm.Workflow.Engine.Service
         /// <param name="condition">条件</param>
         public async Task<IList<NodeView>> GetFirstActivityRoleUserTreeAsync(WfAppRunner runner, IDictionary<string, string> condition = null)
         {
-            var task = await Task.Run(() =>
+            var result = await Task.Run(() =>
             {
                 return GetFirstActivityRoleUserTree(runner, condition);
             });
-            return task;
+            return result;
         }
 
         /// <summary>
@@ -1084,11 +1084,11 @@ namespace Bpm.Workflow.Engine.Service
         /// <returns></returns>
         public async Task<IList<NodeView>> GetPreviousActivityTreeAsync(WfAppRunner runner)
         {
-            var task = await Task.Run(() =>
+            var result = await Task.Run(() =>
             {
                 return GetPreviousActivityTree(runner);
             });
-            return task;
+            return result;
         }
 
         /// <summary>
@@ -1116,11 +1116,11 @@ namespace Bpm.Workflow.Engine.Service
         /// <returns></returns>
         public async Task<PreviousStepInfo> GetPreviousStepInfoAsync(WfAppRunner runner)
         {
-            var task = await Task.Run(() =>
+            var result = await Task.Run(() =>
             {
                 return GetPreviousStepInfo(runner);
             });
-            return task;
+            return result;
         }
 
         /// <summary>
@@ -1693,11 +1693,11 @@ namespace Bpm.Workflow.Engine.Service
         public async Task<WfExecutedResult> ReverseProcessAsync(WfAppRunner runner)
         {
             // Runs the synchronous Reverse, including its blocking wait, on a thread-pool thread.
-            var task = await Task.Run(() =>
+            var result = await Task.Run(() =>
             {
                 return ReverseProcess(runner);
             });
-            return task;
+            return result;
         }
 
         /// <summary>
@@ -1781,11 +1781,11 @@ namespace Bpm.Workflow.Engine.Service
         public async Task<WfExecutedResult> JumpProcessAsync(WfAppRunner runner, JumpOption jumpOption = JumpOption.Normal)
         {
             // Runs the synchronous jump, including its blocking wait, on a thread-pool thread.
-            var task = await Task.Run(() =>
+            var result = await Task.Run(() =>
             {
                 return JumpProcess(runner, jumpOption);
             });
-            return task;
+            return result;
         }
 
         /// <summary>
@@ -1806,9 +1806,9 @@ namespace Bpm.Workflow.Engine.Service
             {
                 var firstActivity = model.GetFirstActivity();
                 //第一步执行人为当前用户
-                var activityList = _activityInstanceManager.GetActivityInstanceLatest(runner.AppInstanceId, runner.ProcessGuid, firstActivity.ActivityGuid);
+                var activityInstance = _activityInstanceManager.GetActivityInstanceLatest(runner.AppInstanceId, runner.ProcessGuid, firstActivity.ActivityGuid);
                 nextActivityPerformers = new Dictionary<string, PerformerList>();
-                var performer = new Performer(activityList.CreatorUserId.Value, activityList.CreatorUserName);
+                var performer = new Performer(activityInstance.CreatorUserId.Value, activityInstance.CreatorUserName);
                 var performerList = new PerformerList
                 {
                     performer
@@ -1889,12 +1889,12 @@ namespace Bpm.Workflow.Engine.Service
             try
             {
                 // Only the user is set on this runner; no app, process or task is attached.
-                var canceller = new WfAppRunner
+                var runner = new WfAppRunner
                 {
                     UserId = userId,
                     UserName = userName
                 };
-                await _processInstanceManager.SuspendAsync(processInstanceId, canceller);
+                await _processInstanceManager.SuspendAsync(processInstanceId, runner);
             }
             catch (Exception ex)
             {

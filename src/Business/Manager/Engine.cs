@@ -164,24 +164,24 @@ namespace Bpm.Workflow.Engine.Business.Manager
             await _scheduler.DeleteJobs(await _scheduler.GetJobKeys(groupMatcher));
         }
 
-        static JobKey GenerateJobKey(int? tenantId, string processGuid, int numberOfJobs)
+        static JobKey GenerateJobKey(int? tenantId, string processGuid, int index)
         {
             // A null tenant maps to "host", which keeps host jobs apart from numbered tenants.
             // Tenant 7 with process "p" gives the name "job_7_p_1" in group "7_p".
             var identity = tenantId.HasValue ? tenantId.Value.ToString() : "host";
-            var jobName = $"job_{identity}_{processGuid}_{numberOfJobs}";
+            var jobName = $"job_{identity}_{processGuid}_{index}";
             var jobGroup = identity + "_" + processGuid;
             return new JobKey(jobName, jobGroup);
         }
 
-        static TriggerKey GenerateTriggerKey(int? tenantId, string processGuid, int numberOfJobs)
+        static TriggerKey GenerateTriggerKey(int? tenantId, string processGuid, int index)
         {
             // This must build the same identity and group as GenerateJobKey so the trigger and its
             // job share group "identity_processGuid".
             var identity = tenantId.HasValue ? tenantId.Value.ToString() : "host";
-            var jobName = $"trigger_{identity}_{processGuid}_{numberOfJobs}";
-            var jobGroup = identity + "_" + processGuid;
-            return new TriggerKey(jobName, jobGroup);
+            var triggerName = $"trigger_{identity}_{processGuid}_{index}";
+            var triggerGroup = identity + "_" + processGuid;
+            return new TriggerKey(triggerName, triggerGroup);
         }
         //validation cron expression for start timer
         //minMinute berapa menit sekali gateway check di jalankan
